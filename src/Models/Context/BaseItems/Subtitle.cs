@@ -1,0 +1,10 @@
+namespace Alessandria.Models.Context.BaseItems
+{
+  /// <summary>
+  /// Subtitle file linked to an item by file name.
+  /// </summary>
+  public class Subtitle : BaseModel
+  {
+    public string FileName { get; set; }
+  }
+}

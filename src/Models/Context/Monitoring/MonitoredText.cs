@@ -1,0 +1,14 @@
+using Alessandria.Attributes;
+using Alessandria.Models.Context.Library;
+
+namespace Alessandria.Models.Context.Monitoring
+{
+    /// <summary>
+    /// Text watched for a named library.
+    /// </summary>
+    public class MonitoredText : BaseModel
+    {
+        public string LibraryName { get; set; }
+        public string Text { get; set; }
+    }
+}

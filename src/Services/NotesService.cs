@@ -1,0 +1,10 @@
+namespace Alessandria.Services
+{
+    public class NotesService
+    {
+        public NotesService()
+        {
+
+        }
+    }
+}
