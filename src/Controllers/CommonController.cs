@@ -1,7 +1,7 @@
 using Alessandria.Models;
 using Alessandria.Models.Context;
 using Alessandria.Services;
-using Cloud.Bruni.Shared.Web.Exceptions;
+using Cloud.Dralenex.Shared.Web.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Alessandria.Controllers;

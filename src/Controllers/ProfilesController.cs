@@ -36,6 +36,28 @@ public class ProfilesController(ProfileService profileService, ConfigurationServ
         _context.Save();
     }
     
+    /// <summary>
+    /// Returns a session key; the first login creates the first profile.
+    /// </summary>
+    [HttpPost]
+    [Route("login")]
+    public string Login([FromForm] string userName, [FromForm] string password)
+    {
+        return NotEmptyOrUnauthorized(_profileService.LocalLogin(userName, password));
+    }
+
+    [HttpPost]
+    [Route("apikeylogin")]
+    public string ApiKeyLogin([FromForm] string apiKey)
+    {
+        return NotEmptyOrUnauthorized(_profileService.ApiKeyLogin(apiKey));
+    }
+
+    private static string NotEmptyOrUnauthorized(string sessionKey)
+    {
+        return string.IsNullOrEmpty(sessionKey) ? throw new HttpException(HttpStatusCode.Unauthorized, "Wrong credentials") : sessionKey;
+    }
+
     [HttpGet]
     [Route("{profileId}")]
     public Profile Single(string profileId)
@@ -68,7 +90,7 @@ public class ProfilesController(ProfileService profileService, ConfigurationServ
     public void AddLinkedIdentity(string profileId, [FromBody]LinkedIdentity linkedIdentity)
     {
         var profile = GetProfileOrThrow(profileId);
-        if (profile.LinkedIdentities.Any(o => o.Key == linkedIdentity.Key))
+        if (profile.LinkedIdentities.Any(o => o.Key == linkedIdentity.Key.Hash()))
             throw new HttpException(HttpStatusCode.Conflict, "This identity already exists");
 
         linkedIdentity.Password = linkedIdentity.Password.Hash();

@@ -154,7 +154,7 @@ namespace Alessandria.Controllers
                 return Results.NotFound();
 
             var filePath = Path.Combine(_configurationService.Configuration.Paths.CacheFolderPath, item.PreviewImageRelativePath ?? "");
-            if (!File.Exists(filePath))
+            if (!System.IO.File.Exists(filePath))
                 return Results.NotFound();
 
             var extension = Path.GetFileName(filePath);
@@ -166,7 +166,7 @@ namespace Alessandria.Controllers
             if (string.IsNullOrEmpty(item?.FullPath))
                 return Results.NotFound();
 
-            if (!File.Exists(item.FullPath))
+            if (!System.IO.File.Exists(item.FullPath))
                 return Results.NotFound();
 
             raw |= item.StreamDescriptor.CanStream;
@@ -178,7 +178,7 @@ namespace Alessandria.Controllers
             if (string.IsNullOrEmpty(item?.FullPath))
                 return Results.NotFound();
             
-            if (!File.Exists(item.FullPath))
+            if (!System.IO.File.Exists(item.FullPath))
                 return Results.NotFound();
 
             string pageImagePath;
@@ -210,7 +210,7 @@ namespace Alessandria.Controllers
         #endregion
 
         #region Static methods
-        internal static string GetStreamUrl(string auth, BaseTypes itemType, string itemId, bool raw)
+        internal static string GetStreamUrl(string auth, BaseTypes itemType, string itemId, bool raw = false)
         {
             if (_streamUrlBaseTypes.Contains(itemType))
                 return $"/api/streams/{Uri.EscapeDataString(auth)}/{Enum.GetName(itemType)}/{itemId}/{Enum.GetName(StreamTypes.Content)}?raw={raw}";

@@ -69,7 +69,7 @@ public static class AutomapperExtensions
         return passes;
     }
 
-    public static bool UpdatePropertyValue(object target, string fieldName, JsonElement newValue)
+    public static bool UpdatePropertyValue(this object target, string fieldName, JsonElement newValue)
     {
         var targetProperty = target.GetType().GetProperties().Where(o => o.Name.Equals(fieldName, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
         if (targetProperty.GetCustomAttribute<UserWritableFieldAttribute>() is null)

@@ -1,4 +1,3 @@
-using Cloud.Dralenex.Shared.Extensions;
 using Microsoft.OpenApi;
 using Newtonsoft.Json;
 using Swashbuckle.AspNetCore.SwaggerGen;

@@ -42,6 +42,15 @@ namespace Alessandria.Middlewares
 
             await _next(context);
         }
+
+        /// <summary>
+        /// Stand-in for the sign-in service that issues session keys, which is not part of this
+        /// program: the only key accepted is this API's own secret key.
+        /// </summary>
+        private static bool VerifySessionKey(string encryptedKey, string apiSecretKey, IHeaderDictionary headers, IQueryCollection query)
+        {
+            return !string.IsNullOrEmpty(encryptedKey) && encryptedKey == apiSecretKey;
+        }
     }
 
     public static class AuthMiddlewareExtensions

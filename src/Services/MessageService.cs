@@ -29,7 +29,7 @@ namespace Alessandria.Services
         public void Broadcast(Exception ex, string message = "")
         {
             var callerName = new StackTrace().GetFrame(1).GetMethod().Name;
-            Broadcast(TranslateHelper.Translate("messages.error"), MessageTypes.Error, TranslateHelper.Translate("messages.exceptionInCaller", parameters: new { callerName }), new { message, exception = ex });
+            Broadcast(TranslateHelper.Translate("messages.error"), MessageTypes.Error, TranslateHelper.Translate("messages.exceptionInCaller", data: new { callerName }), new { message, exception = ex });
         }
         public void Broadcast(string title, MessageTypes type, string content, object additioalPayload = null)
         {
@@ -84,6 +84,7 @@ namespace Alessandria.Services
                 {
                     _context.Messages.RemoveById(message);
                 }
+                _context.Save();
             }
             catch (Exception ex)
             {
@@ -108,7 +109,7 @@ namespace Alessandria.Services
                     var messageText = string.Empty;
                     if (errors.Count > 1)
                     {
-                        messageText = TranslateHelper.Translate("messages.thereAreMessages", parameters: new { count = errors.Count });
+                        messageText = TranslateHelper.Translate("messages.thereAreMessages", data: new { count = errors.Count });
                     }
                     else
                     {

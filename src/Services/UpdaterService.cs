@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using Alessandria.Models.Context.System;
 
-using Cloud.Dralenex.Shared.Web.Contracts;
 using Cloud.Dralenex.Shared.Web.Services;
 
 using Hangfire;

@@ -1,4 +1,3 @@
-using Alessandria.Services.Integrations;
 
 using Microsoft.AspNetCore.SignalR;
 

@@ -91,6 +91,28 @@ namespace Alessandria.Controllers.Libraries
         }
 
         [HttpGet]
+        [Route(StandardRoutes.Search)]
+        public IEnumerable<SearchResult> Search(string query, int resultLimitPerType = 10)
+        {
+            // Blackhole books are left out, as in Recent and the default list.
+            var books = _context.Books.Where(o => !o.InBlackhole && (
+                (!string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase)) ||
+                (!string.IsNullOrEmpty(o.PrimaryAuthorName) && o.PrimaryAuthorName.Contains(query, StringComparison.CurrentCultureIgnoreCase))
+            ));
+            // An author's Value is the name, which the contentitems "author" filter takes.
+            var authors = books.Where(o => !string.IsNullOrEmpty(o.PrimaryAuthorName) && o.PrimaryAuthorName.Contains(query, StringComparison.CurrentCultureIgnoreCase))
+                .Select(o => o.PrimaryAuthorName).Distinct();
+            IEnumerable<SearchResult> results = Array.Empty<SearchResult>();
+            results = results
+                .Union(authors.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Author, Title = o, Value = o }))
+                .Union(books.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Book, Title = $"{o.Title} ({o.PrimaryAuthorName})", Value = o.Id }))
+                .OrderByDescending(o => o.Title.Contains(query, StringComparison.InvariantCultureIgnoreCase));
+            return results;
+        }
+
+        IEnumerable<SearchResult> ILibraryController<Book>.Search(string query) => Search(query);
+
+        [HttpGet]
         [Route("series")]
         public IEnumerable<string> Series()
         {
@@ -252,7 +274,7 @@ namespace Alessandria.Controllers.Libraries
             {
                 var cacheBookFolder = Path.Combine(_bookLibrary.CacheRootFolderPath, book.Id.ToString());
 
-                File.Delete(book.FullPath);
+                System.IO.File.Delete(book.FullPath);
                 Directory.Delete(cacheBookFolder, true);
                 _context.Books.Remove(book);
 
@@ -306,6 +328,40 @@ namespace Alessandria.Controllers.Libraries
             _bookLibrary.UpdateOpf(book);
             _context.Save();
         }
+
+        [HttpPut]
+        [Route(StandardRoutes.ContentItemMoveToBasePath)]
+        public void ContentItemMoveToBasePath(string contentItemId, [FromBody] string newBasePath)
+        {
+            if (!_bookLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new Exception($"'{newBasePath}' is not a valid destination.");
+
+            var book = _context.Books.FindById(contentItemId);
+            // The path below the base path is kept, so any author or series folders move along.
+            var newFullPath = Path.Combine(newBasePath, book.RelativePath);
+            if (System.IO.File.Exists(newFullPath)) throw new Exception("Destination file already exists.");
+
+            _log.Info("Moving contentItemId " + contentItemId + " to " + newFullPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(newFullPath));
+            System.IO.File.Move(book.FullPath, newFullPath);
+            book.FullPath = newFullPath;
+            book.RelativePath = _bookLibrary.GenerateRelativePath(newFullPath);
+            // A blackhole book moved into a library base path is now in the library.
+            book.InBlackhole = false;
+            _context.Save();
+            _log.Info("Done moving contentItemId " + contentItemId + " to " + newFullPath);
+        }
+
+        [Produces("text/plain")]
+        [HttpGet]
+        [Route(StandardRoutes.ContentItemGetShareLink)]
+        public string ContentItemGetShareLink(string contentItemId, DateTimeOffset? notAfter)
+        {
+            // A book is always shared as the file itself, so the link is raw.
+            var token = _profileService.GenerateShareToken(contentItemId, notAfter);
+            return StreamsController.GetStreamUrl(token, BaseTypes.Book, contentItemId, true);
+        }
+
+        string ILibraryControllerWithoutContainers<Book>.ContentItemGetShareLink(string contentItemId) => ContentItemGetShareLink(contentItemId, null);
 
         [HttpGet]
         [Route("contentitems/{contentItemId}/pages/{pageNumber}")]
@@ -493,7 +549,7 @@ namespace Alessandria.Controllers.Libraries
             }
 
             var destinationFullFilePath = Path.Combine(_bookLibrary.LibraryFolderPaths[0], Path.GetFileName(book.FullPath));
-            File.Move(book.FullPath, destinationFullFilePath);
+            System.IO.File.Move(book.FullPath, destinationFullFilePath);
             book.FullPath = destinationFullFilePath;
             book.RelativePath = _bookLibrary.GenerateRelativePath(destinationFullFilePath);
             book.InBlackhole = false;

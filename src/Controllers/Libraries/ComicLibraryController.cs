@@ -4,9 +4,7 @@ using Alessandria.Models;
 using Alessandria.Models.Context;
 using Alessandria.Models.Context.BaseItems;
 using Alessandria.Models.Context.Comics;
-using Alessandria.Models.Scanner.FileMatchingPatterns;
 using Alessandria.Services;
-using Alessandria.Services.Configuration;
 using Alessandria.Services.Libraries;
 using Cloud.Dralenex.Shared.Web.Exceptions;
 using Hangfire;
@@ -76,6 +74,29 @@ namespace Alessandria.Controllers.Libraries
                 .Take(6)
                 .Select(o => o.ForProfile(_profileService.CurrentProfile));
         }
+
+        [HttpGet(StandardRoutes.Authors)]
+        public IEnumerable<string> Authors()
+        {
+            // Series and issues carry no author (or publisher) field.
+            return Enumerable.Empty<string>();
+        }
+
+        [HttpGet(StandardRoutes.Search)]
+        public IEnumerable<SearchResult> Search(string query, int resultLimitPerType = 10)
+        {
+            var series = _context.Series.Where(o => !o.BlackHole && !string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase));
+            var issues = _context.Series.Where(o => !o.BlackHole).SelectMany(o => o.ContentItems)
+                .Where(o => !string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase));
+            IEnumerable<SearchResult> results = Array.Empty<SearchResult>();
+            results = results
+                .Union(series.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Series, Title = o.Title, Value = o.Id }))
+                .Union(issues.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Issue, Title = $"{o.Parent["Title"]} #{o.Number} {o.Title}", Value = o.Id }))
+                .OrderByDescending(o => o.Title.Contains(query, StringComparison.InvariantCultureIgnoreCase));
+            return results;
+        }
+
+        IEnumerable<SearchResult> ILibraryController<Issue>.Search(string query) => Search(query);
 
         [HttpPost("{itemId}/toDevice/{deviceId}")]
         public void AddToDevice(string itemId, string deviceId)
@@ -306,6 +327,38 @@ namespace Alessandria.Controllers.Libraries
             _context.Save();
         }
 
+        [HttpPut(StandardRoutes.ContainerItemMoveToBasePath)]
+        public void ContainerItemMoveToBasePath(string containerItemId, [FromBody] string newBasePath)
+        {
+            if (!_comicLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new Exception($"'{newBasePath}' is not a valid destination.");
+
+            var series = _context.Series.FindById(containerItemId) ?? throw new HttpException(System.Net.HttpStatusCode.NotFound, "Series not found");
+            if (series.BlackHole)
+            {
+                throw new HttpException(System.Net.HttpStatusCode.BadRequest, "This is the BlackHole!");
+            }
+
+            var fullPath = series.FullPath;
+            var newFullPath = Path.Combine(newBasePath, series.FolderName);
+            if (Directory.Exists(newFullPath)) throw new Exception("Destination folder already exists.");
+
+            _log.Info("Moving containerItemId " + containerItemId + " to " + newFullPath);
+            // Copy then delete, so the move also works across drives.
+            FileHelpers.CopyDirectory(fullPath, newFullPath, true);
+            Directory.Delete(fullPath, true);
+
+            series.FullPath = newFullPath;
+            series.RelativePath = _comicLibrary.GenerateRelativePath(newFullPath);
+            foreach (var issue in series.ContentItems)
+            {
+                issue.FullPath = Path.Combine(newFullPath, Path.GetRelativePath(fullPath, issue.FullPath));
+                issue.RelativePath = _comicLibrary.GenerateRelativePath(issue.FullPath);
+            }
+
+            _context.Save();
+            _log.Info("Done moving containerItemId " + containerItemId + " to " + newFullPath);
+        }
+
         [HttpPut("containeritems/{containerItemId}/comicvineid/{comicVineId}")]
         public async Task ContainerItemSetComicVineId(string containerItemId, int comicVineId)
         {
@@ -467,6 +520,38 @@ namespace Alessandria.Controllers.Libraries
         {
             await _comicLibrary.Inspect(contentItemId, true, false);
         }
+
+        [HttpPut(StandardRoutes.ContentItemMoveToBasePath)]
+        public void ContentItemMoveToBasePath(string contentItemId, [FromBody] string newBasePath)
+        {
+            if (!_comicLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new Exception($"'{newBasePath}' is not a valid destination.");
+
+            var item = _context.Series.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            // The issue keeps its series folder name and its series: only the file moves.
+            var newFullPath = Path.Combine(newBasePath, item.RelativePath);
+            if (System.IO.File.Exists(newFullPath)) throw new Exception("Destination file already exists.");
+
+            _log.Info("Moving contentItemId " + contentItemId + " to " + newFullPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(newFullPath));
+            System.IO.File.Move(item.FullPath, newFullPath);
+            item.FullPath = newFullPath;
+            item.RelativePath = _comicLibrary.GenerateRelativePath(newFullPath);
+
+            _context.Save();
+            _log.Info("Done moving contentItemId " + contentItemId + " to " + newFullPath);
+        }
+
+        [Produces("text/plain")]
+        [HttpGet(StandardRoutes.ContentItemGetShareLink)]
+        public string ContentItemGetShareLink(string contentItemId, DateTimeOffset? notAfter)
+        {
+            // Issues are streamed as pages: the link opens page 1, and the same token is valid
+            // for every page, thumbnail and preview of the issue.
+            var token = _profileService.GenerateShareToken(contentItemId, notAfter);
+            return StreamsController.GetIssuePageUrl(token, contentItemId, StreamTypes.Page, 1);
+        }
+
+        string ILibraryControllerWithoutContainers<Issue>.ContentItemGetShareLink(string contentItemId) => ContentItemGetShareLink(contentItemId, null);
 
         [HttpPut("contentitems/{contentItemId}/comicvineid/{comicVineId}")]
         public async Task ContentItemSetComicVineId(string contentItemId, int comicVineId)

@@ -68,6 +68,30 @@ namespace Alessandria.Controllers.Libraries
             .Select(o => o.ForProfile(_profileService.CurrentProfile));
         }
 
+        [HttpGet]
+        [Route(StandardRoutes.Authors)]
+        public IEnumerable<string> Authors()
+        {
+            // Directors are stored joined with ';'.
+            return _context.Movies.Where(o => !string.IsNullOrEmpty(o.Directors))
+                .SelectMany(o => o.Directors.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                .Distinct();
+        }
+
+        [HttpGet]
+        [Route(StandardRoutes.Search)]
+        public IEnumerable<SearchResult> Search(string query, int resultLimitPerType = 10)
+        {
+            var movies = _context.Movies.Where(o =>
+                (!string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase)) ||
+                (!string.IsNullOrEmpty(o.OriginalTitle) && o.OriginalTitle.Contains(query, StringComparison.CurrentCultureIgnoreCase)));
+            return movies.Take(resultLimitPerType)
+                .Select(o => new SearchResult() { Type = BaseTypes.Movie, Title = o.Year == null ? (o.Title ?? o.OriginalTitle) : $"{o.Title ?? o.OriginalTitle} ({o.Year})", Value = o.Id })
+                .OrderByDescending(o => o.Title.Contains(query, StringComparison.InvariantCultureIgnoreCase));
+        }
+
+        IEnumerable<SearchResult> ILibraryController<Movie>.Search(string query) => Search(query);
+
         [HttpPost]
         [Route("{itemId}/toDevice/{deviceId}")]
         public void AddToDevice(string itemId, string deviceId)
@@ -265,6 +289,17 @@ namespace Alessandria.Controllers.Libraries
             await _movieLibrary.Inspect(contentItemId, true, true);
         }
 
+
+        [Produces("text/plain")]
+        [HttpGet]
+        [Route(StandardRoutes.ContentItemGetShareLink)]
+        public string ContentItemGetShareLink(string contentItemId, bool raw, DateTimeOffset? notAfter)
+        {
+            var token = _profileService.GenerateShareToken(contentItemId, notAfter);
+            return StreamsController.GetStreamUrl(token, BaseTypes.Movie, contentItemId, raw);
+        }
+
+        string ILibraryControllerWithoutContainers<Movie>.ContentItemGetShareLink(string contentItemId) => ContentItemGetShareLink(contentItemId, false, null);
 
         [HttpGet]
         [Route("contentitems/{contentItemId}/download")]

@@ -6,7 +6,6 @@ using Alessandria.Models.Context.Music;
 using Alessandria.Models.Context.Profiles;
 using Alessandria.Services;
 using Alessandria.Services.Libraries;
-using Cloud.Dralenex.Shared.Web;
 using Cloud.Dralenex.Shared.Web.Exceptions;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using Hangfire;
 using Alessandria.Models.Context.Profiles;
 using Microsoft.AspNetCore.StaticFiles;
+using Alessandria.Extensions;
 
 namespace Alessandria.Controllers.Libraries
 {
@@ -81,6 +82,36 @@ namespace Alessandria.Controllers.Libraries
                 .ToList()
                 .Select(o => o.ForProfile(_profileService.CurrentProfile));
         }
+
+
+
+        //collection
+        [HttpGet]
+        [Route(StandardRoutes.Authors)]
+        public IEnumerable<string> Authors()
+        {
+            // Shows and episodes carry no author field.
+            return Enumerable.Empty<string>();
+        }
+
+
+
+        //collection
+        [HttpGet]
+        [Route(StandardRoutes.Search)]
+        public IEnumerable<SearchResult> Search(string query, int resultLimitPerType = 10)
+        {
+            var shows = _context.Shows.Where(o => !string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, System.StringComparison.CurrentCultureIgnoreCase));
+            var episodes = _context.Shows.SelectMany(o => o.ContentItems).Where(o => !string.IsNullOrEmpty(o.Title) && o.Title.Contains(query, System.StringComparison.CurrentCultureIgnoreCase));
+            IEnumerable<SearchResult> results = System.Array.Empty<SearchResult>();
+            results = results
+                .Union(shows.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Show, Title = o.Title, Value = o.Id }))
+                .Union(episodes.Take(resultLimitPerType).Select(o => new SearchResult() { Type = BaseTypes.Episode, Title = $"{o.Title} ({o.Parent["Title"]})", Value = o.Id }))
+                .OrderByDescending(o => o.Title.Contains(query, System.StringComparison.InvariantCultureIgnoreCase));
+            return results;
+        }
+
+        IEnumerable<SearchResult> ILibraryController<Episode>.Search(string query) => Search(query);
 
 
 
@@ -286,6 +317,42 @@ namespace Alessandria.Controllers.Libraries
 
 
         //action
+        [HttpDelete]
+        [Route(StandardRoutes.ContainerItemRemove)]
+        public void ContainerItemRemove(string containerItemId)
+        {
+            Show show = _context.Shows.FindById(containerItemId);
+            _log.Info("Deleting " + show.Title);
+
+            // Same guard as the other libraries: a real show folder holding videos, with at most
+            // two subfolders.
+            if (show.FullPath.Length > 4 &&
+                FileHelpers.DirectoryExists(show.FullPath, true) &&
+                Directory.GetDirectories(show.FullPath).Length <= 2 &&
+                Directory.GetFiles(show.FullPath, "*.*", SearchOption.AllDirectories).Any(a => a.IsVideo()))
+            {
+                var cacheFolder = Path.Combine(_showLibrary.CacheRootFolderPath, show.Id.ToString());
+                Directory.Delete(show.FullPath, true);
+                // As in ShowLibrary.RemoveMissing, the cache folder may not exist yet.
+                if (FileHelpers.DirectoryExists(cacheFolder, true))
+                {
+                    Directory.Delete(cacheFolder, true);
+                }
+
+                _context.Shows.Remove(show);
+                _context.Save();
+                _log.Info("Deleted " + show.Title);
+            }
+            else
+            {
+                _log.Warn("Error deleting " + show.Title + ": couldn't find the folder or the folder contains other folders, too risky to proceed");
+                throw new System.Exception("Couldn't find the folder or the folder contains other folders, too risky to proceed.");
+            }
+        }
+
+
+
+        //action
         [HttpGet]
         [Route("containeritems/{containerItemId}/forcemetadatainspection")]
         public async Task ContainerItemForceMetadataInspection(string containerItemId)
@@ -321,6 +388,50 @@ namespace Alessandria.Controllers.Libraries
                 cpr.Progress = (completed ? cnt.StreamDescriptor.DurationSeconds : 0);
             }
             _context.Save();
+        }
+
+
+
+
+        //action
+        [HttpPut]
+        [Route(StandardRoutes.ContainerItemUpdateProperty)]
+        public void ContainerItemUpdateProperty(string containerItemId, string fieldName, [FromBody] System.Text.Json.JsonElement newValue)
+        {
+            Show show = _context.Shows.FindById(containerItemId);
+            show.UpdatePropertyValue(fieldName, newValue);
+            _context.Save();
+        }
+
+
+
+        //action
+        [HttpPut]
+        [Route(StandardRoutes.ContainerItemMoveToBasePath)]
+        public void ContainerItemMoveToBasePath(string containerItemId, [FromBody] string newBasePath)
+        {
+            if (!_showLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new System.Exception($"'{newBasePath}' is not a valid destination.");
+
+            Show show = _context.Shows.FindById(containerItemId);
+            var fullPath = show.FullPath;
+            var newFullPath = Path.Combine(newBasePath, show.FolderName);
+            if (Directory.Exists(newFullPath)) throw new System.Exception("Destination folder already exists.");
+
+            _log.Info("Moving " + show.Title + " to " + newFullPath);
+            // Copy then delete, so the move also works across drives.
+            FileHelpers.CopyDirectory(fullPath, newFullPath, true);
+            Directory.Delete(fullPath, true);
+
+            show.FullPath = newFullPath;
+            show.RelativePath = _showLibrary.GenerateRelativePath(newFullPath);
+            foreach (Episode episode in show.ContentItems)
+            {
+                episode.FullPath = Path.Combine(newFullPath, Path.GetRelativePath(fullPath, episode.FullPath));
+                episode.RelativePath = _showLibrary.GenerateRelativePath(episode.FullPath);
+            }
+
+            _context.Save();
+            _log.Info("Done moving " + show.Title + " to " + newFullPath);
         }
 
 
@@ -413,6 +524,94 @@ namespace Alessandria.Controllers.Libraries
             return _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId).ForProfile(_profileService.CurrentProfile);
         }
 
+
+
+
+        //action
+        [HttpDelete]
+        [Route(StandardRoutes.ContentItemRemove)]
+        public void ContentItemRemove(string contentItemId)
+        {
+            Episode episode = _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            Show show = _context.Shows.FindById(episode.Parent.Id);
+
+            if (FileHelpers.FileExists(episode.FullPath, true))
+            {
+                // Episode cache folders live inside the show's one.
+                var cacheFolder = Path.Combine(_showLibrary.CacheRootFolderPath, show.Id.ToString(), episode.Id.ToString());
+                System.IO.File.Delete(episode.FullPath);
+                if (FileHelpers.DirectoryExists(cacheFolder, true))
+                {
+                    Directory.Delete(cacheFolder, true);
+                }
+
+                show.ContentItems.Remove(episode);
+                _context.Save();
+                _log.Info("Deleted contentItemId " + contentItemId);
+            }
+        }
+
+
+
+        //action
+        [HttpGet]
+        [Route(StandardRoutes.ContentItemForceMetadataInspection)]
+        public async Task ContentItemForceMetadataInspection(string contentItemId)
+        {
+            // Inspection works per show, so the episode's whole show is inspected.
+            Episode episode = _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            await _showLibrary.Inspect(episode.Parent.Id, true, false);
+        }
+
+
+
+        //action
+        [HttpPut]
+        [Route(StandardRoutes.ContentItemUpdateProperty)]
+        public void ContentItemUpdateProperty(string contentItemId, string fieldName, [FromBody] System.Text.Json.JsonElement newValue)
+        {
+            Episode episode = _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            episode.UpdatePropertyValue(fieldName, newValue);
+            _context.Save();
+        }
+
+
+
+        //action
+        [HttpPut]
+        [Route(StandardRoutes.ContentItemMoveToBasePath)]
+        public void ContentItemMoveToBasePath(string contentItemId, [FromBody] string newBasePath)
+        {
+            if (!_showLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new System.Exception($"'{newBasePath}' is not a valid destination.");
+
+            Episode episode = _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            // The episode keeps its show folder name and its show: only the file moves.
+            var newFullPath = Path.Combine(newBasePath, episode.RelativePath);
+            if (System.IO.File.Exists(newFullPath)) throw new System.Exception("Destination file already exists.");
+
+            _log.Info("Moving contentItemId " + contentItemId + " to " + newFullPath);
+            Directory.CreateDirectory(Path.GetDirectoryName(newFullPath));
+            System.IO.File.Move(episode.FullPath, newFullPath);
+            episode.FullPath = newFullPath;
+            episode.RelativePath = _showLibrary.GenerateRelativePath(newFullPath);
+
+            _context.Save();
+            _log.Info("Done moving contentItemId " + contentItemId + " to " + newFullPath);
+        }
+
+
+
+        //action
+        [Produces("text/plain")]
+        [HttpGet]
+        [Route(StandardRoutes.ContentItemGetShareLink)]
+        public string ContentItemGetShareLink(string contentItemId, bool raw, System.DateTimeOffset? notAfter)
+        {
+            var token = _profileService.GenerateShareToken(contentItemId, notAfter);
+            return StreamsController.GetStreamUrl(token, BaseTypes.Episode, contentItemId, raw);
+        }
+
+        string ILibraryControllerWithoutContainers<Episode>.ContentItemGetShareLink(string contentItemId) => ContentItemGetShareLink(contentItemId, false, null);
 
 
 

@@ -49,11 +49,7 @@ namespace Alessandria.Controllers.Libraries
 
         public const string ContainerItemMarkAs = "containeritems/{containerItemId}/completed/{completed}";
         public const string ContainerItemUpdateProperty = "containeritems/{containerItemId}/properties/{fieldName}";
-        /// <summary>
-        /// This placeholder is {contentItemId}, while the interface parameter is containerItemId.
-        /// Binding follows the placeholder name.
-        /// </summary>
-        public const string ContainerItemMoveToBasePath = "containeritems/{contentItemId}/basepath/{newBasePath}";
+        public const string ContainerItemMoveToBasePath = "containeritems/{containerItemId}/basepath/{newBasePath}";
         #endregion
     }
 }

@@ -245,6 +245,8 @@ namespace Alessandria.Models.Context
         {
             TypeInfoResolver = new PersistJsonTypeInfoResolver(),
             WriteIndented = true,
+            // RSAParameters keeps its values in fields.
+            IncludeFields = true,
             ReferenceHandler = ReferenceHandler.IgnoreCycles
         };
     }

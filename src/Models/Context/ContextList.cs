@@ -135,7 +135,7 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
         return (IEnumerator<T>)_list.GetEnumerator();
     }
 
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+    global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()
     {
         return _list.GetEnumerator();
     }
@@ -156,7 +156,7 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
     public override void Load(string path)
     {
         using var stream = File.OpenRead(path);
-        _list = JsonSerializer.Deserialize<List<T>>(stream);
+        _list = JsonSerializer.Deserialize<List<T>>(stream, _serializerOptions);
         _lastHash = StreamHelper.Hash(stream);
     }
 

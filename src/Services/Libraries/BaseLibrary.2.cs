@@ -1,10 +1,9 @@
 using Alessandria.Helpers;
 using Alessandria.Models.Configuration;
 using Alessandria.Models.Context;
+using Context = Alessandria.Models.Context.Context;
 using Alessandria.Models.Context.Profiles;
-using Alessandria.Models.Context.Lookup;
 using FluentFTP;
-using HandlebarsDotNet;
 using Hangfire.Console.Progress;
 using Hangfire.Server;
 using Humanizer;

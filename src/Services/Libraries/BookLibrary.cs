@@ -3,7 +3,6 @@ using Alessandria.Helpers.EpubSharp;
 using Alessandria.Helpers.EpubSharp.Format;
 using Alessandria.Models.Context.Books;
 using Alessandria.Models.Context.Profiles;
-using Cloud.Dralenex.Shared.Shared.Exceptions;
 using Cloud.Dralenex.Shared.Shared.Helpers;
 using System;
 using System.Collections.Generic;

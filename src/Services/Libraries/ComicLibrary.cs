@@ -1,6 +1,7 @@
 using Alessandria.Helpers;
 using Alessandria.Models;
 using Alessandria.Models.Context;
+using Context = Alessandria.Models.Context.Context;
 using Alessandria.Models.Context.Comics;
 using Alessandria.Models.Context.Monitoring;
 using Alessandria.Models.Context.Profiles;

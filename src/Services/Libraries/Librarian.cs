@@ -1,6 +1,5 @@
 using Alessandria.Extensions;
 using Alessandria.Models;
-using Alessandria.Services.Streaming;
 using Hangfire;
 using Hangfire.Console;
 using Hangfire.Server;
@@ -61,11 +60,11 @@ namespace Alessandria.Services.Libraries
 		public void MaintainAll(PerformContext performContext)
 		{
 			// Each task starts as soon as it is created, so maintenance is already running before
-			// the start banner is logged. Passing publish as false leaves publishing to its own
+			// the start banner is logged. Passing forceDeepScan as false keeps the quick scan; publishing has its own
 			// job.
-			var tasks = new List<Task>() { Task.Run(() => _bookLibrary.Maintain(performContext, publish: false)), Task.Run(() => _comicLibrary.Maintain(performContext, publish: false)),
-										   Task.Run(() => _movieLibrary.Maintain(performContext, publish: false)), Task.Run(() => _musicLibrary.Maintain(performContext, publish: false)),
-										   Task.Run(() => _showLibrary.Maintain(performContext, publish: false)) };
+			var tasks = new List<Task>() { Task.Run(() => _bookLibrary.Maintain(performContext, forceDeepScan: false)), Task.Run(() => _comicLibrary.Maintain(performContext, forceDeepScan: false)),
+										   Task.Run(() => _movieLibrary.Maintain(performContext, forceDeepScan: false)), Task.Run(() => _musicLibrary.Maintain(performContext, forceDeepScan: false)),
+										   Task.Run(() => _showLibrary.Maintain(performContext, forceDeepScan: false)) };
 
 			_log.Info(_separator);
 			_log.Info("Maintenance started");

@@ -1,10 +1,8 @@
-using Alessandria.Clients;
 using Alessandria.Extensions;
 using Alessandria.Helpers;
 using Alessandria.Models;
 using Alessandria.Models.Context.Movies;
 using Alessandria.Models.Context.Profiles;
-using Alessandria.Models.Exceptions;
 using Alessandria.Services.MetadataProviders;
 using Cloud.Dralenex.Shared.Shared.Helpers;
 using Microsoft.AspNetCore.Http.Extensions;

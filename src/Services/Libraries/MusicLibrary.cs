@@ -96,49 +96,7 @@ public class MusicLibrary(
         var curBatchSize = 0;
         foreach (var track in _context.Tracks) {
             try {
-                var inspectStart = DateTimeOffset.Now;
-                _log.Info($"Inspecting {track.RelativePath}");
-                // Set before the scan checks, presumably feeding
-                // ShouldScanMetadata/ShouldScanStream on later runs.
-                track.LastUpdate = File.GetLastWriteTime(track.FullPath);
-                if (track.ShouldScanMetadata || forceMetadataInspection) {
-                    _log.Info("Reading ID3");
-                    using (var tfile = TagLib.File.Create(track.FullPath)) {
-                        track.AlbumName = tfile.Tag.Album ?? "N/A";
-                        track.AlbumArtistName = tfile.Tag.FirstAlbumArtist ?? "N/A";
-                        // Falls back to the album artist when no performer tag exists, e.g.
-                        // compilations tagged only at album level.
-                        track.ArtistName = tfile.Tag.FirstPerformer ?? tfile.Tag.FirstAlbumArtist ?? "N/A";
-                        track.Number = tfile.Tag.Track;
-                        track.DiscNumber = tfile.Tag.Disc;
-                        track.Title = tfile.Tag.Title;
-                        // Tag years are unsigned; a missing year reads as 0.
-                        track.Year = (int)tfile.Tag.Year;
-                        track.Description = tfile.Tag.Description;
-                    }
-
-                    _log.Info("Done reading ID3");
-                    _log.Info("Reading GeniusLyrics");
-                    // The lookup runs only on a due metadata scan and once per track; a forced
-                    // re-read of the tags alone never repeats it, and a failed or empty search
-                    // leaves the ID null so it is retried next time.
-                    if (track.ShouldScanMetadata && track.GeniusLyricsId is null) {
-                        await TryGetGeniusLyricsInfo(track);
-                    }
-
-                    _log.Info("Done Reading GeniusLyrics");
-                    track.LastMetadataScan = DateTimeOffset.Now;
-                }
-
-                if (track.ShouldScanStream || forceContentInspection) {
-                    _log.Info("Analyzing stream");
-                    track.StreamDescriptor = _mediaConversionService.Analyze(track.FullPath,
-                        Path.Combine(CacheRootFolderPath, $"{track.Id}_full_analysis.json"));
-                    track.LastStreamScan = DateTimeOffset.Now;
-                    _log.Info("Done analyzing stream");
-                }
-
-                _log.Info($"Done inspecting; took {DateTimeOffset.Now.Subtract(inspectStart).TotalMilliseconds:###,###,##0} ms");
+                await InspectTrack(track, forceMetadataInspection, forceContentInspection);
                 curBatchSize++;
             }
             catch (Exception e) {
@@ -158,6 +116,64 @@ public class MusicLibrary(
         _log.Info("Saving changes");
         _context.Save();
         _log.Info("Done saving changes");
+    }
+
+    public override async Task Inspect(string id, bool forceMetadataInspection = false, bool forceContentInspection = false) {
+        var track = _context.Tracks.FindById(id);
+        await InspectTrack(track, forceMetadataInspection, forceContentInspection);
+
+        _log.Info("Saving changes");
+        _context.Save();
+        _log.Info("Done saving changes");
+    }
+
+    /// <summary>
+    /// Reads the tags, the lyrics and the stream of one track when due or forced. Does not save.
+    /// </summary>
+    private async Task InspectTrack(Models.Context.Music.Track track, bool forceMetadataInspection, bool forceContentInspection) {
+        var inspectStart = DateTimeOffset.Now;
+        _log.Info($"Inspecting {track.RelativePath}");
+        // Set before the scan checks, presumably feeding
+        // ShouldScanMetadata/ShouldScanStream on later runs.
+        track.LastUpdate = File.GetLastWriteTime(track.FullPath);
+        if (track.ShouldScanMetadata || forceMetadataInspection) {
+            _log.Info("Reading ID3");
+            using (var tfile = TagLib.File.Create(track.FullPath)) {
+                track.AlbumName = tfile.Tag.Album ?? "N/A";
+                track.AlbumArtistName = tfile.Tag.FirstAlbumArtist ?? "N/A";
+                // Falls back to the album artist when no performer tag exists, e.g.
+                // compilations tagged only at album level.
+                track.ArtistName = tfile.Tag.FirstPerformer ?? tfile.Tag.FirstAlbumArtist ?? "N/A";
+                track.Number = tfile.Tag.Track;
+                track.DiscNumber = tfile.Tag.Disc;
+                track.Title = tfile.Tag.Title;
+                // Tag years are unsigned; a missing year reads as 0.
+                track.Year = (int)tfile.Tag.Year;
+                track.Description = tfile.Tag.Description;
+            }
+
+            _log.Info("Done reading ID3");
+            _log.Info("Reading GeniusLyrics");
+            // The lookup runs only on a due metadata scan and once per track; a forced
+            // re-read of the tags alone never repeats it, and a failed or empty search
+            // leaves the ID null so it is retried next time.
+            if (track.ShouldScanMetadata && track.GeniusLyricsId is null) {
+                await TryGetGeniusLyricsInfo(track);
+            }
+
+            _log.Info("Done Reading GeniusLyrics");
+            track.LastMetadataScan = DateTimeOffset.Now;
+        }
+
+        if (track.ShouldScanStream || forceContentInspection) {
+            _log.Info("Analyzing stream");
+            track.StreamDescriptor = _mediaConversionService.Analyze(track.FullPath,
+                Path.Combine(CacheRootFolderPath, $"{track.Id}_full_analysis.json"));
+            track.LastStreamScan = DateTimeOffset.Now;
+            _log.Info("Done analyzing stream");
+        }
+
+        _log.Info($"Done inspecting; took {DateTimeOffset.Now.Subtract(inspectStart).TotalMilliseconds:###,###,##0} ms");
     }
 
     /// <summary>

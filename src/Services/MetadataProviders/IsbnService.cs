@@ -1,7 +1,6 @@
 using Alessandria.Helpers;
 using Alessandria.Models.Anobii;
 using Alessandria.Models.Context.Books;
-using Alessandria.Services.Integrations;
 
 using HtmlAgilityPack.CssSelectors.NetCore;
 

@@ -11,7 +11,6 @@ using Alessandria.Extensions;
 using Alessandria.Helpers;
 using Alessandria.Models.Context;
 using Alessandria.Models.Context.BaseItems;
-using Alessandria.Models.Context.Library;
 using Alessandria.Models.Context.Profiles;
 
 namespace Alessandria.Models.Context.Books;

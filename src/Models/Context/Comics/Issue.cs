@@ -9,7 +9,6 @@ using Alessandria.Controllers;
 using Alessandria.Extensions;
 using Alessandria.Helpers;
 using Alessandria.Models.Context.BaseItems;
-using Alessandria.Models.Context.Library;
 using Alessandria.Models.Context.Profiles;
 
 namespace Alessandria.Models.Context.Comics;

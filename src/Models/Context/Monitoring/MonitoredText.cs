@@ -1,5 +1,4 @@
 using Alessandria.Attributes;
-using Alessandria.Models.Context.Library;
 
 namespace Alessandria.Models.Context.Monitoring
 {

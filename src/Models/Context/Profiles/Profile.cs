@@ -23,7 +23,7 @@ namespace Alessandria.Models.Context.Profiles
         public string DisplayName { get; set; }
 
         [ContractResolvers.PersistIgnore]
-        public string Color => Skin.Split('-')[1];
+        public string Color => Skin.Split('-')[0];
 
         [ContractResolvers.ResponseIgnore]
         public string IdentifiedBy { get; set; }

@@ -1,0 +1,10 @@
+namespace Alessandria.Models
+{
+    /// <summary>
+    /// The "AlessandriaConfig" section of appsettings.json.
+    /// </summary>
+    public class AlessandriaConfig
+    {
+        public string ApiSecretKey { get; set; }
+    }
+}
