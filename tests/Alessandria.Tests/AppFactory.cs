@@ -13,10 +13,35 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public static readonly string DataPath = Path.Combine(Path.GetTempPath(), "alessandria-tests-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>
+    /// The settings file is written before the program starts, since the libraries read their
+    /// folders once: DataPath/Libraries/{Books,Comics,Movies,Music,Shows} and
+    /// DataPath/BlackHoles/{Books,Comics,Movies}.
+    /// </summary>
     static AppFactory()
     {
         Environment.SetEnvironmentVariable("DataPath", DataPath);
+        Directory.CreateDirectory(DataPath);
+        File.WriteAllText(Path.Combine(DataPath, "configuration.json"), System.Text.Json.JsonSerializer.Serialize(new
+        {
+            Paths = new
+            {
+                BookLibraryFolderPaths = new[] { LibraryPath("Books") },
+                ComicLibraryFolderPaths = new[] { LibraryPath("Comics") },
+                MovieLibraryFolderPaths = new[] { LibraryPath("Movies") },
+                MusicLibraryFolderPaths = new[] { LibraryPath("Music") },
+                ShowLibraryFolderPaths = new[] { LibraryPath("Shows") },
+                BookLibraryBlackHoleFolderPath = BlackHolePath("Books"),
+                ComicLibraryBlackHoleFolderPath = BlackHolePath("Comics"),
+                MovieLibraryBlackHoleFolderPath = BlackHolePath("Movies"),
+                CacheFolderPath = Path.Combine(DataPath, "Cache")
+            }
+        }));
     }
+
+    public static string LibraryPath(string name) => Path.Combine(DataPath, "Libraries", name);
+
+    public static string BlackHolePath(string name) => Path.Combine(DataPath, "BlackHoles", name);
 
     /// <summary>
     /// A client signed in as the first profile, created by the first login.
