@@ -34,6 +34,8 @@ namespace Alessandria.Controllers
         [Route("{auth}/{itemType}/{itemId}/{streamType}")]
         public IResult Stream(string auth, BaseTypes itemType, string itemId, StreamTypes streamType, [FromQuery] bool raw, [FromQuery] int pageNumber)
         {
+            // Routing leaves an escaped "/" (%2F) in the value, and a share token is Base64.
+            auth = Uri.UnescapeDataString(auth);
             // Verifica delle credenziali
             if (!_profileService.VerifyAuth(auth) && !_profileService.VerifyShareToken(auth, itemId))
                 return Results.Unauthorized();
