@@ -23,9 +23,9 @@ namespace Alessandria.ActionResults
 
         public async Task ExecuteAsync(HttpContext httpctx)
         {
-            // When the source cannot be streamed as it is, the advertised name gets an .mp3
-            // extension to match the encoded output, e.g. "song.flac" becomes "song.mp3".
-            string expectedFileName = _content.StreamDescriptor.CanStream ? Path.GetFileName(_content.FullPath) : Path.ChangeExtension(Path.GetFileName(_content.FullPath), ".mp3");
+            // When the source cannot be streamed as it is, the advertised name gets the extension
+            // of the encoded output, e.g. "song.flac" becomes "song.mp3" and "film.mkv" "film.mp4".
+            string expectedFileName = _content.StreamDescriptor.CanStream ? Path.GetFileName(_content.FullPath) : Path.ChangeExtension(Path.GetFileName(_content.FullPath), _content.StreamDescriptor.ContainerType == ContainerTypes.Video ? ".mp4" : ".mp3");
             FileHelpers.TryGetContentType(expectedFileName, out string contentType);
 
             // Headers must be set before the first body write, because ASP.NET Core sends them as

@@ -109,6 +109,35 @@ namespace Alessandria.Controllers
             }
         }
 
+        /// <summary>
+        /// The subtitle file at the given position among the movie's or episode's subtitles, as
+        /// WebVTT, or as the SRT on disk when raw=1.
+        /// </summary>
+        [HttpGet]
+        [Route("{auth}/{itemType}/{itemId}/subtitles")]
+        public IActionResult Subtitles(string auth, BaseTypes itemType, string itemId, [FromQuery] int index, [FromQuery] int raw)
+        {
+            auth = Uri.UnescapeDataString(auth);
+            if (!_profileService.VerifyAuth(auth) && !_profileService.VerifyShareToken(auth, itemId))
+                return Unauthorized();
+
+            ContentItem item = itemType switch
+            {
+                BaseTypes.Movie   => _context.Movies.FindById(itemId),
+                BaseTypes.Episode => _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(c => c.Id == itemId),
+                _ => null
+            };
+            var subtitles = (item as Models.Context.Movies.Movie)?.Subtitles ?? (item as Models.Context.Shows.Episode)?.Subtitles;
+            if (subtitles == null || index < 0 || index >= subtitles.Count)
+                return NotFound();
+
+            var filePath = Path.Combine(item.FolderPath, subtitles[index].FileName);
+            if (!System.IO.File.Exists(filePath))
+                return NotFound();
+
+            return new SubtitleStreamActionResult(System.IO.File.ReadAllText(filePath), raw == 1 ? SubtitleFormats.SRT : SubtitleFormats.VTT);
+        }
+
         [HttpGet]
         [Route("{auth}/proxy/{encodedRemoteUrl}")]
         public async Task<IResult> Proxy(string auth, string encodedRemoteUrl)

@@ -172,6 +172,9 @@ namespace Alessandria.Helpers
             {
                 if (EnableStdInWrite) _process.StandardInput.BaseStream.Close();
                 _process.WaitForExit(Timeout);
+                // The copy thread ends by itself at the end of the output: what the program wrote
+                // before exiting is copied before the stop signal.
+                _copyFromProcessStdOutThread?.Join(Timeout);
                 if (_copyFromProcessStdOutThread != null) _copyFromProcessStdOutThread = null;
                 if (_process.HasExited == false)
                 {
@@ -186,8 +189,8 @@ namespace Alessandria.Helpers
         }
 
         /// <summary>
-        /// Reads stdout in 1024-byte chunks. A zero-byte read sleeps 100 ms and retries until Stop
-        /// clears the thread field.
+        /// Reads stdout in 1024-byte chunks, until a zero-byte read (the end of the output) or until
+        /// Stop clears the thread field.
         /// </summary>
         private void CopyFromProcessStdOut()
         {
@@ -206,7 +209,6 @@ namespace Alessandria.Helpers
                         _stdOut.Flush();
                         _log.Debug($"Wrote {bytesRead} bytes to _stdOut and flushed.");
                     }
-                    else if (_copyFromProcessStdOutThread != null) Thread.Sleep(100);
                     else break;
                 }
                 catch (ThreadAbortException)

@@ -265,8 +265,8 @@ namespace Alessandria.Controllers.Libraries
         {
             if (!(_movieLibrary.LibraryFolderPaths.Contains(newBasePath))) throw new Exception($"'{newBasePath}' is not a valid destination.");
 
-            var item = _context.Books.FindById(contentItemId);
-            var fullPath = item.FullPath;
+            var item = _context.Movies.FindById(contentItemId);
+            var fullPath = item.FolderPath;
             var newFullPath = Path.Combine(newBasePath, item.FolderName);
             if (Directory.Exists(newFullPath)) throw new Exception($"Destination folder already exists.");
 

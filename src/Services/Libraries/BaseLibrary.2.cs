@@ -225,7 +225,7 @@ namespace Alessandria.Services.Libraries {
             }
 
             try {
-                Inspect(forceMetadataInspection, forceContentInspection);
+                Inspect(forceMetadataInspection, forceContentInspection).GetAwaiter().GetResult();
                 progressBar.SetValue(50);
             } catch (Exception ex) {
                 _messageService.Broadcast(ex);

@@ -1,6 +1,7 @@
 using Alessandria.Extensions;
 using Alessandria.Helpers;
 using Alessandria.Models;
+using Alessandria.Models.Context.BaseItems;
 using Alessandria.Models.Context.Movies;
 using Alessandria.Models.Context.Profiles;
 using Alessandria.Services.MetadataProviders;
@@ -184,6 +185,7 @@ public class MovieLibrary : BaseLibrary<Movie>
         movie.BackdropFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*backdrop.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
         movie.PosterFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*poster.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
         movie.FanartFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*fanart.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
+        UpdateSubtitles(movie);
 
         //File size
         FileInfo fileInfo = new(movie.FullPath);
@@ -213,27 +215,36 @@ public class MovieLibrary : BaseLibrary<Movie>
             if (!movie.TmdbId.HasValue)
             {
                 _log.Info("Searching for the TMDB ID");
-                TMDbClient client = new(_configurationService.Configuration.Integrations.Tmdb.ApiKey);
-                if (!string.IsNullOrEmpty(movie.ImdbId))
+                // Without a key, or with TMDB out of reach, the search fails: it is only logged,
+                // so the stream analysis and the save below still run.
+                try
                 {
-                    FindContainer findByImdbId = await client.FindAsync(FindExternalSource.Imdb, movie.ImdbId);
-                    if (findByImdbId.MovieResults.Any())
+                    TMDbClient client = new(_configurationService.Configuration.Integrations.Tmdb.ApiKey);
+                    if (!string.IsNullOrEmpty(movie.ImdbId))
                     {
-                        movie.TmdbId = findByImdbId.MovieResults.FirstOrDefault().Id;
-                        _log.Info("Found the TMDB ID " + movie.TmdbId + " by IMDB ID");
+                        FindContainer findByImdbId = await client.FindAsync(FindExternalSource.Imdb, movie.ImdbId);
+                        if (findByImdbId.MovieResults.Any())
+                        {
+                            movie.TmdbId = findByImdbId.MovieResults.FirstOrDefault().Id;
+                            _log.Info("Found the TMDB ID " + movie.TmdbId + " by IMDB ID");
+                        }
+                    }
+                    else
+                    {
+                        SearchContainer<SearchMovie> findByTitle = await client.SearchMovieAsync(movie.Title, "it");
+                        // A title search is accepted only when it gives exactly one result, so
+                        // ambiguous titles stay without a TMDB id. An IMDB id, when present, is always
+                        // tried instead of the title.
+                        if (findByTitle.Results.Count == 1)
+                        {
+                            movie.TmdbId = findByTitle.Results.FirstOrDefault().Id;
+                            _log.Info("Found the TMDB ID " + movie.TmdbId + " by search");
+                        }
                     }
                 }
-                else
+                catch (Exception ex)
                 {
-                    SearchContainer<SearchMovie> findByTitle = await client.SearchMovieAsync(movie.Title, "it");
-                    // A title search is accepted only when it gives exactly one result, so
-                    // ambiguous titles stay without a TMDB id. An IMDB id, when present, is always
-                    // tried instead of the title.
-                    if (findByTitle.Results.Count == 1)
-                    {
-                        movie.TmdbId = findByTitle.Results.FirstOrDefault().Id;
-                        _log.Info("Found the TMDB ID " + movie.TmdbId + " by search");
-                    }
+                    _log.Warn(ex);
                 }
             }
 
@@ -381,6 +392,7 @@ public class MovieLibrary : BaseLibrary<Movie>
         movie.BackdropFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*backdrop.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
         movie.PosterFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*poster.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
         movie.FanartFileName = Path.GetFileName(Directory.EnumerateFiles(movie.FolderPath, "*fanart.jpg", SearchOption.TopDirectoryOnly).FirstOrDefault() ?? string.Empty);
+        UpdateSubtitles(movie);
 
         _log.Info("Reorganized files for movie " + movie.Title);
 
@@ -388,6 +400,15 @@ public class MovieLibrary : BaseLibrary<Movie>
         _log.Info("Saving changes");
         _context.Save();
         _log.Info("Done saving changes");
+    }
+
+    /// <summary>
+    /// The .srt files beside the movie, by name: subtitle links address them by position.
+    /// </summary>
+    private static void UpdateSubtitles(Movie movie)
+    {
+        movie.Subtitles.Clear();
+        movie.Subtitles.AddRange(Directory.EnumerateFiles(movie.FolderPath, "*.srt", SearchOption.TopDirectoryOnly).Order().Select(o => new Subtitle() { FileName = Path.GetFileName(o) }));
     }
 
     private async Task GetTMDBInfo(Movie movie)
