@@ -100,6 +100,8 @@ namespace Alessandria.Controllers
                     var book = _context.Books.FirstOrDefault(c => c.Id == itemId);
                     return streamType switch
                     {
+                        // A book is served as its EPUB file, whatever raw says.
+                        StreamTypes.Content when System.IO.File.Exists(book?.FullPath) => Results.File(book.FullPath, FileHelpers.GetContentTypeOrDefault(book.FileName, "application/octet-stream"), book.FileName),
                         StreamTypes.PreviewImage => PreviewImage(book),
                         _ => Results.NotFound()
                     };
@@ -201,7 +203,8 @@ namespace Alessandria.Controllers
         [
             BaseTypes.Track,
             BaseTypes.Episode,
-            BaseTypes.Movie
+            BaseTypes.Movie,
+            BaseTypes.Book
         ];
 
         private static readonly List<StreamTypes> _issuePageStreamTypes =

@@ -123,8 +123,8 @@ namespace Alessandria.Controllers.Libraries
         [Route("{itemId}/toDevice/{deviceId}")]
         public void AddToDevice(string itemId, string deviceId)
         {
-            var book = _context.Books.FindById(itemId);
-            var device = _profileService.CurrentProfile.Devices.FindById(deviceId);
+            var book = FindBook(itemId);
+            var device = _profileService.CurrentProfile.Devices.FindById(deviceId) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Device not found");
             _log.Info("Adding " + book.Title + " to sync with " + device.Name);
 
             if (book.ToDevices.Contains(deviceId))
@@ -141,8 +141,8 @@ namespace Alessandria.Controllers.Libraries
         [Route("{itemId}/toDevice/{deviceId}")]
         public void RemoveFromDevice(string itemId, string deviceId)
         {
-            var book = _context.Books.FindById(itemId);
-            var device = _profileService.CurrentProfile.Devices.FindById(deviceId);
+            var book = FindBook(itemId);
+            var device = _profileService.CurrentProfile.Devices.FindById(deviceId) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Device not found");
             _log.Info("Removing " + book.Title + " from sync with " + device.Name);
 
             if (!book.ToDevices.Contains(deviceId))
@@ -200,7 +200,7 @@ namespace Alessandria.Controllers.Libraries
 
             if (!string.IsNullOrEmpty(parameters.BasePath))
             {
-                elements = elements.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
+                elements = elements.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
             }
 
             if (!string.IsNullOrEmpty(parameters.Author))
@@ -260,14 +260,14 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}")]
         public Book ContentItemDetails(string contentItemId)
         {
-            return _context.Books.FindById(contentItemId).ForProfile(_profileService.CurrentProfile);
+            return FindBook(contentItemId).ForProfile(_profileService.CurrentProfile);
         }
 
         [HttpDelete]
         [Route("contentitems/{contentItemId}")]
         public void ContentItemRemove(string contentItemId)
         {
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             _log.Info("Deleting " + book.Title);
 
             if (book.FullPath.Length > 10 && FileHelpers.FileExists(book.FullPath, true))
@@ -296,7 +296,7 @@ namespace Alessandria.Controllers.Libraries
         {
             _log.Info("Marking contentItemId " + contentItemId + " as " + (completed ? "read" : "unread"));
 
-            var contentItem = _context.Books.FindById(contentItemId);
+            var contentItem = FindBook(contentItemId);
 
             var profileRelation = contentItem.ProfileRelations.FirstOrDefault(o => o.ProfileId == _profileService.CurrentProfile.Id);
 
@@ -316,14 +316,14 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}/forcemetadatainspection")]
         public async Task ContentItemForceMetadataInspection(string contentItemId)
         {
-            await _bookLibrary.Inspect(contentItemId, true, false);
+            await _bookLibrary.Inspect(FindBook(contentItemId).Id, true, false);
         }
 
         [HttpPut]
         [Route("contentitems/{contentItemId}/properties/{fieldName}")]
         public void ContentItemUpdateProperty(string contentItemId, string fieldName, [FromBody] JsonElement newValue)
         {
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             book.UpdatePropertyValue(fieldName, newValue);
             _bookLibrary.UpdateOpf(book);
             _context.Save();
@@ -335,7 +335,7 @@ namespace Alessandria.Controllers.Libraries
         {
             if (!_bookLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new Exception($"'{newBasePath}' is not a valid destination.");
 
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             // The path below the base path is kept, so any author or series folders move along.
             var newFullPath = Path.Combine(newBasePath, book.RelativePath);
             if (System.IO.File.Exists(newFullPath)) throw new Exception("Destination file already exists.");
@@ -368,7 +368,10 @@ namespace Alessandria.Controllers.Libraries
         public BookPage ContentItemPage(string contentItemId, int pageNumber)
         {
             var model = new BookPage();
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
+            // The page is looked up first, so a page the book lacks leaves the progress as it was.
+            var epubBook = EpubReader.Read(book.FullPath);
+            var chapter = epubBook.TableOfContents.Skip(pageNumber - 1).First();
 
             _log.Info("Updating progress for contentItemId " + contentItemId + " to " + pageNumber.ToString());
             var profileRelation = book.ProfileRelations.FirstOrDefault(o => o.ProfileId == _profileService.CurrentProfile.Id);
@@ -382,18 +385,25 @@ namespace Alessandria.Controllers.Libraries
             profileRelation.Progress = Math.Max(profileRelation.Progress, pageNumber);
             _log.Info("Done updating progress for contentItemId " + contentItemId + " to " + pageNumber.ToString());
 
-            var epubBook = EpubReader.Read(book.FullPath);
             model.FirstVisibleParagraph = book.Bookmarks.Where(o =>
-                o.Page == pageNumber && o.Type == BookmarkTypes.FirstVisibleParagraph).Select(o => o.Paragraph)
+                o.ProfileId == _profileService.CurrentProfile.Id && o.Page == pageNumber && o.Type == BookmarkTypes.FirstVisibleParagraph).Select(o => o.Paragraph)
                 .FirstOrDefault();
 
             model.Bookmarks = book.Bookmarks
-                .Where(o => o.Page == pageNumber && o.Type == BookmarkTypes.Generic).OrderBy(o => o.Paragraph)
+                .Where(o => o.ProfileId == _profileService.CurrentProfile.Id && o.Page == pageNumber && o.Type == BookmarkTypes.Generic).OrderBy(o => o.Paragraph)
                 .ToDictionary(o => o.Id, o => o);
 
-            var chapter = epubBook.TableOfContents.Skip(pageNumber - 1).First();
-
             var content = epubBook.Resources.Html.FirstOrDefault(o => o.FileName == chapter.FileName).TextContent;
+
+            // Remove empty tags to avoid mythic problems on lack of top and bottom margins. This
+            // runs before the paragraph anchors are added, which are empty tags too.
+            var emptyTagsRegex = new Regex(@"<(\w+)\b[^>]*>\s*</\1\s*>");
+
+            while (emptyTagsRegex.IsMatch(content))
+            {
+                content = emptyTagsRegex.Replace(content, "");
+            }
+
             var doc = new HtmlDocument();
             doc.LoadHtml(content);
 
@@ -417,23 +427,17 @@ namespace Alessandria.Controllers.Libraries
 
             AddParagraphIndex(doc.DocumentNode.SelectSingleNode("//body"), 0, model.Bookmarks);
 
-            var body = doc.DocumentNode.SelectSingleNode("//body").InnerHtml;
-
-            // Remove empty tags to avoid mythic problems on lack of top and bottom margins.
-            var emptyTagsRegex = new Regex(@"<(\w+)\b[^>]*>\s*</\1\s*>");
-
-            while (emptyTagsRegex.IsMatch(body))
-            {
-                body = emptyTagsRegex.Replace(body, "");
-            }
-
-            model.Content = body;
+            model.Content = doc.DocumentNode.SelectSingleNode("//body").InnerHtml;
             _context.Save();
 
             return model;
         }
 
-        private void AddParagraphIndex(HtmlNode node, int paragraphIndex, Dictionary<string, BookBookmark> bookmarks)
+        /// <summary>
+        /// Returns the index that follows the node's paragraphs, so paragraphs in nested
+        /// containers are numbered on from the ones before them.
+        /// </summary>
+        private int AddParagraphIndex(HtmlNode node, int paragraphIndex, Dictionary<string, BookBookmark> bookmarks)
         {
             var hasInnerText = node.ChildNodes.Any(o =>
                 o.NodeType == HtmlNodeType.Text && !string.IsNullOrEmpty(o.InnerText?.Trim()));
@@ -453,6 +457,7 @@ namespace Alessandria.Controllers.Libraries
                     node.AddClass("has-bookmark");
                     node.SetAttributeValue("data-bookmark-id", bookmark.Id.ToString());
                 }
+                return paragraphIndex + 1;
             }
             else
             {
@@ -461,10 +466,11 @@ namespace Alessandria.Controllers.Libraries
                 {
                     foreach (var child in childs)
                     {
-                        AddParagraphIndex(child, paragraphIndex++, bookmarks);
+                        paragraphIndex = AddParagraphIndex(child, paragraphIndex, bookmarks);
                     }
                 }
             }
+            return paragraphIndex;
         }
 
         [HttpPut]
@@ -472,7 +478,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemUpdateFirstVisibleParagraph(string contentItemId, int pageNumber, int firstVisibleParagraph)
         {
             _log.Info("Updating FirstVisibleParagraph for contentItemId " + contentItemId + " to " + firstVisibleParagraph.ToString());
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
 
             var bookmark = book.Bookmarks.FirstOrDefault(o =>
                 o.ProfileId == _profileService.CurrentProfile.Id && o.Page == pageNumber &&
@@ -497,7 +503,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemEnsureBookmark(string contentItemId, [FromBody]BookBookmark bookmark)
         {
             _log.Info("Ensuring bookmark for contentItemId " + contentItemId);
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
 
             if (!string.IsNullOrEmpty(bookmark.Id) && bookmark.ProfileId == _profileService.CurrentProfile.Id)
             {
@@ -518,7 +524,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemRemoveBookmark(string contentItemId, string bookmarkId)
         {
             _log.Info("Removing bookmark for contentItemId " + contentItemId + ",  bookmarkID " + bookmarkId);
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
 
             book.Bookmarks.RemoveById(bookmarkId);
 
@@ -530,9 +536,12 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}/openlibraryid")]
         public async Task ContentItemSetOpenLibraryId(string contentItemId, string openLibraryId)
         {
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             book.OpenLibraryId = openLibraryId;
             await nb.GetData(book);
+            // The values found are written into the file first, or the inspection below would read
+            // the old ones back over them.
+            _bookLibrary.UpdateOpf(book);
             _context.Save();
             await _bookLibrary.Inspect(contentItemId, true, true);
         }
@@ -542,7 +551,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemMoveToLibrary(string contentItemId)
         {
             _log.Info("Moving contentItemId " + contentItemId + " from blackhole to library");
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             if (!book.InBlackhole)
             {
                 throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.BadRequest, "'" + book.Title + "' is not in the blackhole.");
@@ -562,9 +571,14 @@ namespace Alessandria.Controllers.Libraries
         [ProducesResponseType(typeof(PhysicalFileResult), 200)]
         public PhysicalFileResult ContentItemDownload(string contentItemId)
         {
-            var book = _context.Books.FindById(contentItemId);
+            var book = FindBook(contentItemId);
             new FileExtensionContentTypeProvider().TryGetContentType(Path.GetFileName(book.FullPath), out var ct);
             return new PhysicalFileResult(book.FullPath, ct ?? "application/octet-stream");
+        }
+
+        private Book FindBook(string id)
+        {
+            return _context.Books.FindById(id) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Book not found");
         }
     }
 }

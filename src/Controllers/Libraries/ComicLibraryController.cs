@@ -169,7 +169,7 @@ namespace Alessandria.Controllers.Libraries
 
             if (!string.IsNullOrEmpty(parameters.BasePath))
             {
-                query = query.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
+                query = query.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
             }
 
             if (filtersView.Contains("not-read"))
@@ -436,7 +436,7 @@ namespace Alessandria.Controllers.Libraries
 
             if (!string.IsNullOrEmpty(parameters.BasePath))
             {
-                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
+                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar));
             }
 
             if (filtersView.Contains("not-read"))

@@ -155,7 +155,7 @@ namespace Alessandria.Controllers.Libraries
 
             if (parameters.Id != null) list = list.Where(o => o.Id == parameters.Id);
             if (parameters.VideoResolution != null) list = list.Where(o => o.StreamDescriptor == null || (o.StreamDescriptor.VideoResolution == parameters.VideoResolution));
-            if (!string.IsNullOrEmpty(parameters.BasePath)) list = list.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
+            if (!string.IsNullOrEmpty(parameters.BasePath)) list = list.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
 
             if (filterViews.Contains("not-seen")) list = list.Where(o => o.ProfileRelations.Count(p => p.ProfileId == _profileService.CurrentProfile.Id && p.Progress >= o.StreamDescriptor.DurationSeconds) == 0);
             if (filterViews.Contains("not-scraped")) list = list.Where(o => o.TmdbId == null);

@@ -227,9 +227,9 @@ namespace Alessandria.Controllers.Libraries
             //BasePath filters
             if (!string.IsNullOrEmpty(parameters.BasePath))
             {
-                // Separators are trimmed and then exactly one is appended, so a base path such as
+                // Trailing separators are trimmed and exactly one is appended, so a base path such as
                 // "/tv" does not also match "/tvextra/...".
-                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
+                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
             }
 
 
@@ -483,7 +483,7 @@ namespace Alessandria.Controllers.Libraries
             //BasePath filters
             if (!string.IsNullOrEmpty(parameters.BasePath))
             {
-                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.Trim(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
+                items = items.Where(o => o.FullPath.StartsWith(parameters.BasePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
             }
 
 

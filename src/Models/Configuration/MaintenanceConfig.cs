@@ -29,7 +29,7 @@ namespace Alessandria.Models.Configuration
     /// </summary>
     public string EpubNaming { get; set; } = @"
       {{{PrimaryAuthorName}}} 
-      {{#if SeriesName}} - {{{SeriesName}}}[{{FormattedSeriesOrder}}]{{/if}} - {{Title}}
+      {{#if SeriesName}} - {{{SeriesName}}}[{{FormattedSeriesOrder}}]{{/if}} - {{{Title}}}
       {{#if Year}} (
         {{Year}}
         {{#if ISBN}}, {{ISBN}}{{/if}}

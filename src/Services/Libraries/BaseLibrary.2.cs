@@ -677,9 +677,9 @@ namespace Alessandria.Services.Libraries {
         /// <summary>
         /// Configured library roots are removed from the path and the separators at both ends are
         /// trimmed. For example, "/media/Movies/A/b.mkv" under the root "/media/Movies" gives
-        /// "A/b.mkv".
+        /// "A/b.mkv". Longer roots go first, so "/media/Movies2" is not cut by "/media/Movies".
         /// </summary>
-        public string GenerateRelativePath(string fullPath) => fullPath.ReplaceMany(string.Empty, _configurationService.Configuration.Paths.AllLibraryPaths.ToArray()).Trim(Path.DirectorySeparatorChar);
+        public string GenerateRelativePath(string fullPath) => fullPath.ReplaceMany(string.Empty, _configurationService.Configuration.Paths.AllLibraryPaths.OrderByDescending(o => o.Length).ToArray()).Trim(Path.DirectorySeparatorChar);
 
         /// <summary>
         /// A match on either the extension or the container name is enough. An empty path is

@@ -30,7 +30,7 @@ public class BookLibrary : BaseLibrary<Book>
     {
     }
 
-    protected override async void ImportBlackHole()
+    protected override void ImportBlackHole()
     {
         _log.Info("Importing video files from BlackHole");
         var files = Directory.GetFiles(_blackHoleFolderPath, "*.*", SearchOption.AllDirectories)
@@ -277,9 +277,9 @@ public class BookLibrary : BaseLibrary<Book>
             book.SeriesName = metadata.SeriesName ?? book.SeriesName ?? string.Empty;
             book.SeriesOrder = metadata.SeriesOrder ?? book.SeriesOrder;
             book.Year = metadata.Year ?? book.Year;
-            // Length counts HTML resources. Reading progress is compared against it when choosing
-            // what to sync.
-            book.Length = epub.Resources.Html.Count;
+            // Length counts the top-level contents entries, which are the pages the reader serves.
+            // Reading progress is compared against it when choosing what to sync.
+            book.Length = epub.TableOfContents.Count();
 
             var coverBytes = epub.CoverImage;
             // The preview has a fixed name and is overwritten on every scan. The placeholder path
@@ -293,8 +293,7 @@ public class BookLibrary : BaseLibrary<Book>
             {
                 ImageHelper.ResizeAndSaveAsJpg("Resources/file-404.png", coverPath, 400);
             }
-            // The stored path is relative to the cache folder, and only backslashes are trimmed
-            // from its start.
+            // The stored path is relative to the cache folder.
             book.PreviewImageRelativePath = coverPath.Replace(_configurationService.Configuration.Paths.CacheFolderPath, string.Empty).Trim('\\');
             // Rewrites the file's own metadata from the merged values above.
             UpdateOpf(book);
@@ -360,8 +359,7 @@ public class BookLibrary : BaseLibrary<Book>
                 && (o.PublishReadElements 
                     || !m.ProfileRelations.Any(p => p.ProfileId == o.Parent.Id && !(p.Progress < m.Length))
                 ))
-                .Select(m => m.FolderPath)
-                .SelectMany(p => Directory.EnumerateFiles(p, "*.*", SearchOption.AllDirectories))
+                .Select(m => m.FullPath)
                 .ToList();
         });
     }
@@ -374,10 +372,9 @@ public class BookLibrary : BaseLibrary<Book>
         // written.
         writer.ClearMetadata();
         writer.SetTitle(book.Title);
-        var authors = (book.Authors ?? []);
-        // The primary author is added so it is written even when Authors is empty. Distinct and
-        // the empty check keep each name once.
-        authors.Add(book.PrimaryAuthorName);
+        // The primary author is written first, as the reader takes the first creator, and even
+        // when Authors is empty. Distinct and the empty check keep each name once.
+        var authors = new List<string> { book.PrimaryAuthorName }.Concat(book.Authors ?? []);
         foreach (var  author in authors.Where(o => !String.IsNullOrEmpty(o)).Distinct())
         {
             writer.AddAuthor(author);

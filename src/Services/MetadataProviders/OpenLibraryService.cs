@@ -12,6 +12,11 @@ namespace Alessandria.Services.MetadataProviders;
 
 public class OpenLibraryService
 {
+    /// <summary>
+    /// The catalogue's host, which every request but the cover images goes to.
+    /// </summary>
+    public static string BaseUrl { get; set; } = "https://openlibrary.org";
+
     internal async Task<IEnumerable<SearchOnResult>> SearchWorkByQuery(string query)
     {
         if (!string.IsNullOrEmpty(query))
@@ -19,7 +24,7 @@ public class OpenLibraryService
             using HttpClient client = new();
             // The query is escaped so spaces and reserved characters stay inside the q parameter;
             // at most 20 works come back.
-            string url = $"https://openlibrary.org/search.json?q={Uri.EscapeDataString(query)}&limit=20";
+            string url = $"{BaseUrl}/search.json?q={Uri.EscapeDataString(query)}&limit=20";
 
             SearchResult searchResult = await client.GetFromJsonAsync<SearchResult>(url);
 
@@ -44,7 +49,7 @@ public class OpenLibraryService
             using HttpClient client = new();
             
             // The key is unescaped and appended to the host, so it must start with a slash.
-            string url = $"https://openlibrary.org{Uri.UnescapeDataString(key)}/editions.json";
+            string url = $"{BaseUrl}{Uri.UnescapeDataString(key)}/editions.json";
 
             EditionsList editionsList = await client.GetFromJsonAsync<EditionsList>(url);
 
@@ -63,7 +68,7 @@ public class OpenLibraryService
         if (!string.IsNullOrEmpty(book.OpenLibraryId))
         {
             using HttpClient client = new();
-            Edition edition = await client.GetFromJsonAsync<Edition>($"https://openlibrary.org{Uri.UnescapeDataString(book.OpenLibraryId)}.json");
+            Edition edition = await client.GetFromJsonAsync<Edition>($"{BaseUrl}{Uri.UnescapeDataString(book.OpenLibraryId)}.json");
 
             // ISBN is null when the edition lists no ISBN-13.
             book.ISBN = edition.Isbn13?.FirstOrDefault();
@@ -76,7 +81,7 @@ public class OpenLibraryService
                 book.Year = year;
             }
 
-            string rawJsonWork = await client.GetStringAsync($"https://openlibrary.org{edition.Works?.FirstOrDefault()?.Key}.json");
+            string rawJsonWork = await client.GetStringAsync($"{BaseUrl}{edition.Works?.FirstOrDefault()?.Key}.json");
 
             Work work = JsonSerializer.Deserialize<Work>(rawJsonWork);
             book.Title = work.Title;
@@ -86,7 +91,7 @@ public class OpenLibraryService
             // One request per author, awaited in turn, keeping the work's author order.
             foreach (string author in work.Authors.Select(o => o.Author.Key))
             {
-                string rawJsonAuthor = await client.GetStringAsync($"https://openlibrary.org{author}.json");
+                string rawJsonAuthor = await client.GetStringAsync($"{BaseUrl}{author}.json");
 
                 Author authorObj = JsonSerializer.Deserialize<Author>(rawJsonAuthor);
                 book.Authors.Add(authorObj.Name);

@@ -64,8 +64,12 @@ namespace Alessandria.Models.Context.BaseItems
     public abstract string ProgressFormatted { get; }
     [PersistIgnore]
     public string PreviewImageUrl { get; set; }
+    /// <summary>
+    /// Relative to the cache folder; a leading separator is dropped so that Path.Combine keeps
+    /// the cache folder on every platform.
+    /// </summary>
     [ResponseIgnore]
-    public string PreviewImageRelativePath { get; set; }
+    public string PreviewImageRelativePath { get; set => field = value?.TrimStart('/', '\\'); }
     [PersistIgnore]
     public long Rating { get; protected set; }
     [PersistIgnore]
