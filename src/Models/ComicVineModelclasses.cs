@@ -50,7 +50,7 @@ namespace Alessandria.Models
         /// Kept as text because the API returns it as a string, not a number.
         /// </summary>
         public string start_year { get; set; }
-        public string volume_description { get; set; }
+        public string description { get; set; }
     }
 
     /// <summary>

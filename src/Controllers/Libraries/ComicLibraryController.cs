@@ -394,9 +394,16 @@ namespace Alessandria.Controllers.Libraries
                 throw new HttpException(System.Net.HttpStatusCode.Conflict, "Destination folder already exists.");
             }
 
-            Directory.Move(series.FullPath, destinationPath);
+            var fullPath = series.FullPath;
+            Directory.Move(fullPath, destinationPath);
 
             series.FullPath = destinationPath;
+            series.RelativePath = _comicLibrary.GenerateRelativePath(destinationPath);
+            foreach (var issue in series.ContentItems)
+            {
+                issue.FullPath = Path.Combine(destinationPath, Path.GetRelativePath(fullPath, issue.FullPath));
+                issue.RelativePath = _comicLibrary.GenerateRelativePath(issue.FullPath);
+            }
             series.PotentiallyMisplaced = false;
             series.ProposedFolderName = null;
             _context.Save();
@@ -518,7 +525,8 @@ namespace Alessandria.Controllers.Libraries
         [HttpGet("contentitems/{contentItemId}/forcemetadatainspection")]
         public async Task ContentItemForceMetadataInspection(string contentItemId)
         {
-            await _comicLibrary.Inspect(contentItemId, true, false);
+            var item = _context.Series.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId);
+            await _comicLibrary.Inspect(item.Parent.Id, true, false);
         }
 
         [HttpPut(StandardRoutes.ContentItemMoveToBasePath)]

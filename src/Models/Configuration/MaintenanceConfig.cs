@@ -12,7 +12,7 @@ namespace Alessandria.Models.Configuration
         {{#if ProposedSeriesTitle}}
           {{{ProposedSeriesTitle}}}
         {{else}}
-          {{{Series.Title}}}
+          {{{Parent.Title}}}
         {{/if}}
         {{#if Volume}} V{{Volume}}{{/if}}
         {{#if Number}} #{{Number}}{{/if}}

@@ -36,7 +36,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
     // Parse regexes
     private static readonly List<Regex> _folderNameParseRegexs = [
         new("^(?<seriesname>.*)$", RegexOptions.Compiled | RegexOptions.IgnoreCase),
-        new("^(?<seriesname>[^(]*)\\((?<year>\\d{4})$", RegexOptions.Compiled | RegexOptions.IgnoreCase),
+        new("^(?<seriesname>[^(]*)\\((?<year>\\d{4})\\)$", RegexOptions.Compiled | RegexOptions.IgnoreCase),
         ];
     private static readonly List<Regex> _fileNameParseRegexs = [
         new("^(?<seriesname>.*)[vV](?<volume>\\d+)\\s+#(?<issue>\\d+)[^\\s\\d]*\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example Volume v3 #118 June 2017-07
@@ -422,7 +422,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
                     series.ComicVineId = volume.id;
                     series.Title = volume.name;
                     series.Year = String.IsNullOrEmpty(volume.start_year) ? 0 : Convert.ToInt32(volume.start_year);
-                    series.Description = volume.volume_description;
+                    series.Description = volume.description;
                     series.ComicVineApiUrl = volume.api_detail_url;
                     series.ComicVinePageUrl = volume.site_detail_url;
                     series.ComicVineIssueCount = volume.count_of_issues;
@@ -789,7 +789,15 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
 
         _log.Info($"Updating GetComics indexer cache");
 
-        await _getComicsService.UpdateIndex();
+        // An unreachable site must not stop the direct downloads that follow.
+        try
+        {
+            await _getComicsService.UpdateIndex();
+        }
+        catch (Exception e)
+        {
+            _log.Error(e, "When updating GetComics indexer cache");
+        }
         #endregion
 
         #region Match possible downloads for series
@@ -874,7 +882,10 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
         {
             DirectDownloadDownloaded = false,
             DirectDownloadUrl = downloadUrl,
+            ImageLink = imageUrl,
             Title = title,
+            LibraryName = "ComicLibrary",
+            UniqueId = Helpers.StringHelper.Base64Encode(downloadUrl),
         };
 
         this._context.ProposedDownloads.Add(proposedDownload);

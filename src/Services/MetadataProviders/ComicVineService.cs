@@ -34,7 +34,7 @@ public class ComicVineService
         ?api_key={0}
         &format=json
         &filter=id:{1}
-        &field_list=id,name,count_of_issues,start_year,volume_description,api_detail_url,image,site_detail_url";
+        &field_list=id,name,count_of_issues,start_year,description,api_detail_url,image,site_detail_url";
     private const string _getIssuesByVolumeIdTemplate = @"https://comicvine.gamespot.com/api/issues/
         ?api_key={0}
         &format=json

@@ -66,7 +66,9 @@ public class Series : ContainerItem, IContainerItemOfT<Issue>
     {
         get
         {
-            return this.ComicVineId != 0 && this.ContentItems.Any(o => (o as Issue).Scraped == false);
+            // Scraped once the series has a ComicVine id (null and 0 count as none) and every issue
+            // is scraped.
+            return this.ComicVineId != null && this.ComicVineId != 0 && this.ContentItems.All(o => (o as Issue).Scraped);
         }
     }
     public bool PotentiallyMisplaced { get; set; }
@@ -104,8 +106,8 @@ public class Series : ContainerItem, IContainerItemOfT<Issue>
         get
         {
             // Each profile's progress is the sum over issues of progress divided by that issue's
-            // page count, so two half-read issues add up to 1.0.
-            return this.ContentItems.SelectMany(o => o.ProfileRelations).GroupBy(o => o.ProfileId).Select(grp => new ContentItemProfileRelation() { ProfileId = grp.Key, Progress = grp.Sum(o => o.Progress / (o.Parent as Issue).Length) });
+            // page count, so two half-read issues add up to 1.0; an issue with no pages adds 0.
+            return this.ContentItems.SelectMany(o => o.ProfileRelations).GroupBy(o => o.ProfileId).Select(grp => new ContentItemProfileRelation() { ProfileId = grp.Key, Progress = (long)grp.Sum(o => (o.Parent as Issue).Length != 0 ? (double)o.Progress / (o.Parent as Issue).Length : 0) });
         }
     }
     [PersistIgnore]
