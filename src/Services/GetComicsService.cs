@@ -102,7 +102,7 @@ public class GetComicsService
                     _log.Info($"Parsing {o.title.rendered}");
                     // When several patterns match, the one with the most groups wins, so the
                     // pattern that also captures a year is preferred.
-                    var titleMatch = _titleParseRegexs.Select(m => m.Match(Path.GetFileNameWithoutExtension(o.title.rendered).Replace("_", " "))).
+                    var titleMatch = _titleParseRegexs.Select(m => m.Match(o.title.rendered.Replace("_", " "))).
                                                         Where(m => m.Success).
                                                         OrderByDescending(m => m.Groups.Count).
                                                         FirstOrDefault();
@@ -248,8 +248,9 @@ public class GetComicsService
                         }
                     }
                 }
-                catch (TaskCanceledException ex)
+                catch (Exception ex)
                 {
+                    // One unreachable mirror must not lose the other links.
                     _log.Error(ex);
                 }
 
