@@ -26,6 +26,7 @@ public class ComicsTests(AppFactory app)
 {
     private static readonly string Library = LibraryPath("Comics");
     private static readonly string BlackHole = BlackHolePath("Comics");
+    private static readonly string SagaFolder = Path.Combine(Library, "Saga (2012)");
     private static bool _shared;
 
     // A solid 7z (one block) holding two 64x96 JPEGs, made with 7-Zip: no served .NET library writes 7z.
@@ -88,6 +89,10 @@ public class ComicsTests(AppFactory app)
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
 
+    private static async Task Ok(Task<HttpResponseMessage> call) => (await call).EnsureSuccessStatusCode();
+
+    private static async Task<HttpStatusCode> Status(Task<HttpResponseMessage> call) => (await call).StatusCode;
+
     private async Task Succeeded(string jobId)
     {
         using var connection = app.Services.GetRequiredService<JobStorage>().GetConnection();
@@ -119,7 +124,7 @@ public class ComicsTests(AppFactory app)
         {
             Cbz(Path.Combine(BlackHole, name + ".cbz"), 1);
         }
-        await Maintain(Path.Combine(Library, "Saga (2012)"), Path.Combine(Library, "Batman"), Path.Combine(Library, "Spawn"), BlackHole);
+        await Maintain(SagaFolder, Path.Combine(Library, "Batman"), Path.Combine(Library, "Spawn"), BlackHole);
         await Until(() => SeriesAt(BlackHole).ContentItems.Count(o => o.LastMetadataScan != null) >= 4);
         _shared = true;
     }
@@ -128,7 +133,7 @@ public class ComicsTests(AppFactory app)
     public async Task Maintenance_finds_series_converts_archives_caches_previews_and_places_issues()
     {
         await SharedLibrary();
-        var saga = SeriesAt(Path.Combine(Library, "Saga (2012)"));
+        var saga = SeriesAt(SagaFolder);
         Assert.Equal(("Saga", 2012, false), (saga.Title, saga.Year, saga.PotentiallyMisplaced));
         Assert.Equal(saga.Id, File.ReadAllText(Path.Combine(saga.FullPath, "alessandria.id")));
         Assert.Equal([(1, 3L, false), (2, 2L, false)], saga.ContentItems.OrderBy(o => o.Number).Select(o => (o.Number.Value, o.Length, o.PotentiallyMisplaced)));
@@ -171,8 +176,8 @@ public class ComicsTests(AppFactory app)
         Assert.Contains((await GetJson(client, "/api/comiclibrary/recent")).EnumerateArray(), o => o.GetProperty("title").GetString() == "Batman");
         Assert.Equal(0, (await GetJson(client, "/api/comiclibrary/authors")).GetArrayLength());
         var search = await GetJson(client, "/api/comiclibrary/search?query=sag");
-        Assert.Equal(SeriesAt(Path.Combine(Library, "Saga (2012)")).Id, search.EnumerateArray().Single().GetProperty("value").GetString());
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("/api/comiclibrary/search")).StatusCode);
+        Assert.Equal(SeriesAt(SagaFolder).Id, search.EnumerateArray().Single().GetProperty("value").GetString());
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.GetAsync("/api/comiclibrary/search")));
         Assert.Equal([Library], (await GetJson(client, "/api/comiclibrary/basepaths")).EnumerateArray().Select(o => o.GetString()));
     }
 
@@ -221,39 +226,39 @@ public class ComicsTests(AppFactory app)
         var issues = series.ContentItems.OrderBy(o => o.Number).ToList();
 
         // Two half-read issues add up to one issue read; the page-less issue adds nothing.
-        (await client.PutAsync($"/api/comiclibrary/contentitems/{issues[0].Id}/readpages/1", null)).EnsureSuccessStatusCode();
-        (await client.PutAsync($"/api/comiclibrary/contentitems/{issues[1].Id}/readpages/1", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync($"/api/comiclibrary/contentitems/{issues[0].Id}/readpages/1", null));
+        await Ok(client.PutAsync($"/api/comiclibrary/contentitems/{issues[1].Id}/readpages/1", null));
         Assert.Equal(1, (await GetJson(client, url)).GetProperty("progress").GetInt64());
-        (await client.PutAsync(url + "/completed/true", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/completed/true", null));
         var details = await GetJson(client, url);
         Assert.Equal((2, 2), (details.GetProperty("progress").GetInt64(), details.GetProperty("readIssuesCount").GetInt32()));
-        (await client.PutAsync(url + "/completed/false", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/completed/false", null));
         Assert.Equal(0, (await GetJson(client, url)).GetProperty("readIssuesCount").GetInt32());
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync("/api/comiclibrary/containeritems/none/completed/true", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/completed/true", null)));
 
-        (await client.PutAsync(url + "/properties/Year", Json("1999"))).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/properties/Year", Json("1999")));
         details = await GetJson(client, url);
         Assert.Equal((1999, true, "Empty Nest (1999)"), (details.GetProperty("year").GetInt32(), details.GetProperty("potentiallyMisplaced").GetBoolean(), details.GetProperty("proposedFolderName").GetString()));
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsync(url + "/properties/BlackHole", Json("true"))).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PutAsync(url + "/properties/BlackHole", Json("true"))));
 
-        (await client.PutAsync(url + "/monitor/false", null)).EnsureSuccessStatusCode();
-        (await client.PutAsync(url + "/ignorescraping/true", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/monitor/false", null));
+        await Ok(client.PutAsync(url + "/ignorescraping/true", null));
         details = await GetJson(client, url);
         Assert.Equal((false, true), (details.GetProperty("monitor").GetBoolean(), details.GetProperty("ignoreScraping").GetBoolean()));
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync("/api/comiclibrary/containeritems/none/monitor/true", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/monitor/true", null)));
 
         // ComicVine can't be reached: the ids are kept; the series counts as scraped only when its
         // issues are too.
-        (await client.PutAsync(url + "/comicvineid/4050", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/comicvineid/4050", null));
         Assert.False((await GetJson(client, url)).GetProperty("scraped").GetBoolean());
         foreach (var issue in issues)
         {
-            (await client.PutAsync($"/api/comiclibrary/contentitems/{issue.Id}/comicvineid/{issue.Number}", null)).EnsureSuccessStatusCode();
+            await Ok(client.PutAsync($"/api/comiclibrary/contentitems/{issue.Id}/comicvineid/{issue.Number}", null));
         }
         details = await GetJson(client, url);
         Assert.Equal((4050, true), (details.GetProperty("comicVineId").GetInt32(), details.GetProperty("scraped").GetBoolean()));
-        (await client.GetAsync(url + "/forcemetadatainspection")).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsync("/api/comiclibrary/containeritems/none/comicvineid/1", null)).StatusCode);
+        await Ok(client.GetAsync(url + "/forcemetadatainspection"));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/comicvineid/1", null)));
     }
 
     [Fact]
@@ -265,12 +270,12 @@ public class ComicsTests(AppFactory app)
         var client = await app.SignedInClient();
         var series = SeriesAt(folder);
         var issueId = series.ContentItems.Single().Id;
-        (await client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/properties/Year", Json("2003"))).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/properties/Year", Json("2003")));
 
-        (await client.GetAsync($"/api/comiclibrary/containeritems/{series.Id}/rename")).EnsureSuccessStatusCode();
+        await Ok(client.GetAsync($"/api/comiclibrary/containeritems/{series.Id}/rename"));
         var renamed = Path.Combine(Library, "Invincible (2003)");
         Assert.True(File.Exists(Path.Combine(renamed, "Invincible #1 (2003).cbz")));
-        Assert.Equal(HttpStatusCode.Conflict, (await client.GetAsync($"/api/comiclibrary/containeritems/{series.Id}/rename")).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, await Status(client.GetAsync($"/api/comiclibrary/containeritems/{series.Id}/rename")));
 
         await Maintain(renamed);
         Assert.Equal((series.Id, issueId), (SeriesAt(renamed).Id, IssueAt(Path.Combine(renamed, "Invincible #1 (2003).cbz"))?.Id));
@@ -296,26 +301,26 @@ public class ComicsTests(AppFactory app)
             var series = SeriesAt(folder);
             var first = IssueAt(Path.Combine(folder, "Fables #1.cbz"));
 
-            (await client.PutAsync($"/api/comiclibrary/contentitems/{first.Id}/basepath/x", Json($"\"{other}\""))).EnsureSuccessStatusCode();
+            await Ok(client.PutAsync($"/api/comiclibrary/contentitems/{first.Id}/basepath/x", Json($"\"{other}\"")));
             Assert.True(File.Exists(Path.Combine(other, "Fables", "Fables #1.cbz")));
-            Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsync($"/api/comiclibrary/contentitems/{first.Id}/basepath/x", Json("\"/elsewhere\""))).StatusCode);
-            (await client.DeleteAsync($"/api/comiclibrary/contentitems/{first.Id}")).EnsureSuccessStatusCode();
+            Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PutAsync($"/api/comiclibrary/contentitems/{first.Id}/basepath/x", Json("\"/elsewhere\""))));
+            await Ok(client.DeleteAsync($"/api/comiclibrary/contentitems/{first.Id}"));
             Assert.False(File.Exists(Path.Combine(other, "Fables", "Fables #1.cbz")));
             Directory.Delete(Path.Combine(other, "Fables"), true);
 
-            (await client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/basepath/x", Json($"\"{other}\""))).EnsureSuccessStatusCode();
+            await Ok(client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/basepath/x", Json($"\"{other}\"")));
             Assert.False(Directory.Exists(folder));
-            Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsync($"/api/comiclibrary/containeritems/{SeriesAt(BlackHole)?.Id}/basepath/x", Json($"\"{other}\""))).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, await Status(client.PutAsync($"/api/comiclibrary/containeritems/{SeriesAt(BlackHole)?.Id}/basepath/x", Json($"\"{other}\""))));
             var moved = Path.Combine(other, "Fables");
             await Maintain(moved);
             Assert.Equal(series.Id, SeriesAt(moved).Id);
             Assert.Equal("Fables #2.cbz", SeriesAt(moved).ContentItems.Single().FileName);
 
-            (await client.DeleteAsync($"/api/comiclibrary/containeritems/{series.Id}")).EnsureSuccessStatusCode();
+            await Ok(client.DeleteAsync($"/api/comiclibrary/containeritems/{series.Id}"));
             Assert.False(Directory.Exists(moved));
             Assert.False(Directory.Exists(Path.Combine(DataPath, "Cache", "ComicLibrary", series.Id)));
             Assert.Null(Index.Series.FindById(series.Id));
-            Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"/api/comiclibrary/containeritems/{series.Id}")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, await Status(client.DeleteAsync($"/api/comiclibrary/containeritems/{series.Id}")));
         }
         finally
         {
@@ -329,31 +334,31 @@ public class ComicsTests(AppFactory app)
     {
         await SharedLibrary();
         var client = await app.SignedInClient();
-        var saga = SeriesAt(Path.Combine(Library, "Saga (2012)"));
+        var saga = SeriesAt(SagaFolder);
         var list = await GetJson(client, $"/api/comiclibrary/contentitems?containerItemId={saga.Id}&pageSize=1&pageNumber=1");
         Assert.Equal((2, "Saga #2 (2012).cbz"), (list.GetProperty("count").GetInt32(), list.GetProperty("currentPage")[0].GetProperty("fileName").GetString()));
         var id = IssueAt(Path.Combine(saga.FullPath, "Saga #1 (2012).cbz")).Id;
         var url = $"/api/comiclibrary/contentitems/{id}";
         var details = await GetJson(client, url);
         Assert.Equal(3, details.GetProperty("pagesUrls").GetArrayLength());
-        Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync("/api/comiclibrary/contentitems/none")).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, await Status(client.GetAsync("/api/comiclibrary/contentitems/none")));
 
-        (await client.PutAsync(url + "/readpages/2", null)).EnsureSuccessStatusCode();
-        (await client.PutAsync(url + "/readpages/1", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/readpages/2", null));
+        await Ok(client.PutAsync(url + "/readpages/1", null));
         Assert.Equal(2, (await GetJson(client, url)).GetProperty("progress").GetInt64());
-        (await client.PutAsync(url + "/completed/true", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/completed/true", null));
         Assert.Equal(1.0, (await GetJson(client, url)).GetProperty("progressPercent").GetDouble());
-        (await client.PutAsync(url + "/completed/false", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/completed/false", null));
         Assert.Equal(0, (await GetJson(client, url)).GetProperty("progress").GetInt64());
 
         // A second placement pass still names the issue after its series.
-        (await client.PutAsync(url + "/properties/Title", Json("\"Chapter One\""))).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync(url + "/properties/Title", Json("\"Chapter One\"")));
         details = await GetJson(client, url);
         Assert.Equal(("Chapter One", "Saga #1 (2012).cbz", false), (details.GetProperty("title").GetString(), details.GetProperty("proposedFileName").GetString(), details.GetProperty("potentiallyMisplaced").GetBoolean()));
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PutAsync(url + "/properties/Length", Json("1"))).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PutAsync(url + "/properties/Length", Json("1"))));
 
-        (await client.GetAsync(url + "/forcemetadatainspection")).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("/api/comiclibrary/contentitems/none/forcemetadatainspection")).StatusCode);
+        await Ok(client.GetAsync(url + "/forcemetadatainspection"));
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.GetAsync("/api/comiclibrary/contentitems/none/forcemetadatainspection")));
 
         var download = await client.GetAsync(url + "/download");
         using (var zip = new ZipArchive(await download.Content.ReadAsStreamAsync()))
@@ -364,11 +369,11 @@ public class ComicsTests(AppFactory app)
         var anonymous = app.CreateClient();
         using (var page = SKBitmap.Decode(await anonymous.GetByteArrayAsync(link)))
             Assert.Equal(96, page.Height);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync(link.Replace(id, saga.ContentItems.First(o => o.Id != id).Id))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, await Status(anonymous.GetAsync(link.Replace(id, saga.ContentItems.First(o => o.Id != id).Id))));
 
         var cache = Path.Combine(DataPath, "Cache", "Volatile", "ServeIssuePageImage", id);
         await Until(() => Directory.GetFiles(cache).Length == 6);
-        (await client.DeleteAsync(url + "/cache")).EnsureSuccessStatusCode();
+        await Ok(client.DeleteAsync(url + "/cache"));
         Assert.False(Directory.Exists(cache));
     }
 
@@ -383,9 +388,9 @@ public class ComicsTests(AppFactory app)
             Assert.Equal((64, 96), (page.Width, page.Height));
         using (var thumbnail = SKBitmap.Decode(await client.GetByteArrayAsync($"/api/streams/{key}/Issue/{id}/PageThumbnail?pageNumber=1")))
             Assert.Equal(64, thumbnail.Width);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/streams/{key}/Issue/{id}/Page?pageNumber=9")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/streams/{key}/Issue/none/Page?pageNumber=1")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync($"/api/streams/wrong/Issue/{id}/Page?pageNumber=1")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, await Status(client.GetAsync($"/api/streams/{key}/Issue/{id}/Page?pageNumber=9")));
+        Assert.Equal(HttpStatusCode.NotFound, await Status(client.GetAsync($"/api/streams/{key}/Issue/none/Page?pageNumber=1")));
+        Assert.Equal(HttpStatusCode.Unauthorized, await Status(client.GetAsync($"/api/streams/wrong/Issue/{id}/Page?pageNumber=1")));
     }
 
     [Fact]
@@ -401,23 +406,23 @@ public class ComicsTests(AppFactory app)
         var second = IssueAt(Path.Combine(BlackHole, "Lucifer #2 (2020).cbz"));
         Assert.Equal(IssueReorgModes.CreateNewSeries, second.ReorgMode);
 
-        (await client.PostAsync($"/api/comiclibrary/contentitems/{first.Id}/reorg", null)).EnsureSuccessStatusCode();
+        await Ok(client.PostAsync($"/api/comiclibrary/contentitems/{first.Id}/reorg", null));
         var lucifer = SeriesAt(Path.Combine(Library, "Lucifer"));
         Assert.Equal("Lucifer #1 (2020).cbz", lucifer.ContentItems.Single().FileName);
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync($"/api/comiclibrary/contentitems/{second.Id}/reorg", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PostAsync($"/api/comiclibrary/contentitems/{second.Id}/reorg", null)));
 
         // Placement runs again on a property update, and now finds the new series.
-        (await client.PutAsync($"/api/comiclibrary/contentitems/{second.Id}/properties/Month", Json("5"))).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync($"/api/comiclibrary/contentitems/{second.Id}/properties/Month", Json("5")));
         Assert.Equal((IssueReorgModes.MoveToExistingSeries, lucifer.Id), (second.ReorgMode, second.ProposedSeriesId));
-        (await client.PostAsync($"/api/comiclibrary/contentitems/{second.Id}/reorg", null)).EnsureSuccessStatusCode();
+        await Ok(client.PostAsync($"/api/comiclibrary/contentitems/{second.Id}/reorg", null));
         Assert.True(File.Exists(Path.Combine(Library, "Lucifer", "Lucifer #2 (2020-5).cbz")));
         Assert.Equal(2, lucifer.ContentItems.Count);
 
         var daredevil = IssueAt(Path.Combine(folder, "Daredevil 001.cbz"));
         Assert.Equal(IssueReorgModes.Rename, daredevil.ReorgMode);
-        (await client.PostAsync($"/api/comiclibrary/contentitems/{daredevil.Id}/reorg", null)).EnsureSuccessStatusCode();
+        await Ok(client.PostAsync($"/api/comiclibrary/contentitems/{daredevil.Id}/reorg", null));
         Assert.Equal((Path.Combine(folder, "Daredevil #1.cbz"), false), (daredevil.FullPath, daredevil.PotentiallyMisplaced));
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync($"/api/comiclibrary/contentitems/{daredevil.Id}/reorg", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PostAsync($"/api/comiclibrary/contentitems/{daredevil.Id}/reorg", null)));
     }
 
     [Fact]
@@ -425,14 +430,14 @@ public class ComicsTests(AppFactory app)
     {
         await SharedLibrary();
         var client = await app.SignedInClient();
-        (await client.PostAsync("/api/profiles/current/devices", Json("""{"name":"Comic reader","pushMethod":"FILECOPY"}"""))).EnsureSuccessStatusCode();
+        await Ok(client.PostAsync("/api/profiles/current/devices", Json("""{"name":"Comic reader","pushMethod":"FILECOPY"}""")));
         var device = (await GetJson(client, "/api/profiles/current")).GetProperty("devices").EnumerateArray().Last().GetProperty("id").GetString();
         var series = SeriesAt(Path.Combine(Library, "Spawn")).Id;
-        (await client.PostAsync($"/api/comiclibrary/{series}/toDevice/{device}", null)).EnsureSuccessStatusCode();
+        await Ok(client.PostAsync($"/api/comiclibrary/{series}/toDevice/{device}", null));
         Assert.Equal(device, (await GetJson(client, $"/api/comiclibrary/containeritems/{series}")).GetProperty("toDevices")[0].GetString());
         Assert.Contains((await GetJson(client, "/api/comiclibrary/containeritems?filterView=published")).GetProperty("currentPage").EnumerateArray(), o => o.GetProperty("id").GetString() == series);
-        Assert.Equal(HttpStatusCode.InternalServerError, (await client.PostAsync($"/api/comiclibrary/{series}/toDevice/none", null)).StatusCode);
-        (await client.DeleteAsync($"/api/comiclibrary/{series}/toDevice/{device}")).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.PostAsync($"/api/comiclibrary/{series}/toDevice/none", null)));
+        await Ok(client.DeleteAsync($"/api/comiclibrary/{series}/toDevice/{device}"));
         Assert.Equal(0, (await GetJson(client, $"/api/comiclibrary/containeritems/{series}")).GetProperty("toDevices").GetArrayLength());
     }
 
@@ -443,9 +448,9 @@ public class ComicsTests(AppFactory app)
         var client = await app.SignedInClient();
         var key = client.DefaultRequestHeaders.GetValues("x-alessandria-sessionkey").Single();
         var caches = new List<string>();
-        foreach (var issue in SeriesAt(Path.Combine(Library, "Saga (2012)")).ContentItems)
+        foreach (var issue in SeriesAt(SagaFolder).ContentItems)
         {
-            (await client.GetAsync($"/api/streams/{key}/Issue/{issue.Id}/Page?pageNumber=1")).EnsureSuccessStatusCode();
+            await Ok(client.GetAsync($"/api/streams/{key}/Issue/{issue.Id}/Page?pageNumber=1"));
             caches.Add(Path.Combine(DataPath, "Cache", "Volatile", "ServeIssuePageImage", issue.Id));
             await Until(() => Directory.GetFiles(caches[^1]).Length == 2 * issue.Length);
         }
@@ -457,8 +462,7 @@ public class ComicsTests(AppFactory app)
     }
 
     /// <summary>
-    /// A tiny HTTP/1.1 server on 127.0.0.1 that answers each request line and closes the connection;
-    /// set as the default proxy, it also stands in for the comics site.
+    /// An HTTP server on 127.0.0.1 answering each request line; as the default proxy it is the comics site.
     /// </summary>
     private sealed class LocalSite : IDisposable
     {
@@ -509,7 +513,7 @@ public class ComicsTests(AppFactory app)
         await Maintain(folder);
         var client = await app.SignedInClient();
         var series = SeriesAt(folder);
-        (await client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/comicvineid/1", null)).EnsureSuccessStatusCode();
+        await Ok(client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/comicvineid/1", null));
 
         var archive = Path.Combine(DataPath, "download.cbz");
         Cbz(archive, 1);
@@ -517,7 +521,7 @@ public class ComicsTests(AppFactory app)
         {
             _ when request.StartsWith("CONNECT") => (502, "", []),
             _ when request.Contains("/wp-json/wp/v2/posts") && request.Contains("page=2") => (200, "Link: <http://getcomics.org/wp-json/wp/v2/posts?page=1>; rel=\"prev\"\r\n",
-                Encoding.UTF8.GetBytes($"[{Post(3, "Watchmen #3 (1986)")},{Post(4, "Saga #60 (2022)")}]")),
+                Encoding.UTF8.GetBytes($"[{Post(3, "Watchmen #3 (1986)")}]")),
             _ when request.Contains("/wp-json/wp/v2/posts") => (200, "Link: <http://getcomics.org/wp-json/wp/v2/posts?page=2>; rel=\"next\"\r\n",
                 Encoding.UTF8.GetBytes($"[{Post(1, "Watchmen #1 (1986)")},{Post(2, "Watchmen Vol. 2 #4 (2024)")}]")),
             _ when request.Contains("/post-") => (200, "", Encoding.UTF8.GetBytes("""<div class="aio-button-center"><a href="https://mirror.invalid/1.cbz">Main</a></div><div class="aio-button-center"><a href="http://mirror.invalid/2.cbz">Other</a></div>""")),
@@ -529,7 +533,7 @@ public class ComicsTests(AppFactory app)
         try
         {
             var downloadUrl = Uri.EscapeDataString($"{site.Url}/files/Watchmen%20%235%20(1986).cbz");
-            (await client.PostAsync($"/api/comiclibrary/directdownloads?downloadUrl={downloadUrl}&imageUrl=https%3A%2F%2Fimages.invalid%2F5.jpg&title=Watchmen%205", null)).EnsureSuccessStatusCode();
+            await Ok(client.PostAsync($"/api/comiclibrary/directdownloads?downloadUrl={downloadUrl}&imageUrl=https%3A%2F%2Fimages.invalid%2F5.jpg&title=Watchmen%205", null));
             await Succeeded(app.Services.GetRequiredService<IBackgroundJobClient>().Enqueue<ComicLibrary>(o => o.Monitor()));
 
             // Posts of both index pages are proposed, but not the issue the series already has;
@@ -554,17 +558,15 @@ public class ComicsTests(AppFactory app)
         var volumes = Newtonsoft.Json.JsonConvert.DeserializeObject<ComicVineResponse<ComicVineVolume>>("""
             {"error":"OK","limit":1,"offset":0,"number_of_page_results":1,"number_of_total_results":1,"status_code":1,
              "results":[{"api_detail_url":"https://comicvine.gamespot.com/api/volume/4050-49901/","count_of_issues":66,"description":"<p>An epic space opera.</p>",
-             "id":49901,"image":{"medium_url":"https://comicvine.gamespot.com/a/uploads/scale_medium/1.jpg"},"name":"Saga",
-             "site_detail_url":"https://comicvine.gamespot.com/saga/4050-49901/","start_year":"2012"}],"version":"1.0"}
+             "id":49901,"image":{"medium_url":"https://comicvine.gamespot.com/a/1.jpg"},"name":"Saga","start_year":"2012"}],"version":"1.0"}
             """)!;
         var volume = volumes.results.Single();
         Assert.Equal((49901, "Saga", "2012", 66, "<p>An epic space opera.</p>"), (volume.id, volume.name, volume.start_year, volume.count_of_issues, volume.description));
 
         var issues = Newtonsoft.Json.JsonConvert.DeserializeObject<ComicVineResponse<ComicVineIssue>>("""
             {"error":"OK","limit":10,"offset":0,"number_of_page_results":1,"number_of_total_results":1,"status_code":1,
-             "results":[{"api_detail_url":"https://comicvine.gamespot.com/api/issue/4000-325383/","id":325383,"image":{"medium_url":"https://comicvine.gamespot.com/a/2.jpg"},
-             "issue_number":"1","name":"Chapter One","site_detail_url":"https://comicvine.gamespot.com/saga-1/4000-325383/","store_date":"2012-03-14",
-             "volume":{"api_detail_url":"https://comicvine.gamespot.com/api/volume/4050-49901/","id":49901,"name":"Saga"}}],"version":"1.0"}
+             "results":[{"api_detail_url":"https://comicvine.gamespot.com/api/issue/4000-325383/","id":325383,"issue_number":"1","name":"Chapter One",
+             "store_date":"2012-03-14","volume":{"id":49901,"name":"Saga"}}],"version":"1.0"}
             """)!;
         var issue = issues.results.Single();
         Assert.Equal((325383, "1", "Chapter One", 49901), (issue.id, issue.issue_number, issue.name, issue.volume.id));
