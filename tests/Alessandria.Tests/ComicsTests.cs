@@ -166,7 +166,7 @@ public class ComicsTests(AppFactory app)
     }
 
     [Fact]
-    public async Task Statistics_recent_authors_search_and_base_paths()
+    public async Task Statistics_recent_authors_search_base_paths_and_forced_inspection()
     {
         await SharedLibrary();
         var client = await app.SignedInClient();
@@ -179,6 +179,11 @@ public class ComicsTests(AppFactory app)
         Assert.Equal(SeriesAt(SagaFolder).Id, search.EnumerateArray().Single().GetProperty("value").GetString());
         Assert.Equal(HttpStatusCode.InternalServerError, await Status(client.GetAsync("/api/comiclibrary/search")));
         Assert.Equal([Library], (await GetJson(client, "/api/comiclibrary/basepaths")).EnumerateArray().Select(o => o.GetString()));
+
+        var saga = SeriesAt(SagaFolder);
+        var scanned = saga.LastMetadataScan;
+        await Ok(client.GetAsync("/api/comiclibrary/forcemetadatainspection"));
+        await Until(() => saga.LastMetadataScan > scanned);
     }
 
     [Fact]
