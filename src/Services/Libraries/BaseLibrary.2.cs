@@ -512,6 +512,7 @@ namespace Alessandria.Services.Libraries {
                         SyncFile syncFile = new SyncFile() {
                             RemotePath = $"{Path.Combine(device.PushSettings.FolderPath, _libraryName)}{Path.DirectorySeparatorChar}{(device.FlattenDirectoryStructure ? Path.GetFileName(o) : GenerateRelativePath(o))}",
                             LocalPath = o,
+                            Size = new FileInfo(o).Length,
                         };
 
                         // The remote name gets the converted extension, so an existing converted
@@ -576,10 +577,10 @@ namespace Alessandria.Services.Libraries {
 
                     try {
                         retryPolicy.Execute(() => {
+                            // The target subfolder may not exist yet when the structure is not
+                            // flattened, for a copy as for a conversion.
+                            Directory.CreateDirectory(Path.GetDirectoryName(fileToSync.RemotePath));
                             if (!fileToSync.Convert) {
-                                // The target subfolder may not exist yet when the structure is not
-                                // flattened.
-                                Directory.CreateDirectory(Path.GetDirectoryName(fileToSync.RemotePath));
                                 File.Copy(fileToSync.LocalPath, fileToSync.RemotePath, overwrite: true);
                             } else {
                                 if (fileToSync.ConvertToMp3) {
