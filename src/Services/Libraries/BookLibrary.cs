@@ -360,8 +360,7 @@ public class BookLibrary : BaseLibrary<Book>
                 && (o.PublishReadElements 
                     || !m.ProfileRelations.Any(p => p.ProfileId == o.Parent.Id && !(p.Progress < m.Length))
                 ))
-                .Select(m => m.FolderPath)
-                .SelectMany(p => Directory.EnumerateFiles(p, "*.*", SearchOption.AllDirectories))
+                .Select(m => m.FullPath)
                 .ToList();
         });
     }
