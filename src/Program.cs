@@ -68,7 +68,8 @@ builder.Services.AddSingleton<Librarian>();
 builder.Services.AddHangfire((sp, c) => c
     .UseActivator(new HangfireActivator(sp))
     .UseInMemoryStorage()
-    .UseConsole());
+    .UseConsole()
+    .UseFilter(new HangfireErrorsFilter(sp)));
 builder.Services.AddHangfireServer(o => o.Queues = ["default", "filemanager"]);
 builder.Services.AddHostedService<StatusReportingService>();
 

@@ -60,7 +60,7 @@ namespace Alessandria.Services
         {
             if (!_lastMessagesCount.IsValid)
             {
-                _lastMessagesCount.Value = _context.Messages.Count(o => o.State == MessageStates.Delivered);
+                _lastMessagesCount.Value = _context.Messages.Count(o => o.State == MessageStates.Sent);
             }
             await _hub.Clients.All?.SendAsync(WebSocketHub.WellKnownEvents.MessagesCount.ToString(), _lastMessagesCount.Value);
         }
