@@ -113,6 +113,7 @@ namespace Alessandria.Controllers
         [Route("{auth}/proxy/{encodedRemoteUrl}")]
         public async Task<IResult> Proxy(string auth, string encodedRemoteUrl)
         {
+            auth = Uri.UnescapeDataString(auth);
             // Verifica delle credenziali
             if (!_profileService.VerifyAuth(auth))
                 return Results.Unauthorized();

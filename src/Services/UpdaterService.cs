@@ -29,7 +29,7 @@ internal class UpdaterService : SelfHostedUpdaterServiceBase
             Program.Configuration["UpdaterManifestUri"]!,
             Program.Configuration.GetValue<string>("Version")!,
             Path.Combine(Program.DataPath, "Updates"),
-            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\..")))
+            Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..")))
     {
         _messageService = messageService;
     }
