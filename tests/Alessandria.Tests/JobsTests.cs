@@ -380,7 +380,7 @@ public class JobsTests(AppFactory app)
     {
         // These machines reach no remote service, so the GetComics index can't be updated.
         var errors = Errors().Count;
-        Assert.NotNull(await Run("MonitorAll"));
+        Assert.Contains(await Run("MonitorAll"), new[] { "Succeeded", "Failed" });
         Assert.True(Errors().Count > errors);
     }
 

@@ -358,7 +358,7 @@ namespace Alessandria.Services.Libraries {
                 } catch (Exception ex) {
                     _log.Error(ex);
 
-                    performContext.WriteLine($"Error cnnecting to '{device.PushSettings.FtpUrl}': ${ex.Message}.");
+                    performContext.WriteLine($"Error connecting to '{device.PushSettings.FtpUrl}': {ex.Message}.");
                     throw;
                 }
 
