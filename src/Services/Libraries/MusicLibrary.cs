@@ -34,13 +34,12 @@ public class MusicLibrary(
             var foundTack = index.FirstOrDefault(o =>
                 o.RelativePath.Equals(relativeFilePath, StringComparison.CurrentCultureIgnoreCase));
             if (foundTack != null) {
-                // The stored FullPath is lower-cased, so the ignore-case comparison keeps a track
-                // from being rewritten on every run just because of letter case; only a real path
-                // change counts as a move.
-                if (!foundTack.FullPath.Equals(fileOnDisk, StringComparison.CurrentCultureIgnoreCase) ||
+                // The stored FullPath keeps the letter case found on disk, which case-sensitive
+                // file systems need to open the file again.
+                if (foundTack.FullPath != fileOnDisk ||
                     foundTack.RelativePath != relativeFilePath) {
                     _log.Info($"Updating {relativeFilePath}");
-                    foundTack.FullPath = fileOnDisk.ToLower();
+                    foundTack.FullPath = fileOnDisk;
                     foundTack.RelativePath = relativeFilePath;
                     curSaveCnt++;
                 }
@@ -48,7 +47,7 @@ public class MusicLibrary(
             else {
                 _log.Info($"Adding {relativeFilePath} to index");
                 foundTack = new Models.Context.Music.Track() {
-                    FullPath = fileOnDisk.ToLower(),
+                    FullPath = fileOnDisk,
                     RelativePath = relativeFilePath,
                     LastUpdate = File.GetLastWriteTime(fileOnDisk)
                 };
