@@ -139,7 +139,8 @@ public class MusicLibrary(
             _log.Info("Reading ID3");
             using (var tfile = TagLib.File.Create(track.FullPath)) {
                 track.AlbumName = tfile.Tag.Album ?? "N/A";
-                track.AlbumArtistName = tfile.Tag.FirstAlbumArtist ?? "N/A";
+                // Left null without an album-artist tag, so that Track falls back to the artist.
+                track.AlbumArtistName = tfile.Tag.FirstAlbumArtist;
                 // Falls back to the album artist when no performer tag exists, e.g.
                 // compilations tagged only at album level.
                 track.ArtistName = tfile.Tag.FirstPerformer ?? tfile.Tag.FirstAlbumArtist ?? "N/A";
