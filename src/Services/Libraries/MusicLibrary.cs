@@ -1,3 +1,4 @@
+using Alessandria.Helpers;
 using Alessandria.Models.Context.Music;
 using Alessandria.Services.MetadataProviders;
 using GeniusLyrics.NET.Models.SearchSong;
@@ -150,6 +151,14 @@ public class MusicLibrary(
                 // Tag years are unsigned; a missing year reads as 0.
                 track.Year = (int)tfile.Tag.Year;
                 track.Description = tfile.Tag.Description;
+
+                // The first picture of the tags (usually the cover) is the track's preview.
+                track.PreviewImageRelativePath = null;
+                if (tfile.Tag.Pictures.FirstOrDefault() is { } picture) {
+                    var previewImagePath = Path.Combine(CacheRootFolderPath, $"{track.Id}_preview.jpg");
+                    ImageHelper.ResizeAndSaveAsJpg(picture.Data.Data, previewImagePath, 400);
+                    track.PreviewImageRelativePath = Path.GetRelativePath(_configurationService.Configuration.Paths.CacheFolderPath, previewImagePath);
+                }
             }
 
             _log.Info("Done reading ID3");
