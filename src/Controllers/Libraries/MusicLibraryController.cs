@@ -158,7 +158,7 @@ public class MusicLibraryController : BaseController
         query = query.ToLower();
         var tracks = _context.Tracks
             .Where(o =>
-                o.Title.Contains(query, StringComparison.CurrentCultureIgnoreCase) ||
+                (o.Title ?? string.Empty).Contains(query, StringComparison.CurrentCultureIgnoreCase) ||
                 o.AlbumArtistName.Contains(query, StringComparison.CurrentCultureIgnoreCase) ||
                 o.AlbumName.Contains(query, StringComparison.CurrentCultureIgnoreCase)
             );
