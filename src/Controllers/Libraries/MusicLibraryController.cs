@@ -79,6 +79,12 @@ public class MusicLibraryController : BaseController
         {
             queryElements = queryElements.Where(o => o.AlbumArtistName.Equals(parameters.ArtistName, StringComparison.InvariantCultureIgnoreCase));
         }
+        if (parameters.PlayListID != null)
+        {
+            var playList = _profileService.CurrentProfile.PlayLists.FirstOrDefault(o => o.Id == parameters.PlayListID)
+                ?? throw new HttpException(HttpStatusCode.NotFound, "Playlist not found");
+            queryElements = queryElements.Where(o => playList.TracksIds.Contains(o.Id));
+        }
         //Rating filters do not apply to playlists and albums
         if (parameters.PlayListID == null && string.IsNullOrEmpty(parameters.AlbumName))
         {
@@ -226,7 +232,7 @@ public class MusicLibraryController : BaseController
     {
         var playList = _profileService.CurrentProfile.PlayLists.FirstOrDefault(o => o.Id == playListId);
         // Removes only when a playlist with that id exists. Save still runs either way.
-        if (_profileService.CurrentProfile.PlayLists.Contains(playList))
+        if (playList != null)
         {
             _profileService.CurrentProfile.PlayLists.Remove(playList);
         }
