@@ -72,7 +72,10 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
 
         var index = _list.FindIndex(o => o.Id == item?.Id);
         if(index != -1)
+        {
+            item.Parent = Parent;
             _list[index] = item;
+        }
     }
 
     public virtual void RemoveById(string id)
