@@ -1,3 +1,4 @@
+using Alessandria.Helpers;
 using Alessandria.Models.Context.Music;
 using Alessandria.Services.MetadataProviders;
 using GeniusLyrics.NET.Models.SearchSong;
@@ -34,13 +35,12 @@ public class MusicLibrary(
             var foundTack = index.FirstOrDefault(o =>
                 o.RelativePath.Equals(relativeFilePath, StringComparison.CurrentCultureIgnoreCase));
             if (foundTack != null) {
-                // The stored FullPath is lower-cased, so the ignore-case comparison keeps a track
-                // from being rewritten on every run just because of letter case; only a real path
-                // change counts as a move.
-                if (!foundTack.FullPath.Equals(fileOnDisk, StringComparison.CurrentCultureIgnoreCase) ||
+                // The stored FullPath keeps the letter case found on disk, which case-sensitive
+                // file systems need to open the file again.
+                if (foundTack.FullPath != fileOnDisk ||
                     foundTack.RelativePath != relativeFilePath) {
                     _log.Info($"Updating {relativeFilePath}");
-                    foundTack.FullPath = fileOnDisk.ToLower();
+                    foundTack.FullPath = fileOnDisk;
                     foundTack.RelativePath = relativeFilePath;
                     curSaveCnt++;
                 }
@@ -48,7 +48,7 @@ public class MusicLibrary(
             else {
                 _log.Info($"Adding {relativeFilePath} to index");
                 foundTack = new Models.Context.Music.Track() {
-                    FullPath = fileOnDisk.ToLower(),
+                    FullPath = fileOnDisk,
                     RelativePath = relativeFilePath,
                     LastUpdate = File.GetLastWriteTime(fileOnDisk)
                 };
@@ -140,7 +140,8 @@ public class MusicLibrary(
             _log.Info("Reading ID3");
             using (var tfile = TagLib.File.Create(track.FullPath)) {
                 track.AlbumName = tfile.Tag.Album ?? "N/A";
-                track.AlbumArtistName = tfile.Tag.FirstAlbumArtist ?? "N/A";
+                // Left null without an album-artist tag, so that Track falls back to the artist.
+                track.AlbumArtistName = tfile.Tag.FirstAlbumArtist;
                 // Falls back to the album artist when no performer tag exists, e.g.
                 // compilations tagged only at album level.
                 track.ArtistName = tfile.Tag.FirstPerformer ?? tfile.Tag.FirstAlbumArtist ?? "N/A";
@@ -150,6 +151,14 @@ public class MusicLibrary(
                 // Tag years are unsigned; a missing year reads as 0.
                 track.Year = (int)tfile.Tag.Year;
                 track.Description = tfile.Tag.Description;
+
+                // The first picture of the tags (usually the cover) is the track's preview.
+                track.PreviewImageRelativePath = null;
+                if (tfile.Tag.Pictures.FirstOrDefault() is { } picture) {
+                    var previewImagePath = Path.Combine(CacheRootFolderPath, $"{track.Id}_preview.jpg");
+                    ImageHelper.ResizeAndSaveAsJpg(picture.Data.Data, previewImagePath, 400);
+                    track.PreviewImageRelativePath = Path.GetRelativePath(_configurationService.Configuration.Paths.CacheFolderPath, previewImagePath);
+                }
             }
 
             _log.Info("Done reading ID3");
