@@ -797,6 +797,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
         catch (Exception e)
         {
             _log.Error(e, "When updating GetComics indexer cache");
+            _messageService.Broadcast(e, "When updating GetComics indexer cache");
         }
         #endregion
 
