@@ -14,6 +14,8 @@ using NLog;
 using NLog.Web;
 
 Program.StartOptions = StartOptions.Parse(args);
+// Resources and appsettings.json are read relative to the working directory, as when run as a service.
+Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 
 var builder = WebApplication.CreateBuilder(args);
 
