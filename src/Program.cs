@@ -70,8 +70,7 @@ builder.Services.AddSingleton<Librarian>();
 builder.Services.AddHangfire((sp, c) => c
     .UseActivator(new HangfireActivator(sp))
     .UseInMemoryStorage()
-    .UseConsole()
-    .UseFilter(new HangfireErrorsFilter(sp)));
+    .UseConsole());
 builder.Services.AddHangfireServer(o => o.Queues = ["default", "filemanager"]);
 builder.Services.AddHostedService<StatusReportingService>();
 

@@ -17,11 +17,9 @@ namespace Alessandria
                 switch (args[i])
                 {
                     case "-p":
-                    case "--port":
                         options.Port = int.Parse(args[++i]);
                         break;
                     case "-v":
-                    case "--variant":
                         options.Variant = args[++i];
                         break;
                 }

@@ -125,7 +125,7 @@ namespace Alessandria.Controllers
 
             ContentItem item = itemType switch
             {
-                BaseTypes.Movie   => _context.Movies.FindById(itemId),
+                BaseTypes.Movie => _context.Movies.FindById(itemId),
                 BaseTypes.Episode => _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(c => c.Id == itemId),
                 _ => null
             };

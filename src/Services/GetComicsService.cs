@@ -248,9 +248,8 @@ public class GetComicsService
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (TaskCanceledException ex)
                 {
-                    // One unreachable mirror must not lose the other links.
                     _log.Error(ex);
                 }
 

@@ -26,9 +26,9 @@ namespace Alessandria.Services
             _context = context;
             _configurationService = configurationService;
         }
-        public void Broadcast(Exception ex, string message = "", string callerName = null)
+        public void Broadcast(Exception ex, string message = "")
         {
-            callerName ??= new StackTrace().GetFrame(1).GetMethod().Name;
+            var callerName = new StackTrace().GetFrame(1).GetMethod().Name;
             Broadcast(TranslateHelper.Translate("messages.error"), MessageTypes.Error, TranslateHelper.Translate("messages.exceptionInCaller", data: new { callerName }), new { message, exception = ex });
         }
         public void Broadcast(string title, MessageTypes type, string content, object additioalPayload = null)

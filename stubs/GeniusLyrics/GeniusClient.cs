@@ -24,10 +24,6 @@ public class GeniusClient
 
     public GeniusClient(string token)
     {
-        if (string.IsNullOrEmpty(token))
-        {
-            throw new ArgumentException("A Genius access token is required.", nameof(token));
-        }
         _token = token;
     }
 

@@ -24,10 +24,6 @@ public class PushBulletClient
 
     public PushBulletClient(string apiKey)
     {
-        if (string.IsNullOrEmpty(apiKey))
-        {
-            throw new ArgumentException("A Pushbullet access token is required.", nameof(apiKey));
-        }
         _apiKey = apiKey;
     }
 

@@ -29,10 +29,6 @@ public class TMDbClient
 
     public TMDbClient(string apiKey)
     {
-        if (string.IsNullOrEmpty(apiKey))
-        {
-            throw new ArgumentException("A TMDB API key is required.", nameof(apiKey));
-        }
         _apiKey = apiKey;
     }
 

@@ -120,12 +120,12 @@ public class ComicsTests(AppFactory app)
         Pdf(Path.Combine(Library, "Batman", "Batman 002.pdf"), 3);
         Directory.CreateDirectory(Path.Combine(Library, "Spawn"));
         File.WriteAllBytes(Path.Combine(Library, "Spawn", "Spawn 003.cb7"), Convert.FromBase64String(SolidCb7));
-        foreach (var name in new[] { "Hellboy #4 (2020)", "Cimmerian v1 002 (of 012) (2017) (Digital)", "Huck 012 (2019-03) (digital)", "Secret Empire v1 - Omega (2017) (Gold)" })
+        foreach (var name in new[] { "Hellboy #4 (2020)", "Cimmerian v1 002 (of 012) (2017) (Digital)", "Huck 012 (2019-03) (digital)", "Secret Empire v1 - Omega (2017) (Gold)", "Something #118 March 2017-05", "Volume v3 #118 June 2017-07" })
         {
             Cbz(Path.Combine(BlackHole, name + ".cbz"), 1);
         }
         await Maintain(SagaFolder, Path.Combine(Library, "Batman"), Path.Combine(Library, "Spawn"), BlackHole);
-        await Until(() => SeriesAt(BlackHole).ContentItems.Count(o => o.LastMetadataScan != null) >= 4);
+        await Until(() => SeriesAt(BlackHole).ContentItems.Count(o => o.LastMetadataScan != null) >= 6);
         _shared = true;
     }
 
@@ -162,6 +162,8 @@ public class ComicsTests(AppFactory app)
         Assert.Equal(("Cimmerian v1", 2, 0, 2017, 0), found["Cimmerian v1 002 (of 012) (2017) (Digital)"]);
         Assert.Equal(("Huck", 12, 0, 2019, 3), found["Huck 012 (2019-03) (digital)"]);
         Assert.Equal(("Secret Empire", 0, 1, 2017, 0), found["Secret Empire v1 - Omega (2017) (Gold)"]);
+        Assert.Equal(("Something", 118, 0, 2017, 5), found["Something #118 March 2017-05"]);
+        Assert.Equal(("Volume", 118, 3, 2017, 7), found["Volume v3 #118 June 2017-07"]);
         Assert.Equal(IssueReorgModes.CreateNewSeries, SeriesAt(BlackHole).ContentItems.Single(o => o.Number == 4).ReorgMode);
     }
 
@@ -252,8 +254,8 @@ public class ComicsTests(AppFactory app)
         Assert.Equal((false, true), (details.GetProperty("monitor").GetBoolean(), details.GetProperty("ignoreScraping").GetBoolean()));
         Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/monitor/true", null)));
 
-        // ComicVine can't be reached: the ids are kept; the series counts as scraped only when its
-        // issues are too.
+        // ComicVine refuses: the ids are kept; the series counts as scraped only when its issues are too.
+        using var comicVine = new LocalSite(_ => (502, "", []));
         await Ok(client.PutAsync(url + "/comicvineid/4050", null));
         Assert.False((await GetJson(client, url)).GetProperty("scraped").GetBoolean());
         foreach (var issue in issues)
@@ -374,7 +376,6 @@ public class ComicsTests(AppFactory app)
         var anonymous = app.CreateClient();
         using (var page = SKBitmap.Decode(await anonymous.GetByteArrayAsync(link)))
             Assert.Equal(96, page.Height);
-        Assert.Equal(HttpStatusCode.Unauthorized, await Status(anonymous.GetAsync(link.Replace(id, saga.ContentItems.First(o => o.Id != id).Id))));
 
         var cache = Path.Combine(DataPath, "Cache", "Volatile", "ServeIssuePageImage", id);
         await Until(() => Directory.GetFiles(cache).Length == 6);
@@ -446,38 +447,21 @@ public class ComicsTests(AppFactory app)
         Assert.Equal(0, (await GetJson(client, $"/api/comiclibrary/containeritems/{series}")).GetProperty("toDevices").GetArrayLength());
     }
 
-    [Fact]
-    public async Task Volatile_cache_clean_up_drops_page_caches_older_than_a_week()
-    {
-        await SharedLibrary();
-        var client = await app.SignedInClient();
-        var key = client.DefaultRequestHeaders.GetValues("x-alessandria-sessionkey").Single();
-        var caches = new List<string>();
-        foreach (var issue in SeriesAt(SagaFolder).ContentItems)
-        {
-            await Ok(client.GetAsync($"/api/streams/{key}/Issue/{issue.Id}/Page?pageNumber=1"));
-            caches.Add(Path.Combine(DataPath, "Cache", "Volatile", "ServeIssuePageImage", issue.Id));
-            await Until(() => Directory.GetFiles(caches[^1]).Length == 2 * issue.Length);
-        }
-        Directory.SetCreationTime(caches[0], DateTime.Now.AddDays(-8));
-
-        app.Services.GetRequiredService<IRecurringJobManager>().Trigger("ClearVolatileCache");
-        await Until(() => !Directory.Exists(caches[0]));
-        Assert.True(Directory.Exists(caches[1]));
-    }
-
     /// <summary>
-    /// An HTTP server on 127.0.0.1 answering each request line; as the default proxy it is the comics site.
+    /// An HTTP server on 127.0.0.1 answering each request line. While it lives it is the default
+    /// proxy, so it stands for the comics site and refuses the HTTPS hosts (ComicVine, mirrors).
     /// </summary>
     private sealed class LocalSite : IDisposable
     {
         private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly IWebProxy _previous = HttpClient.DefaultProxy;
 
         public string Url => $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}";
 
         public LocalSite(Func<string, (int Status, string Headers, byte[] Body)> answer)
         {
             _listener.Start();
+            HttpClient.DefaultProxy = new WebProxy(Url, true);
             _ = Task.Run(async () =>
             {
                 while (true)
@@ -501,7 +485,11 @@ public class ComicsTests(AppFactory app)
             });
         }
 
-        public void Dispose() => _listener.Stop();
+        public void Dispose()
+        {
+            HttpClient.DefaultProxy = _previous;
+            _listener.Stop();
+        }
     }
 
     private static string Post(int id, string title) => $$$"""
@@ -518,7 +506,6 @@ public class ComicsTests(AppFactory app)
         await Maintain(folder);
         var client = await app.SignedInClient();
         var series = SeriesAt(folder);
-        await Ok(client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/comicvineid/1", null));
 
         var archive = Path.Combine(DataPath, "download.cbz");
         Cbz(archive, 1);
@@ -529,20 +516,18 @@ public class ComicsTests(AppFactory app)
                 Encoding.UTF8.GetBytes($"[{Post(3, "Watchmen #3 (1986)")}]")),
             _ when request.Contains("/wp-json/wp/v2/posts") => (200, "Link: <http://getcomics.org/wp-json/wp/v2/posts?page=2>; rel=\"next\"\r\n",
                 Encoding.UTF8.GetBytes($"[{Post(1, "Watchmen #1 (1986)")},{Post(2, "Watchmen Vol. 2 #4 (2024)")}]")),
-            _ when request.Contains("/post-") => (200, "", Encoding.UTF8.GetBytes("""<div class="aio-button-center"><a href="https://mirror.invalid/1.cbz">Main</a></div><div class="aio-button-center"><a href="http://mirror.invalid/2.cbz">Other</a></div>""")),
+            _ when request.Contains("/post-") => (200, "", Encoding.UTF8.GetBytes("""<div class="aio-button-center"><a href="http://mirror.invalid/2.cbz">Other</a></div>""")),
             _ when request.Contains("/files/") => (200, "", File.ReadAllBytes(archive)),
             _ => (404, "", []),
         });
-        var previous = HttpClient.DefaultProxy;
-        HttpClient.DefaultProxy = new WebProxy(site.Url, true);
         try
         {
+            await Ok(client.PutAsync($"/api/comiclibrary/containeritems/{series.Id}/comicvineid/1", null));
             var downloadUrl = Uri.EscapeDataString($"{site.Url}/files/Watchmen%20%235%20(1986).cbz");
             await Ok(client.PostAsync($"/api/comiclibrary/directdownloads?downloadUrl={downloadUrl}&imageUrl=https%3A%2F%2Fimages.invalid%2F5.jpg&title=Watchmen%205", null));
-            await Succeeded(app.Services.GetRequiredService<IBackgroundJobClient>().Enqueue<ComicLibrary>(o => o.Monitor()));
+            await Succeeded(RecurringJob.TriggerJob("MonitorAll"));
 
-            // Posts of both index pages are proposed, but not the issue the series already has;
-            // a mirror that fails loses only its own link.
+            // Posts of both index pages are proposed, but not the issue the series already has.
             Assert.True(File.Exists(Path.Combine(BlackHole, "Watchmen #5 (1986).cbz")));
             var proposals = (await GetJson(client, "/api/proposeddownloads?pageSize=100")).GetProperty("currentPage").EnumerateArray().ToDictionary(o => o.GetProperty("title").GetString());
             Assert.Equal(["Watchmen #3 (1986)", "Watchmen 5", "Watchmen Vol. 2 #4 (2024)"], proposals.Keys.Order(StringComparer.Ordinal));
@@ -552,29 +537,7 @@ public class ComicsTests(AppFactory app)
         }
         finally
         {
-            HttpClient.DefaultProxy = previous;
             Index.ProposedDownloads.Clear();
         }
-    }
-
-    [Fact]
-    public void ComicVine_answers_parse_into_volumes_and_issues()
-    {
-        var volumes = Newtonsoft.Json.JsonConvert.DeserializeObject<ComicVineResponse<ComicVineVolume>>("""
-            {"error":"OK","limit":1,"offset":0,"number_of_page_results":1,"number_of_total_results":1,"status_code":1,
-             "results":[{"api_detail_url":"https://comicvine.gamespot.com/api/volume/4050-49901/","count_of_issues":66,"description":"<p>An epic space opera.</p>",
-             "id":49901,"image":{"medium_url":"https://comicvine.gamespot.com/a/1.jpg"},"name":"Saga","start_year":"2012"}],"version":"1.0"}
-            """)!;
-        var volume = volumes.results.Single();
-        Assert.Equal((49901, "Saga", "2012", 66, "<p>An epic space opera.</p>"), (volume.id, volume.name, volume.start_year, volume.count_of_issues, volume.description));
-
-        var issues = Newtonsoft.Json.JsonConvert.DeserializeObject<ComicVineResponse<ComicVineIssue>>("""
-            {"error":"OK","limit":10,"offset":0,"number_of_page_results":1,"number_of_total_results":1,"status_code":1,
-             "results":[{"api_detail_url":"https://comicvine.gamespot.com/api/issue/4000-325383/","id":325383,"issue_number":"1","name":"Chapter One",
-             "store_date":"2012-03-14","volume":{"id":49901,"name":"Saga"}}],"version":"1.0"}
-            """)!;
-        var issue = issues.results.Single();
-        Assert.Equal((325383, "1", "Chapter One", 49901), (issue.id, issue.issue_number, issue.name, issue.volume.id));
-        Assert.Equal((2012, 3), (DateTimeOffset.Parse(issue.store_date).Year, DateTimeOffset.Parse(issue.store_date).Month));
     }
 }

@@ -125,6 +125,7 @@ public class CoreTests(AppFactory app)
         (await client.PutAsync("/api/config", Json(body))).EnsureSuccessStatusCode();
         Assert.Contains("tmdb-test-key", File.ReadAllText(Program.ConfigFilePhysicalFileName));
         Assert.Contains("tmdb-test-key", (await GetJson(client, "/api/config")).ToString());
+        (await client.PutAsync("/api/config", Json(config.ToString()))).EnsureSuccessStatusCode();
     }
 
     [Fact]

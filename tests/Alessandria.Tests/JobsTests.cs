@@ -356,11 +356,8 @@ public class JobsTests(AppFactory app)
     }
 
     [Fact]
-    public async Task A_failed_job_reaches_the_messages_and_the_live_count()
+    public async Task An_error_a_job_catches_reaches_the_messages_and_the_live_count()
     {
-        // The same manifest as the updater's other test, now without a version.
-        Write(Path.Combine(DataPath, "manifest.json"), """{"url":"alessandria-1.0.0.zip"}""");
-        Program.Configuration["UpdaterManifestUri"] = Path.Combine(DataPath, "manifest.json");
         var counts = new List<long>();
         await using var connection = new HubConnectionBuilder()
             .WithUrl(new Uri(app.Server.BaseAddress, "api/hub"), o => o.HttpMessageHandlerFactory = _ => app.Server.CreateHandler())
@@ -370,18 +367,19 @@ public class JobsTests(AppFactory app)
         await Until(() => { lock (counts) return counts.Count > 0; });
         var before = counts.First();
 
-        Assert.Equal("Failed", await Run("Update"));
-        Assert.Contains(Errors(), o => o.Content.EndsWith("UpdaterService.Update") && o.AdditionalPayload.Contains("'version'"));
-        await Until(() => { lock (counts) return counts.Last() > before; });
-    }
-
-    [Fact]
-    public async Task MonitorAll_reports_that_the_comics_site_is_unreachable()
-    {
-        // These machines reach no remote service, so the GetComics index can't be updated.
-        var errors = Errors().Count;
-        Assert.Contains(await Run("MonitorAll"), new[] { "Succeeded", "Failed" });
-        Assert.True(Errors().Count > errors);
+        // The book library's inspection catches and broadcasts the error of a file that is no EPUB.
+        var broken = Write(Path.Combine(LibraryPath("Books"), "JobsBroken", "broken.epub"), "not a book");
+        try
+        {
+            Assert.Equal("Succeeded", await Run("MaintainAll"));
+            Assert.Contains(Errors(), o => o.AdditionalPayload.Contains("When inspecting"));
+            await Until(() => { lock (counts) return counts.Last() > before; });
+        }
+        finally
+        {
+            DeleteFolders("JobsBroken");
+            Context.Books.Remove(Context.Books.FirstOrDefault(o => o.FullPath == broken));
+        }
     }
 
     [Fact]

@@ -91,7 +91,7 @@ namespace Alessandria.Controllers.Libraries
         }
 
         [HttpGet]
-        [Route(StandardRoutes.Search)]
+        [Route("search")]
         public IEnumerable<SearchResult> Search(string query, int resultLimitPerType = 10)
         {
             // Blackhole books are left out, as in Recent and the default list.
@@ -123,8 +123,8 @@ namespace Alessandria.Controllers.Libraries
         [Route("{itemId}/toDevice/{deviceId}")]
         public void AddToDevice(string itemId, string deviceId)
         {
-            var book = FindBook(itemId);
-            var device = _profileService.CurrentProfile.Devices.FindById(deviceId) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Device not found");
+            var book = _context.Books.FindById(itemId);
+            var device = _profileService.CurrentProfile.Devices.FindById(deviceId);
             _log.Info("Adding " + book.Title + " to sync with " + device.Name);
 
             if (book.ToDevices.Contains(deviceId))
@@ -141,8 +141,8 @@ namespace Alessandria.Controllers.Libraries
         [Route("{itemId}/toDevice/{deviceId}")]
         public void RemoveFromDevice(string itemId, string deviceId)
         {
-            var book = FindBook(itemId);
-            var device = _profileService.CurrentProfile.Devices.FindById(deviceId) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Device not found");
+            var book = _context.Books.FindById(itemId);
+            var device = _profileService.CurrentProfile.Devices.FindById(deviceId);
             _log.Info("Removing " + book.Title + " from sync with " + device.Name);
 
             if (!book.ToDevices.Contains(deviceId))
@@ -260,14 +260,14 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}")]
         public Book ContentItemDetails(string contentItemId)
         {
-            return FindBook(contentItemId).ForProfile(_profileService.CurrentProfile);
+            return _context.Books.FindById(contentItemId).ForProfile(_profileService.CurrentProfile);
         }
 
         [HttpDelete]
         [Route("contentitems/{contentItemId}")]
         public void ContentItemRemove(string contentItemId)
         {
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             _log.Info("Deleting " + book.Title);
 
             if (book.FullPath.Length > 10 && FileHelpers.FileExists(book.FullPath, true))
@@ -296,7 +296,7 @@ namespace Alessandria.Controllers.Libraries
         {
             _log.Info("Marking contentItemId " + contentItemId + " as " + (completed ? "read" : "unread"));
 
-            var contentItem = FindBook(contentItemId);
+            var contentItem = _context.Books.FindById(contentItemId);
 
             var profileRelation = contentItem.ProfileRelations.FirstOrDefault(o => o.ProfileId == _profileService.CurrentProfile.Id);
 
@@ -316,26 +316,26 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}/forcemetadatainspection")]
         public async Task ContentItemForceMetadataInspection(string contentItemId)
         {
-            await _bookLibrary.Inspect(FindBook(contentItemId).Id, true, false);
+            await _bookLibrary.Inspect(contentItemId, true, false);
         }
 
         [HttpPut]
         [Route("contentitems/{contentItemId}/properties/{fieldName}")]
         public void ContentItemUpdateProperty(string contentItemId, string fieldName, [FromBody] JsonElement newValue)
         {
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             book.UpdatePropertyValue(fieldName, newValue);
             _bookLibrary.UpdateOpf(book);
             _context.Save();
         }
 
         [HttpPut]
-        [Route(StandardRoutes.ContentItemMoveToBasePath)]
+        [Route("contentitems/{contentItemId}/basepath/{newBasePath}")]
         public void ContentItemMoveToBasePath(string contentItemId, [FromBody] string newBasePath)
         {
             if (!_bookLibrary.LibraryFolderPaths.Contains(newBasePath)) throw new Exception($"'{newBasePath}' is not a valid destination.");
 
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             // The path below the base path is kept, so any author or series folders move along.
             var newFullPath = Path.Combine(newBasePath, book.RelativePath);
             if (System.IO.File.Exists(newFullPath)) throw new Exception("Destination file already exists.");
@@ -353,7 +353,7 @@ namespace Alessandria.Controllers.Libraries
 
         [Produces("text/plain")]
         [HttpGet]
-        [Route(StandardRoutes.ContentItemGetShareLink)]
+        [Route("contentitems/{contentItemId}/sharelink")]
         public string ContentItemGetShareLink(string contentItemId, DateTimeOffset? notAfter)
         {
             // A book is always shared as the file itself, so the link is raw.
@@ -368,7 +368,7 @@ namespace Alessandria.Controllers.Libraries
         public BookPage ContentItemPage(string contentItemId, int pageNumber)
         {
             var model = new BookPage();
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             // The page is looked up first, so a page the book lacks leaves the progress as it was.
             var epubBook = EpubReader.Read(book.FullPath);
             var chapter = epubBook.TableOfContents.Skip(pageNumber - 1).First();
@@ -478,7 +478,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemUpdateFirstVisibleParagraph(string contentItemId, int pageNumber, int firstVisibleParagraph)
         {
             _log.Info("Updating FirstVisibleParagraph for contentItemId " + contentItemId + " to " + firstVisibleParagraph.ToString());
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
 
             var bookmark = book.Bookmarks.FirstOrDefault(o =>
                 o.ProfileId == _profileService.CurrentProfile.Id && o.Page == pageNumber &&
@@ -503,7 +503,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemEnsureBookmark(string contentItemId, [FromBody]BookBookmark bookmark)
         {
             _log.Info("Ensuring bookmark for contentItemId " + contentItemId);
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
 
             if (!string.IsNullOrEmpty(bookmark.Id) && bookmark.ProfileId == _profileService.CurrentProfile.Id)
             {
@@ -524,7 +524,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemRemoveBookmark(string contentItemId, string bookmarkId)
         {
             _log.Info("Removing bookmark for contentItemId " + contentItemId + ",  bookmarkID " + bookmarkId);
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
 
             book.Bookmarks.RemoveById(bookmarkId);
 
@@ -536,7 +536,7 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}/openlibraryid")]
         public async Task ContentItemSetOpenLibraryId(string contentItemId, string openLibraryId)
         {
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             book.OpenLibraryId = openLibraryId;
             await nb.GetData(book);
             // The values found are written into the file first, or the inspection below would read
@@ -551,7 +551,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContentItemMoveToLibrary(string contentItemId)
         {
             _log.Info("Moving contentItemId " + contentItemId + " from blackhole to library");
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             if (!book.InBlackhole)
             {
                 throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.BadRequest, "'" + book.Title + "' is not in the blackhole.");
@@ -571,14 +571,9 @@ namespace Alessandria.Controllers.Libraries
         [ProducesResponseType(typeof(PhysicalFileResult), 200)]
         public PhysicalFileResult ContentItemDownload(string contentItemId)
         {
-            var book = FindBook(contentItemId);
+            var book = _context.Books.FindById(contentItemId);
             new FileExtensionContentTypeProvider().TryGetContentType(Path.GetFileName(book.FullPath), out var ct);
             return new PhysicalFileResult(book.FullPath, ct ?? "application/octet-stream");
-        }
-
-        private Book FindBook(string id)
-        {
-            return _context.Books.FindById(id) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Book not found");
         }
     }
 }

@@ -81,8 +81,7 @@ public class MusicLibraryController : BaseController
         }
         if (parameters.PlayListID != null)
         {
-            var playList = _profileService.CurrentProfile.PlayLists.FirstOrDefault(o => o.Id == parameters.PlayListID)
-                ?? throw new HttpException(HttpStatusCode.NotFound, "Playlist not found");
+            var playList = _profileService.CurrentProfile.PlayLists.FirstOrDefault(o => o.Id == parameters.PlayListID);
             queryElements = queryElements.Where(o => playList.TracksIds.Contains(o.Id));
         }
         //Rating filters do not apply to playlists and albums

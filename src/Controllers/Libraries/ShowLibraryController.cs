@@ -324,11 +324,9 @@ namespace Alessandria.Controllers.Libraries
             Show show = _context.Shows.FindById(containerItemId);
             _log.Info("Deleting " + show.Title);
 
-            // Same guard as the other libraries: a real show folder holding videos, with at most
-            // two subfolders.
+            // A real show folder holding videos; its subfolders are its seasons, however many.
             if (show.FullPath.Length > 4 &&
                 FileHelpers.DirectoryExists(show.FullPath, true) &&
-                Directory.GetDirectories(show.FullPath).Length <= 2 &&
                 Directory.GetFiles(show.FullPath, "*.*", SearchOption.AllDirectories).Any(a => a.IsVideo()))
             {
                 var cacheFolder = Path.Combine(_showLibrary.CacheRootFolderPath, show.Id.ToString());
@@ -345,8 +343,8 @@ namespace Alessandria.Controllers.Libraries
             }
             else
             {
-                _log.Warn("Error deleting " + show.Title + ": couldn't find the folder or the folder contains other folders, too risky to proceed");
-                throw new System.Exception("Couldn't find the folder or the folder contains other folders, too risky to proceed.");
+                _log.Warn("Error deleting " + show.Title + ": couldn't find the folder or it holds no videos, too risky to proceed");
+                throw new System.Exception("Couldn't find the folder or it holds no videos, too risky to proceed.");
             }
         }
 

@@ -670,7 +670,7 @@ namespace Alessandria.Services.Libraries {
         protected static readonly List<string> _imageExtensions = new() { ".jpg", ".jpeg", ".png", ".jp2" };
         protected static readonly List<string> _ecomicsExtensions = new() { ".cbz", ".cbr", ".cb7", ".pdf" };
         protected static readonly List<string> _audioExtensions = new() { ".mp3", ".flac", ".wav", ".wma", ".ogg" };
-        protected static readonly List<string> _audioContainers = new() { "mp3", "flac", "wav", "wma", "ogg" };
+        protected static readonly List<string> _audioContainers = new() { "mp3", "flac", "wav", "asf", "ogg" };
         protected static readonly List<string> _bookExtensions = new() {
             ".epub"
         };

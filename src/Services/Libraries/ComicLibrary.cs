@@ -39,8 +39,8 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
         new("^(?<seriesname>[^(]*)\\((?<year>\\d{4})\\)$", RegexOptions.Compiled | RegexOptions.IgnoreCase),
         ];
     private static readonly List<Regex> _fileNameParseRegexs = [
-        new("^(?<seriesname>.*)[vV](?<volume>\\d+)\\s+#(?<issue>\\d+)[^\\s\\d]*\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example Volume v3 #118 June 2017-07
-		new("^(?<seriesname>.*)[^#]#(?<issue>\\d+)[^\\s\\d]*\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example #118 March 2017-05
+        new("^(?<seriesname>.*)[vV](?<volume>\\d+)\\s+#(?<issue>\\d+)[^\\d]*\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example Volume v3 #118 June 2017-07
+		new("^(?<seriesname>.*)[^#]#(?<issue>\\d+)[^\\d]*\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example #118 March 2017-05
         new("^(?<seriesname>.*)[^#]#(?<issue>\\d+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // example #118
 		new("^(?<seriesname>.*)[^\\d]+(?<issue>\\d+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // Example: Cimmerian v1 002
 		new("^(?<seriesname>.*)[^\\d]+(?<issue>\\d+)\\s+(?<year>\\d{4})-(?<month>\\d{2})$", RegexOptions.Compiled | RegexOptions.IgnoreCase), // Example: Cimmerian v1 002 2017-02
@@ -789,16 +789,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
 
         _log.Info($"Updating GetComics indexer cache");
 
-        // An unreachable site must not stop the direct downloads that follow.
-        try
-        {
-            await _getComicsService.UpdateIndex();
-        }
-        catch (Exception e)
-        {
-            _log.Error(e, "When updating GetComics indexer cache");
-            _messageService.Broadcast(e, "When updating GetComics indexer cache");
-        }
+        await _getComicsService.UpdateIndex();
         #endregion
 
         #region Match possible downloads for series

@@ -60,8 +60,8 @@ namespace Alessandria.Services.Libraries
 		public void MaintainAll(PerformContext performContext)
 		{
 			// Each task starts as soon as it is created, so maintenance is already running before
-			// the start banner is logged. Passing forceDeepScan as false keeps the quick scan; publishing has its own
-			// job.
+			// the start banner is logged. Passing forceDeepScan as false keeps the quick scan;
+			// publishing has its own job.
 			var tasks = new List<Task>() { Task.Run(() => _bookLibrary.Maintain(performContext, forceDeepScan: false)), Task.Run(() => _comicLibrary.Maintain(performContext, forceDeepScan: false)),
 										   Task.Run(() => _movieLibrary.Maintain(performContext, forceDeepScan: false)), Task.Run(() => _musicLibrary.Maintain(performContext, forceDeepScan: false)),
 										   Task.Run(() => _showLibrary.Maintain(performContext, forceDeepScan: false)) };

@@ -69,7 +69,8 @@ namespace Alessandria.Models.Context.BaseItems
     /// the cache folder on every platform.
     /// </summary>
     [ResponseIgnore]
-    public string PreviewImageRelativePath { get; set => field = value?.TrimStart('/', '\\'); }
+    public string PreviewImageRelativePath { get => _previewImageRelativePath; set => _previewImageRelativePath = value?.TrimStart('/', '\\'); }
+    private string _previewImageRelativePath;
     [PersistIgnore]
     public long Rating { get; protected set; }
     [PersistIgnore]
