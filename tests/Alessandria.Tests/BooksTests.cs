@@ -385,34 +385,4 @@ public class BooksTests(AppFactory app)
             OpenLibraryService.BaseUrl = baseUrl;
         }
     }
-
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void The_writer_keeps_identifier_language_and_cover_and_the_reader_reads_back_what_it_wrote(bool epub3)
-    {
-        var path = Path.Combine(DataPath, $"writer-{epub3}.epub");
-        File.WriteAllBytes(path, Epub(epub3, Meta("Old", "Old Author", 1999) + "<dc:description>Gone</dc:description><dc:identifier>urn:isbn:9780000000002</dc:identifier>", "<p>1</p>"));
-        var writer = new EpubWriter(EpubReader.Read(path));
-        writer.ClearMetadata();
-        writer.SetTitle("New");
-        writer.AddAuthor("First");
-        writer.AddAuthor("Second");
-        writer.SetPublished("2001");
-        writer.SetSeriesName("Saga");
-        writer.SetSeriesOrder(2.5m);
-        writer.SetIsbn13("9781111111111");
-        writer.Write(path);
-
-        var book = EpubReader.Read(path);
-        var metadata = book.Format.Opf.Metadata;
-        Assert.Equal(("New", "First", 2001, "Saga", 2.5m, "9781111111111", null), (metadata.Title, metadata.FirstAuthor, metadata.Year, metadata.SeriesName, metadata.SeriesOrder, metadata.ISBN, metadata.Description));
-        Assert.Equal(Convert.FromBase64String(Png), book.CoverImage);
-        using var zip = ZipFile.OpenRead(path);
-        Assert.Equal("mimetype", zip.Entries[0].FullName);
-        var opf = new StreamReader(zip.GetEntry("OEBPS/content.opf")!.Open()).ReadToEnd();
-        Assert.Contains("""<dc:identifier id="uid">urn:uuid:""", opf);
-        Assert.Contains("<dc:language>en</dc:language>", opf);
-        Assert.Contains(epub3 ? "dcterms:modified" : """<meta name="cover" content="cover-image" />""", opf);
-    }
 }

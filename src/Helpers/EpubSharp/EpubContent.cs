@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Alessandria.Helpers.EpubSharp.Format;
 namespace Alessandria.Helpers.EpubSharp
 {
     /// <summary>
@@ -17,29 +16,14 @@ namespace Alessandria.Helpers.EpubSharp
             get;
             internal set;
         } = new List<EpubTextFile>();
-        public ICollection<EpubTextFile> Css
-        {
-            get;
-            internal set;
-        } = new List<EpubTextFile>();
         public ICollection<EpubByteFile> Images
         {
             get;
             internal set;
         } = new List<EpubByteFile>();
-        public ICollection<EpubByteFile> Fonts
-        {
-            get;
-            internal set;
-        } = new List<EpubByteFile>();
-        public ICollection<EpubFile> Other
-        {
-            get;
-            internal set;
-        } = new List<EpubFile>();
     }
     /// <summary>
-    /// Ocf and Opf stay null until assigned. HtmlInReadingOrder starts as an empty list.
+    /// Ocf and Opf stay null until assigned.
     /// </summary>
     public class EpubSpecialResources
     {
@@ -53,11 +37,6 @@ namespace Alessandria.Helpers.EpubSharp
             get;
             internal set;
         }
-        public List<EpubTextFile> HtmlInReadingOrder
-        {
-            get;
-            internal set;
-        } = new List<EpubTextFile>();
     }
     /// <summary>
     /// Represents the base class for all content files.
@@ -68,15 +47,6 @@ namespace Alessandria.Helpers.EpubSharp
         /// FileName with ContentDirectoryPath.
         /// </summary>
         public string FileName
-        {
-            get;
-            set;
-        }
-
-        /// <summary>
-        /// Identifies type of content.
-        /// </summary>
-        public EpubContentType ContentType
         {
             get;
             set;
@@ -114,7 +84,6 @@ namespace Alessandria.Helpers.EpubSharp
             return new EpubTextFile
             {
                 Content = Content,
-                ContentType = ContentType,
                 FileName = FileName,
                 MimeType = MimeType
             };

@@ -60,7 +60,7 @@ namespace Alessandria.Helpers.EpubSharp
                 var containerEntry = archive.TryGetEntryImproved(Constants.ContainerPath);
                 if (containerEntry != null)
                 {
-                    book.SpecialResources.Ocf = ReadTextFile(containerEntry, containerEntry.FullName, "application/xml", EpubContentType.Xml);
+                    book.SpecialResources.Ocf = ReadTextFile(containerEntry, containerEntry.FullName, "application/xml");
                 }
 
                 var opfEntry = FindOpfEntry(archive, containerEntry);
@@ -70,7 +70,6 @@ namespace Alessandria.Helpers.EpubSharp
                 {
                     FileName = opfEntry.FullName,
                     MimeType = Constants.OpfMediaType,
-                    ContentType = EpubContentType.Xml,
                     Content = opfBytes
                 };
                 try
@@ -99,11 +98,6 @@ namespace Alessandria.Helpers.EpubSharp
                 }
 
                 var spine = package.ElementByName("spine");
-                book.SpecialResources.HtmlInReadingOrder = spine.ElementsByName("itemref")
-                    .Select(o => byId.GetValueOrDefault(o.AttributeValue("idref") ?? string.Empty))
-                    .Where(o => o != null && o.File is EpubTextFile && book.Resources.Html.Contains((EpubTextFile)o.File))
-                    .Select(o => (EpubTextFile)o.File)
-                    .ToList();
 
                 book.Format.Opf.Metadata = ReadMetadata(book.OpfXml, metadata);
                 book.CoverImage = FindCover(items, byId, metadata)?.File.Content;
@@ -139,9 +133,7 @@ namespace Alessandria.Helpers.EpubSharp
                 }
             }
 
-            // No usable container.xml: take the only sensible candidate.
-            return archive.Entries.FirstOrDefault(o => o.FullName.EndsWith(".opf", StringComparison.OrdinalIgnoreCase))
-                ?? throw new EpubParseException("no OPF package document found.");
+            throw new EpubParseException("no OPF package document found.");
         }
 
         private static List<ManifestItem> ReadManifest(ZipArchive archive, XElement package, string opfDirectory, EpubResources resources)
@@ -165,23 +157,11 @@ namespace Alessandria.Helpers.EpubSharp
                 var mediaType = (element.AttributeValue("media-type") ?? string.Empty).Trim().ToLowerInvariant();
                 var fullPath = EpubPath.Normalize(entry.FullName);
                 var fileName = EpubPath.GetRelativePath(opfDirectory, fullPath);
-                var contentType = GetContentType(mediaType);
                 EpubFile file;
-                if (IsText(contentType))
+                if (mediaType == "application/xhtml+xml" || mediaType == "text/html")
                 {
-                    file = ReadTextFile(entry, fileName, mediaType, contentType);
-                    if (contentType == EpubContentType.Xhtml11 || contentType == EpubContentType.Oeb1Document)
-                    {
-                        resources.Html.Add((EpubTextFile)file);
-                    }
-                    else if (contentType == EpubContentType.Css || contentType == EpubContentType.Oeb1Css)
-                    {
-                        resources.Css.Add((EpubTextFile)file);
-                    }
-                    else
-                    {
-                        resources.Other.Add(file);
-                    }
+                    file = ReadTextFile(entry, fileName, mediaType);
+                    resources.Html.Add((EpubTextFile)file);
                 }
                 else
                 {
@@ -189,21 +169,12 @@ namespace Alessandria.Helpers.EpubSharp
                     {
                         FileName = fileName,
                         MimeType = mediaType,
-                        ContentType = contentType,
                         Content = ReadBytes(entry)
                     };
                     file = byteFile;
                     if (mediaType.StartsWith("image/"))
                     {
                         resources.Images.Add(byteFile);
-                    }
-                    else if (contentType == EpubContentType.FontTruetype || contentType == EpubContentType.FontOpentype || IsFont(mediaType))
-                    {
-                        resources.Fonts.Add(byteFile);
-                    }
-                    else
-                    {
-                        resources.Other.Add(byteFile);
                     }
                 }
 
@@ -218,71 +189,6 @@ namespace Alessandria.Helpers.EpubSharp
                 });
             }
             return items;
-        }
-
-        private static EpubContentType GetContentType(string mediaType)
-        {
-            switch (mediaType)
-            {
-                case "application/xhtml+xml":
-                case "text/html":
-                    return EpubContentType.Xhtml11;
-                case "application/x-dtbook+xml":
-                    return EpubContentType.Dtbook;
-                case Constants.NcxMediaType:
-                    return EpubContentType.DtbookNcx;
-                case "text/x-oeb1-document":
-                    return EpubContentType.Oeb1Document;
-                case "application/xml":
-                case "text/xml":
-                    return EpubContentType.Xml;
-                case "text/css":
-                    return EpubContentType.Css;
-                case "text/x-oeb1-css":
-                    return EpubContentType.Oeb1Css;
-                case "image/gif":
-                    return EpubContentType.ImageGif;
-                case "image/jpeg":
-                case "image/jpg":
-                    return EpubContentType.ImageJpeg;
-                case "image/png":
-                    return EpubContentType.ImagePng;
-                case "image/svg+xml":
-                    return EpubContentType.ImageSvg;
-                case "font/ttf":
-                case "application/x-font-truetype":
-                case "application/x-font-ttf":
-                    return EpubContentType.FontTruetype;
-                case "font/otf":
-                case "application/x-font-opentype":
-                case "application/font-sfnt":
-                case "application/vnd.ms-opentype":
-                    return EpubContentType.FontOpentype;
-                default:
-                    return EpubContentType.Other;
-            }
-        }
-
-        private static bool IsText(EpubContentType contentType)
-        {
-            switch (contentType)
-            {
-                case EpubContentType.Xhtml11:
-                case EpubContentType.Dtbook:
-                case EpubContentType.DtbookNcx:
-                case EpubContentType.Oeb1Document:
-                case EpubContentType.Xml:
-                case EpubContentType.Css:
-                case EpubContentType.Oeb1Css:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        private static bool IsFont(string mediaType)
-        {
-            return mediaType.StartsWith("font/") || mediaType.Contains("font-woff") || mediaType == "application/font-woff2";
         }
 
         private static OpfMetadata ReadMetadata(XDocument opf, XElement metadata)
@@ -310,7 +216,7 @@ namespace Alessandria.Helpers.EpubSharp
 
             var uniqueIdentifier = EpubOpf.GetUniqueIdentifier(opf, metadata);
             var isbns = EpubOpf.GetDc(metadata, "identifier")
-                .Where(o => EpubOpf.IsIsbn(metadata, o) && EpubOpf.CleanIsbn(o.Value) != null)
+                .Where(o => EpubOpf.IsIsbn(o) && EpubOpf.CleanIsbn(o.Value) != null)
                 .OrderBy(o => o == uniqueIdentifier ? 1 : 0)
                 .ToList();
             result.ISBN = EpubOpf.CleanIsbn(isbns.FirstOrDefault()?.Value);
@@ -376,7 +282,7 @@ namespace Alessandria.Helpers.EpubSharp
 
         /// <summary>
         /// EPUB 3 reads the nav document first, EPUB 2 the NCX first; the other one is the
-        /// fallback. When neither gives an entry, the spine becomes the contents table.
+        /// fallback. When neither gives an entry, the contents table is empty.
         /// </summary>
         private static List<EpubChapter> ReadTableOfContents(EpubBook book, List<ManifestItem> items, Dictionary<string, ManifestItem> byId, XElement spine, string opfDirectory)
         {
@@ -404,30 +310,14 @@ namespace Alessandria.Helpers.EpubSharp
             }
             foreach (var reader in readers)
             {
-                List<EpubChapter> chapters;
-                try
-                {
-                    chapters = reader();
-                }
-                catch (XmlException)
-                {
-                    // A broken navigation file only loses its contents table; the other one or the
-                    // spine still gives one.
-                    chapters = null;
-                }
+                var chapters = reader();
                 if (chapters != null && chapters.Count > 0)
                 {
                     return chapters;
                 }
             }
 
-            return book.SpecialResources.HtmlInReadingOrder
-                .Select(o => new EpubChapter
-                {
-                    Title = Path.GetFileNameWithoutExtension(o.FileName),
-                    FileName = o.FileName
-                })
-                .ToList();
+            return new List<EpubChapter>();
         }
 
         private static List<EpubChapter> ReadNav(ManifestItem nav, Dictionary<string, ManifestItem> byPath, string opfDirectory)
@@ -521,13 +411,12 @@ namespace Alessandria.Helpers.EpubSharp
             chapters.Add(chapter);
         }
 
-        private static EpubTextFile ReadTextFile(ZipArchiveEntry entry, string fileName, string mediaType, EpubContentType contentType)
+        private static EpubTextFile ReadTextFile(ZipArchiveEntry entry, string fileName, string mediaType)
         {
             return new EpubTextFile
             {
                 FileName = fileName,
                 MimeType = mediaType,
-                ContentType = contentType,
                 Content = ReadBytes(entry)
             };
         }

@@ -131,8 +131,7 @@ namespace Alessandria.Helpers.EpubSharp
         }
 
         /// <summary>
-        /// Writes meta calibre:series and, for EPUB 3, a belongs-to-collection of type series
-        /// (with the group-position of an existing calibre:series_index).
+        /// Writes meta calibre:series.
         /// </summary>
         public void SetSeriesName(string seriesName)
         {
@@ -145,43 +144,16 @@ namespace Alessandria.Helpers.EpubSharp
             RemoveWithRefinements(EpubOpf.GetMetas(metadata, Constants.CalibreSeries));
             RemoveWithRefinements(EpubOpf.GetSeriesCollections(metadata));
             AddMeta(NamedMeta(Constants.CalibreSeries, name));
-            if (epub3)
-            {
-                var id = NewId("series");
-                AddMeta(new XElement(packageNamespace + "meta", new XAttribute("property", "belongs-to-collection"), new XAttribute("id", id), name));
-                AddMeta(Refinement(id, "collection-type", "series", null));
-                var index = EpubOpf.GetMetaValue(EpubOpf.GetMetas(metadata, Constants.CalibreSeriesIndex).FirstOrDefault());
-                if (index != null)
-                {
-                    AddMeta(Refinement(id, "group-position", index, null));
-                }
-            }
         }
 
         /// <summary>
-        /// Writes meta calibre:series_index with the invariant culture and, for EPUB 3, the
-        /// group-position of the series collection when there is one.
+        /// Writes meta calibre:series_index with the invariant culture.
         /// </summary>
         public void SetSeriesOrder(decimal seriesOrder)
         {
             var value = seriesOrder.ToString(CultureInfo.InvariantCulture);
             RemoveWithRefinements(EpubOpf.GetMetas(metadata, Constants.CalibreSeriesIndex));
             AddMeta(NamedMeta(Constants.CalibreSeriesIndex, value));
-            if (epub3)
-            {
-                var collection = EpubOpf.GetSeriesCollections(metadata).FirstOrDefault();
-                if (collection != null)
-                {
-                    var id = collection.AttributeValue("id");
-                    if (string.IsNullOrEmpty(id))
-                    {
-                        id = NewId("series");
-                        collection.SetAttributeValue("id", id);
-                    }
-                    EpubOpf.GetRefinements(metadata, collection).Where(o => o.AttributeValue("property") == "group-position").ToList().ForEach(o => o.Remove());
-                    AddMeta(Refinement(id, "group-position", value, null));
-                }
-            }
         }
 
         /// <summary>
@@ -198,8 +170,8 @@ namespace Alessandria.Helpers.EpubSharp
             }
 
             var uniqueIdentifier = EpubOpf.GetUniqueIdentifier(opf, metadata);
-            RemoveWithRefinements(EpubOpf.GetDc(metadata, "identifier").Where(o => o != uniqueIdentifier && EpubOpf.IsIsbn(metadata, o)));
-            if (uniqueIdentifier != null && EpubOpf.IsIsbn(metadata, uniqueIdentifier) && EpubOpf.CleanIsbn(uniqueIdentifier.Value) == value)
+            RemoveWithRefinements(EpubOpf.GetDc(metadata, "identifier").Where(o => o != uniqueIdentifier && EpubOpf.IsIsbn(o)));
+            if (uniqueIdentifier != null && EpubOpf.IsIsbn(uniqueIdentifier) && EpubOpf.CleanIsbn(uniqueIdentifier.Value) == value)
             {
                 return;
             }
@@ -218,9 +190,8 @@ namespace Alessandria.Helpers.EpubSharp
         }
 
         /// <summary>
-        /// Saves the EPUB to filePath, which may be the file the book was read from: the archive
-        /// is built in a temporary file beside it, then moved over it. mimetype is the first
-        /// entry, stored uncompressed; the OPF is replaced; every other entry is copied.
+        /// Saves the EPUB to filePath, which may be the file the book was read from. mimetype is
+        /// the first entry, stored uncompressed; the OPF is replaced; every other entry is copied.
         /// </summary>
         public void Write(string filePath)
         {
@@ -229,81 +200,41 @@ namespace Alessandria.Helpers.EpubSharp
                 throw new ArgumentNullException("filePath");
             }
 
-            PreferDefaultNamespace();
             var opfBytes = EpubXml.Save(opf);
-            var fullPath = Path.GetFullPath(filePath);
-            var tempPath = Path.Combine(Path.GetDirectoryName(fullPath), "." + Path.GetFileName(fullPath) + "." + Guid.NewGuid().ToString("N") + ".tmp");
-            try
+            using (var source = new ZipArchive(new MemoryStream(book.ArchiveData, false), ZipArchiveMode.Read, false, Constants.DefaultEncoding))
+            using (var output = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite))
+            using (var target = new ZipArchive(output, ZipArchiveMode.Create, false, Constants.DefaultEncoding))
             {
-                using (var source = new ZipArchive(new MemoryStream(book.ArchiveData, false), ZipArchiveMode.Read, false, Constants.DefaultEncoding))
-                using (var output = new FileStream(tempPath, FileMode.CreateNew, FileAccess.ReadWrite))
-                using (var target = new ZipArchive(output, ZipArchiveMode.Create, false, Constants.DefaultEncoding))
-                {
-                    var mimetype = source.TryGetEntryImproved(Constants.MimetypePath);
-                    AddEntry(target, Constants.MimetypePath, Constants.DefaultEncoding.GetBytes(Constants.EpubMimetype), CompressionLevel.NoCompression, mimetype?.LastWriteTime);
+                var mimetype = source.TryGetEntryImproved(Constants.MimetypePath);
+                AddEntry(target, Constants.MimetypePath, Constants.DefaultEncoding.GetBytes(Constants.EpubMimetype), CompressionLevel.NoCompression, mimetype?.LastWriteTime);
 
-                    foreach (var entry in source.Entries)
+                foreach (var entry in source.Entries)
+                {
+                    if (entry == mimetype)
                     {
-                        if (entry == mimetype)
+                        continue;
+                    }
+                    if (entry.FullName == book.OpfPath)
+                    {
+                        AddEntry(target, entry.FullName, opfBytes, CompressionLevel.Optimal, entry.LastWriteTime);
+                    }
+                    else if (entry.FullName.EndsWith("/") && entry.Length == 0)
+                    {
+                        target.CreateEntry(entry.FullName).LastWriteTime = entry.LastWriteTime;
+                    }
+                    else
+                    {
+                        using (var input = entry.Open())
                         {
-                            continue;
-                        }
-                        if (entry.FullName == book.OpfPath)
-                        {
-                            AddEntry(target, entry.FullName, opfBytes, CompressionLevel.Optimal, entry.LastWriteTime);
-                        }
-                        else if (entry.FullName.EndsWith("/") && entry.Length == 0)
-                        {
-                            target.CreateEntry(entry.FullName).LastWriteTime = entry.LastWriteTime;
-                        }
-                        else
-                        {
-                            using (var input = entry.Open())
+                            var copy = target.CreateEntry(entry.FullName, CompressionLevel.Optimal);
+                            copy.LastWriteTime = entry.LastWriteTime;
+                            using (var stream = copy.Open())
                             {
-                                var copy = target.CreateEntry(entry.FullName, CompressionLevel.Optimal);
-                                copy.LastWriteTime = entry.LastWriteTime;
-                                using (var stream = copy.Open())
-                                {
-                                    input.CopyTo(stream);
-                                }
+                                input.CopyTo(stream);
                             }
                         }
                     }
                 }
-
-                File.Move(tempPath, fullPath, true);
-            }
-            catch (InvalidDataException ex)
-            {
-                DeleteQuietly(tempPath);
-                throw new EpubWriteException(ex.Message);
-            }
-            catch
-            {
-                DeleteQuietly(tempPath);
-                throw;
-            }
-        }
-
-        /// <summary>
-        /// LINQ to XML writes an element with the prefix declared last in scope. OPF files
-        /// commonly declare xmlns:opf on metadata for opf:role and the like, which would turn
-        /// metadata and meta into opf:metadata and opf:meta. Declaring the default namespace again
-        /// after the prefix keeps the elements unprefixed; attributes still use the prefix.
-        /// </summary>
-        private void PreferDefaultNamespace()
-        {
-            foreach (var element in opf.Descendants().Where(o => o.Name.Namespace == packageNamespace && packageNamespace != XNamespace.None).ToList())
-            {
-                var declaresPrefix = element.Attributes().Any(o => o.IsNamespaceDeclaration && o.Name.Namespace == XNamespace.Xmlns && o.Value == element.Name.NamespaceName);
-                if (!declaresPrefix)
-                {
-                    continue;
-                }
-                var attributes = element.Attributes().Where(o => o.Name != "xmlns").ToList();
-                element.RemoveAttributes();
-                element.Add(attributes);
-                element.Add(new XAttribute("xmlns", element.Name.NamespaceName));
             }
         }
 
@@ -320,23 +251,6 @@ namespace Alessandria.Helpers.EpubSharp
             }
         }
 
-        private static void DeleteQuietly(string path)
-        {
-            try
-            {
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                }
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
-            }
-        }
-
         private void RemoveWithRefinements(IEnumerable<XElement> elements)
         {
             foreach (var element in elements.ToList())
@@ -347,30 +261,28 @@ namespace Alessandria.Helpers.EpubSharp
         }
 
         /// <summary>
-        /// Dublin Core elements go after the last existing one (inside dc-metadata for OPF 1
-        /// style files), or first.
+        /// Dublin Core elements go after the last existing one, or first.
         /// </summary>
         private void AddDc(XElement element)
         {
             EnsurePrefix("dc", Dc);
-            var container = metadata.ElementByName("dc-metadata") ?? metadata;
-            var last = container.Elements().LastOrDefault(o => o.Name.Namespace == Dc || o.Name.NamespaceName == Constants.LegacyDcNamespace);
+            var last = metadata.Elements().LastOrDefault(o => o.Name.Namespace == Dc);
             if (last != null)
             {
                 last.AddAfterSelf(element);
             }
             else
             {
-                container.AddFirst(element);
+                metadata.AddFirst(element);
             }
         }
 
         /// <summary>
-        /// meta elements go last (inside x-metadata for OPF 1 style files).
+        /// meta elements go last.
         /// </summary>
         private void AddMeta(XElement element)
         {
-            (metadata.ElementByName("x-metadata") ?? metadata).Add(element);
+            metadata.Add(element);
         }
 
         private XElement NamedMeta(string name, string content)

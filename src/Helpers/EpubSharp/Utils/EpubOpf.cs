@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 namespace Alessandria.Helpers.EpubSharp.Utils
 {
@@ -11,8 +10,6 @@ namespace Alessandria.Helpers.EpubSharp.Utils
     /// </summary>
     internal static class EpubOpf
     {
-        private static readonly Regex BareIsbnRegex = new Regex(@"^97[89][0-9]{10}$", RegexOptions.Compiled);
-
         /// <summary>
         /// The metadata element of the package, or null.
         /// </summary>
@@ -22,7 +19,7 @@ namespace Alessandria.Helpers.EpubSharp.Utils
         }
 
         /// <summary>
-        /// Children of metadata, looking inside the OPF 1 style dc-metadata and x-metadata groups.
+        /// Children of metadata.
         /// </summary>
         public static IEnumerable<XElement> GetItems(XElement metadata)
         {
@@ -30,12 +27,7 @@ namespace Alessandria.Helpers.EpubSharp.Utils
             {
                 return Enumerable.Empty<XElement>();
             }
-            return metadata.Elements().SelectMany(o => IsGroup(o) ? o.Elements() : new[] { o });
-        }
-
-        public static bool IsGroup(XElement element)
-        {
-            return element.Name.LocalName == "dc-metadata" || element.Name.LocalName == "x-metadata";
+            return metadata.Elements();
         }
 
         public static IEnumerable<XElement> GetDc(XElement metadata, string localName)
@@ -101,10 +93,9 @@ namespace Alessandria.Helpers.EpubSharp.Utils
         }
 
         /// <summary>
-        /// An identifier is an ISBN by opf:scheme, by a "urn:isbn:" value, by an EPUB 3
-        /// identifier-type refinement (ONIX codes 02 and 15), or by a bare 978/979 EAN.
+        /// An identifier is an ISBN by opf:scheme or by a "urn:isbn:" value.
         /// </summary>
-        public static bool IsIsbn(XElement metadata, XElement identifier)
+        public static bool IsIsbn(XElement identifier)
         {
             var scheme = identifier.AttributeValue("scheme");
             if (string.Equals(scheme?.Trim(), "ISBN", StringComparison.OrdinalIgnoreCase))
@@ -116,12 +107,7 @@ namespace Alessandria.Helpers.EpubSharp.Utils
             {
                 return true;
             }
-            var type = GetRefinementValue(metadata, identifier, "identifier-type");
-            if (type != null && (type == "02" || type == "15" || type.Equals("ISBN", StringComparison.OrdinalIgnoreCase)))
-            {
-                return true;
-            }
-            return string.IsNullOrEmpty(scheme) && BareIsbnRegex.IsMatch(value.Replace("-", string.Empty).Replace(" ", string.Empty));
+            return false;
         }
 
         public static string CleanIsbn(string value)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -14,48 +13,12 @@ namespace Alessandria.Helpers.EpubSharp.Utils
     /// </summary>
     internal static class EpubXml
     {
-        private static readonly Regex NamedEntityRegex = new Regex(@"&([A-Za-z][A-Za-z0-9]*);", RegexOptions.Compiled);
         private static readonly Regex WhitespaceRegex = new Regex(@"\s+", RegexOptions.Compiled);
 
         /// <summary>
-        /// DTDs are ignored and never fetched. When the document uses HTML named entities
-        /// (&amp;nbsp; and the like, common in XHTML), they are turned into character references
-        /// and the parse is retried.
+        /// DTDs are ignored and never fetched.
         /// </summary>
         public static XDocument Load(byte[] data, bool ignoreWhitespace)
-        {
-            try
-            {
-                return Load(new MemoryStream(data, false), ignoreWhitespace);
-            }
-            catch (XmlException)
-            {
-                var text = DecodeText(data);
-                var fixedText = NamedEntityRegex.Replace(text, match =>
-                {
-                    switch (match.Groups[1].Value)
-                    {
-                        case "amp":
-                        case "lt":
-                        case "gt":
-                        case "quot":
-                        case "apos":
-                            return match.Value;
-                    }
-                    var decoded = WebUtility.HtmlDecode(match.Value);
-                    return decoded == match.Value
-                        ? "&amp;" + match.Groups[1].Value + ";"
-                        : string.Concat(decoded.EnumerateRunes().Select(o => $"&#{o.Value};"));
-                });
-                if (fixedText == text)
-                {
-                    throw;
-                }
-                return Load(new MemoryStream(new UTF8Encoding(false).GetBytes(RemoveEncodingDeclaration(fixedText)), false), ignoreWhitespace);
-            }
-        }
-
-        private static XDocument Load(Stream stream, bool ignoreWhitespace)
         {
             var settings = new XmlReaderSettings
             {
@@ -64,25 +27,11 @@ namespace Alessandria.Helpers.EpubSharp.Utils
                 IgnoreWhitespace = ignoreWhitespace,
                 IgnoreComments = false
             };
-            using (stream)
+            using (var stream = new MemoryStream(data, false))
             using (var reader = XmlReader.Create(stream, settings))
             {
                 return XDocument.Load(reader);
             }
-        }
-
-        private static string DecodeText(byte[] data)
-        {
-            using (var reader = new StreamReader(new MemoryStream(data, false), Constants.DefaultEncoding, true))
-            {
-                return reader.ReadToEnd();
-            }
-        }
-
-        private static string RemoveEncodingDeclaration(string text)
-        {
-            // The text is re-encoded as UTF-8, so a declared UTF-16 encoding would no longer be true.
-            return Regex.Replace(text, @"^(\uFEFF?<\?xml[^>]*?)\s+encoding\s*=\s*(""[^""]*""|'[^']*')", "$1");
         }
 
         public static byte[] Save(XDocument document)
@@ -143,8 +92,7 @@ namespace Alessandria.Helpers.EpubSharp.Utils
 
         public static bool IsDc(this XElement element, string localName)
         {
-            var ns = element.Name.NamespaceName;
-            return element.Name.LocalName == localName && (ns == Constants.DcNamespace || ns == Constants.LegacyDcNamespace);
+            return element.Name.LocalName == localName && element.Name.NamespaceName == Constants.DcNamespace;
         }
 
         /// <summary>
