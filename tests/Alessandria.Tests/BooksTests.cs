@@ -108,7 +108,7 @@ public class BooksTests(AppFactory app)
     public async Task Maintenance_imports_inspects_renames_and_drops_missing_books()
     {
         Write(Path.Combine(Library, "Austen"), "p.epub", Epub(false, """<dc:title>Pride &amp; Prejudice</dc:title><dc:creator opf:role="aut">Jane Austen</dc:creator><dc:date opf:event="publication">1813-01-28</dc:date><dc:identifier opf:scheme="ISBN">9780141439518</dc:identifier>""", "<p>1</p>", "<p>2</p>", "<p>3</p>"));
-        Write(Library, "j.epub", Epub(true, """<dc:title>Journey</dc:title><dc:creator>Jules Verne</dc:creator><dc:date>1864</dc:date><meta property="belongs-to-collection" id="s">Voyages</meta><meta refines="#s" property="collection-type">series</meta><meta refines="#s" property="group-position">2.5</meta>""", "<p>1</p>", "<p>2</p>"));
+        Write(Library, "j.epub", Epub(true, """<dc:title>Journey</dc:title><dc:creator>Jules Verne</dc:creator><dc:date>1864</dc:date><meta name="calibre:series" content="Voyages"/><meta name="calibre:series_index" content="2.5"/>""", "<p>1</p>", "<p>2</p>"));
         Write(BlackHole, "d.epub", Epub(true, Meta("Dropped", "Anon", 1999), "<p>1</p>"));
         var (pride, journey, dropped) = await Maintain("Pride & Prejudice", "Journey", "Dropped") switch { var b => (b[0], b[1], b[2]) };
 

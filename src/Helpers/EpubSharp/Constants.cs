@@ -19,7 +19,6 @@ namespace Alessandria.Helpers.EpubSharp
 
         internal const string OpfNamespace = "http://www.idpf.org/2007/opf";
         internal const string DcNamespace = "http://purl.org/dc/elements/1.1/";
-        internal const string OpsNamespace = "http://www.idpf.org/2007/ops";
 
         internal const string CalibreSeries = "calibre:series";
         internal const string CalibreSeriesIndex = "calibre:series_index";

@@ -76,18 +76,6 @@ namespace Alessandria.Helpers.EpubSharp
     /// </summary>
     public class EpubByteFile : EpubFile
     {
-        /// <summary>
-        /// Assigns the same references, so the new text file shares this file's Content array.
-        /// </summary>
-        internal EpubTextFile ToTextFile()
-        {
-            return new EpubTextFile
-            {
-                Content = Content,
-                FileName = FileName,
-                MimeType = MimeType
-            };
-        }
     }
     /// <summary>
     /// Represents text content file within the Epub.

@@ -221,14 +221,8 @@ namespace Alessandria.Helpers.EpubSharp
                 .ToList();
             result.ISBN = EpubOpf.CleanIsbn(isbns.FirstOrDefault()?.Value);
 
-            var collection = EpubOpf.GetSeriesCollections(metadata).FirstOrDefault(o => EpubOpf.GetMetaValue(o) != null);
-            result.SeriesName = EpubOpf.GetMetaValue(EpubOpf.GetMetas(metadata, Constants.CalibreSeries).FirstOrDefault())
-                ?? EpubOpf.GetMetaValue(collection);
+            result.SeriesName = EpubOpf.GetMetaValue(EpubOpf.GetMetas(metadata, Constants.CalibreSeries).FirstOrDefault());
             var order = EpubOpf.GetMetaValue(EpubOpf.GetMetas(metadata, Constants.CalibreSeriesIndex).FirstOrDefault());
-            if (order == null && collection != null)
-            {
-                order = EpubOpf.GetRefinementValue(metadata, collection, "group-position");
-            }
             if (order != null && decimal.TryParse(order, NumberStyles.Float, CultureInfo.InvariantCulture, out var seriesOrder))
             {
                 result.SeriesOrder = seriesOrder;

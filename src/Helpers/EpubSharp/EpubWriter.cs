@@ -142,7 +142,6 @@ namespace Alessandria.Helpers.EpubSharp
 
             var name = seriesName.Trim();
             RemoveWithRefinements(EpubOpf.GetMetas(metadata, Constants.CalibreSeries));
-            RemoveWithRefinements(EpubOpf.GetSeriesCollections(metadata));
             AddMeta(NamedMeta(Constants.CalibreSeries, name));
         }
 

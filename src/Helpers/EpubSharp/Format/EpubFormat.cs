@@ -55,7 +55,7 @@ namespace Alessandria.Helpers.EpubSharp.Format
             internal set;
         }
         /// <summary>
-        /// From meta calibre:series, else from an EPUB 3 belongs-to-collection.
+        /// From meta calibre:series.
         /// </summary>
         public string SeriesName
         {
@@ -63,8 +63,7 @@ namespace Alessandria.Helpers.EpubSharp.Format
             internal set;
         }
         /// <summary>
-        /// From meta calibre:series_index, else from the collection's group-position, parsed with
-        /// the invariant culture.
+        /// From meta calibre:series_index, parsed with the invariant culture.
         /// </summary>
         public decimal? SeriesOrder
         {

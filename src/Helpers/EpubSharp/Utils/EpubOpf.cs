@@ -128,20 +128,6 @@ namespace Alessandria.Helpers.EpubSharp.Utils
         }
 
         /// <summary>
-        /// EPUB 3 belongs-to-collection metas that can hold a series: typed "series" or untyped.
-        /// Typed ones come first.
-        /// </summary>
-        public static IEnumerable<XElement> GetSeriesCollections(XElement metadata)
-        {
-            return GetMetas(metadata, "belongs-to-collection")
-                .Select(o => new { Element = o, Type = GetRefinementValue(metadata, o, "collection-type") })
-                .Where(o => o.Type == null || o.Type == "series")
-                .OrderBy(o => o.Type == "series" ? 0 : 1)
-                .Select(o => o.Element)
-                .ToList();
-        }
-
-        /// <summary>
         /// Every id used in the document, to avoid collisions when adding elements.
         /// </summary>
         public static HashSet<string> GetIds(XDocument opf)
