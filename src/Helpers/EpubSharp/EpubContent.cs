@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Alessandria.Helpers.EpubSharp.Format;
 namespace Alessandria.Helpers.EpubSharp
 {
     /// <summary>
@@ -16,14 +17,29 @@ namespace Alessandria.Helpers.EpubSharp
             get;
             internal set;
         } = new List<EpubTextFile>();
+        public ICollection<EpubTextFile> Css
+        {
+            get;
+            internal set;
+        } = new List<EpubTextFile>();
         public ICollection<EpubByteFile> Images
         {
             get;
             internal set;
         } = new List<EpubByteFile>();
+        public ICollection<EpubByteFile> Fonts
+        {
+            get;
+            internal set;
+        } = new List<EpubByteFile>();
+        public ICollection<EpubFile> Other
+        {
+            get;
+            internal set;
+        } = new List<EpubFile>();
     }
     /// <summary>
-    /// Ocf and Opf stay null until assigned.
+    /// Ocf and Opf stay null until assigned. HtmlInReadingOrder starts as an empty list.
     /// </summary>
     public class EpubSpecialResources
     {
@@ -37,6 +53,11 @@ namespace Alessandria.Helpers.EpubSharp
             get;
             internal set;
         }
+        public List<EpubTextFile> HtmlInReadingOrder
+        {
+            get;
+            internal set;
+        } = new List<EpubTextFile>();
     }
     /// <summary>
     /// Represents the base class for all content files.
@@ -47,6 +68,15 @@ namespace Alessandria.Helpers.EpubSharp
         /// FileName with ContentDirectoryPath.
         /// </summary>
         public string FileName
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Identifies type of content.
+        /// </summary>
+        public EpubContentType ContentType
         {
             get;
             set;
@@ -76,6 +106,19 @@ namespace Alessandria.Helpers.EpubSharp
     /// </summary>
     public class EpubByteFile : EpubFile
     {
+        /// <summary>
+        /// Assigns the same references, so the new text file shares this file's Content array.
+        /// </summary>
+        internal EpubTextFile ToTextFile()
+        {
+            return new EpubTextFile
+            {
+                Content = Content,
+                ContentType = ContentType,
+                FileName = FileName,
+                MimeType = MimeType
+            };
+        }
     }
     /// <summary>
     /// Represents text content file within the Epub.

@@ -25,88 +25,75 @@ namespace Alessandria.Helpers.EpubSharp
         /// </summary>
         public static EpubBook Read(string filePath)
         {
-            if (filePath == null)
-            {
-                throw new ArgumentNullException("filePath");
-            }
-            if (!File.Exists(filePath))
-            {
-                string message = $"Specified epub file not found.";
-                throw new FileNotFoundException(message, filePath);
-            }
-
             return Read(File.ReadAllBytes(filePath));
         }
 
         internal static EpubBook Read(byte[] epubData)
         {
-            ZipArchive archive;
+            EpubArchive archive;
             try
             {
-                archive = new ZipArchive(new MemoryStream(epubData, false), ZipArchiveMode.Read, false, Constants.DefaultEncoding);
+                archive = new EpubArchive(epubData);
             }
             catch (InvalidDataException ex)
             {
                 throw new EpubParseException("not a zip archive: " + ex.Message);
             }
 
-            using (archive)
+            var book = new EpubBook
             {
-                var book = new EpubBook
-                {
-                    ArchiveData = epubData
-                };
+                ArchiveData = epubData
+            };
 
-                var containerEntry = archive.TryGetEntryImproved(Constants.ContainerPath);
-                if (containerEntry != null)
-                {
-                    book.SpecialResources.Ocf = ReadTextFile(containerEntry, containerEntry.FullName, "application/xml");
-                }
-
-                var opfEntry = FindOpfEntry(archive, containerEntry);
-                book.OpfPath = opfEntry.FullName;
-                var opfBytes = ReadBytes(opfEntry);
-                book.SpecialResources.Opf = new EpubTextFile
-                {
-                    FileName = opfEntry.FullName,
-                    MimeType = Constants.OpfMediaType,
-                    Content = opfBytes
-                };
-                try
-                {
-                    book.OpfXml = EpubXml.Load(opfBytes, true);
-                }
-                catch (XmlException ex)
-                {
-                    throw new EpubParseException($"invalid OPF '{opfEntry.FullName}': {ex.Message}");
-                }
-                if (book.OpfXml.Root == null || book.OpfXml.Root.Name.LocalName != "package")
-                {
-                    throw new EpubParseException($"'{opfEntry.FullName}' has no package element.");
-                }
-
-                var package = book.OpfXml.Root;
-                book.Version = (package.AttributeValue("version") ?? string.Empty).Trim().StartsWith("3") ? EpubVersion.Epub3 : EpubVersion.Epub2;
-                var opfDirectory = EpubPath.GetDirectory(opfEntry.FullName);
-                var metadata = EpubOpf.GetMetadata(book.OpfXml);
-
-                var items = ReadManifest(archive, package, opfDirectory, book.Resources);
-                var byId = new Dictionary<string, ManifestItem>(StringComparer.Ordinal);
-                foreach (var item in items.Where(o => o.Id != null))
-                {
-                    byId.TryAdd(item.Id, item);
-                }
-
-                var spine = package.ElementByName("spine");
-
-                book.Format.Opf.Metadata = ReadMetadata(book.OpfXml, metadata);
-                book.CoverImage = FindCover(items, byId, metadata)?.File.Content;
-                book.TableOfContents = ReadTableOfContents(book, items, byId, spine, opfDirectory);
-                return book;
+            var containerEntry = archive.FindEntry(Constants.ContainerPath);
+            if (containerEntry != null)
+            {
+                book.SpecialResources.Ocf = ReadTextFile(containerEntry, containerEntry.FullName, "application/xml");
             }
+
+            var opfEntry = FindOpfEntry(archive, containerEntry);
+            book.OpfPath = opfEntry.FullName;
+            var opfBytes = ReadBytes(opfEntry);
+            book.SpecialResources.Opf = new EpubTextFile
+            {
+                FileName = opfEntry.FullName,
+                MimeType = Constants.OpfMediaType,
+                Content = opfBytes
+            };
+            try
+            {
+                book.OpfXml = EpubXml.Load(opfBytes, true);
+            }
+            catch (XmlException ex)
+            {
+                throw new EpubParseException($"invalid OPF '{opfEntry.FullName}': {ex.Message}");
+            }
+            if (book.OpfXml.Root == null || book.OpfXml.Root.Name.LocalName != "package")
+            {
+                throw new EpubParseException($"'{opfEntry.FullName}' has no package element.");
+            }
+
+            var package = book.OpfXml.Root;
+            book.Version = (package.AttributeValue("version") ?? string.Empty).Trim().StartsWith("3") ? EpubVersion.Epub3 : EpubVersion.Epub2;
+            var opfDirectory = EpubPath.GetDirectory(opfEntry.FullName);
+            var metadata = EpubOpf.GetMetadata(book.OpfXml);
+
+            var items = ReadManifest(archive, package, opfDirectory, book.Resources);
+            var byId = new Dictionary<string, ManifestItem>(StringComparer.Ordinal);
+            foreach (var item in items.Where(o => o.Id != null))
+            {
+                byId.TryAdd(item.Id, item);
+            }
+
+            var spine = package.ElementByName("spine");
+
+            book.Format.Opf.Metadata = ReadMetadata(book.OpfXml, metadata);
+            book.CoverImage = FindCover(items, byId, metadata)?.File.Content;
+            book.TableOfContents = ReadTableOfContents(book, items, byId, spine, opfDirectory);
+            return book;
         }
 
-        private static ZipArchiveEntry FindOpfEntry(ZipArchive archive, ZipArchiveEntry containerEntry)
+        private static ZipArchiveEntry FindOpfEntry(EpubArchive archive, ZipArchiveEntry containerEntry)
         {
             if (containerEntry != null)
             {
@@ -125,7 +112,7 @@ namespace Alessandria.Helpers.EpubSharp
                 var fullPath = rootFile.AttributeValue("full-path");
                 if (!string.IsNullOrWhiteSpace(fullPath))
                 {
-                    var entry = archive.TryGetEntryImproved(fullPath);
+                    var entry = archive.FindEntry(fullPath);
                     if (entry != null)
                     {
                         return entry;
@@ -136,18 +123,19 @@ namespace Alessandria.Helpers.EpubSharp
             throw new EpubParseException("no OPF package document found.");
         }
 
-        private static List<ManifestItem> ReadManifest(ZipArchive archive, XElement package, string opfDirectory, EpubResources resources)
+        private static List<ManifestItem> ReadManifest(EpubArchive archive, XElement package, string opfDirectory, EpubResources resources)
         {
             var items = new List<ManifestItem>();
             var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var element in package.ElementByName("manifest").ElementsByName("item"))
             {
                 var href = EpubPath.SplitFragment(element.AttributeValue("href")).Path;
-                if (string.IsNullOrWhiteSpace(href))
+                var path = EpubPath.Combine(opfDirectory, href);
+                if (string.IsNullOrWhiteSpace(href) || string.IsNullOrWhiteSpace(path))
                 {
                     continue;
                 }
-                var entry = archive.TryGetEntryImproved(EpubPath.Combine(opfDirectory, href));
+                var entry = archive.FindEntry(path);
                 // Files the manifest lists but the archive lacks are skipped.
                 if (entry == null || !seen.Add(entry.FullName))
                 {

@@ -2,7 +2,7 @@ using System;
 namespace Alessandria.Helpers.EpubSharp
 {
     /// <summary>
-    /// Base for EPUB errors.
+    /// Base for EPUB errors: catching it covers both parse and write failures.
     /// </summary>
     public class EpubException : Exception
     {
@@ -18,6 +18,13 @@ namespace Alessandria.Helpers.EpubSharp
         /// </summary>
         public EpubParseException(string message)
             : base("EPUB parsing error: " + message)
+        {
+        }
+    }
+    public class EpubWriteException : EpubException
+    {
+        public EpubWriteException(string message)
+            : base("EPUB write error: " + message)
         {
         }
     }
