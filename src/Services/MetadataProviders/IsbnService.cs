@@ -40,13 +40,13 @@ public class IsbnService
             var anobiiComTask = TryAnobiiCom(isbn);
             var isbnSearchOrgTask = TryIsbnSearchOrg(isbn);
 
-            var allTasks = new List<Task<Book>>(1) { anobiiComTask };
+            var allTasks = new List<Task<Book>>(2) { anobiiComTask, isbnSearchOrgTask };
 
             try
             {
                 // Lookup failures are swallowed here. A faulted task is not RanToCompletion below,
-                // so it becomes null.
-                await Task.WhenAny(allTasks);
+                // so the first lookup in the list that completed is taken, else null.
+                await Task.WhenAll(allTasks);
             }
             catch (Exception)
             {
@@ -70,26 +70,26 @@ public class IsbnService
         var response = await httpClient.GetStringAsync($"https://isbnsearch.org/isbn/{isbn}");
 
         var htmlDocument = new HtmlAgilityPack.HtmlDocument();
-        // The page is decoded before parsing, so InnerText below holds plain characters.
-        htmlDocument.LoadHtml(HttpUtility.HtmlDecode(response));
+        // InnerText keeps the page's entities, so the values below are decoded after parsing.
+        htmlDocument.LoadHtml(response);
 
         var error = htmlDocument.QuerySelector(".alert.alert-info");
         if (error is not null)
         {
-            throw new ArgumentException(error.InnerText, nameof(isbn));
+            throw new ArgumentException(HttpUtility.HtmlDecode(error.InnerText), nameof(isbn));
         }
         else
         {
             var book = new Book
             {
-                Title = htmlDocument.QuerySelector("H1")!.InnerText
+                Title = HttpUtility.HtmlDecode(htmlDocument.QuerySelector("H1")!.InnerText)
             };
 
             var bookInfo = htmlDocument.QuerySelectorAll(".bookinfo p").ToList();
             // Each .bookinfo paragraph is a label node followed by a value node. Matching rows are
             // chosen by label, and the second child is the value. A missing row gives an empty
             // string.
-            var authorsString = bookInfo.FirstOrDefault(o => o.FirstChild.InnerText.Equals("Authors:", StringComparison.InvariantCultureIgnoreCase))?.ChildNodes[1]?.InnerText.Trim() ?? string.Empty;
+            var authorsString = HttpUtility.HtmlDecode(bookInfo.FirstOrDefault(o => o.FirstChild.InnerText.Equals("Authors:", StringComparison.InvariantCultureIgnoreCase))?.ChildNodes[1]?.InnerText.Trim()) ?? string.Empty;
             // Authors are separated by semicolons. An empty string gives an empty list, and then
             // PrimaryAuthorName is null.
             book.Authors = authorsString.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
