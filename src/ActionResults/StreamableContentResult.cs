@@ -30,7 +30,10 @@ namespace Alessandria.ActionResults
 
             // Headers must be set before the first body write, because ASP.NET Core sends them as
             // soon as the body starts.
-            httpctx.Response.Headers.Append("Content-disposition", "inline; filename=\"" + expectedFileName + "\"");
+            // The name is quoted and escaped, with its UTF-8 form in filename*.
+            var contentDisposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("inline");
+            contentDisposition.SetHttpFileName(expectedFileName);
+            httpctx.Response.Headers.Append("Content-disposition", contentDisposition.ToString());
             httpctx.Response.StatusCode = StatusCodes.Status200OK;
             httpctx.Response.ContentType = contentType ?? "application/octet-stream";
             // The output is produced as it is encoded, so its length is unknown and byte ranges

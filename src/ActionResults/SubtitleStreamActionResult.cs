@@ -59,6 +59,7 @@ namespace Alessandria.ActionResults
             catch (Exception e)
             {
                 _log.Error(e);
+                throw;
             }
         }
     }

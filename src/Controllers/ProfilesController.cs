@@ -198,7 +198,7 @@ public class ProfilesController(ProfileService profileService, ConfigurationServ
 
     [HttpPut]
     [Route("{profileId}/devices/{deviceId}/favouriteMusicDestination/{favouriteMusicDestination}")]
-    internal void SetDeviceFavouriteMusicDestination(string profileId, string deviceId, bool favouriteMusicDestination)
+    public void SetDeviceFavouriteMusicDestination(string profileId, string deviceId, bool favouriteMusicDestination)
     {
         var profile = GetProfileOrThrow(profileId);
         var device = profile.Devices.FindById(deviceId);

@@ -149,6 +149,10 @@ namespace Alessandria.Controllers
             if (!_profileService.VerifyAuth(auth))
                 return Results.Unauthorized();
 
+            // Only the preview image of a proposed download is relayed, never any other address.
+            if (!_context.ProposedDownloads.Any(o => o.EncodedImageLink == encodedRemoteUrl))
+                return Results.NotFound();
+
             var remoteUrl = new Uri(StringHelper.Base64Decode(encodedRemoteUrl));
 
             try

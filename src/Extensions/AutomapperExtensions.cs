@@ -72,7 +72,7 @@ public static class AutomapperExtensions
     public static bool UpdatePropertyValue(this object target, string fieldName, JsonElement newValue)
     {
         var targetProperty = target.GetType().GetProperties().Where(o => o.Name.Equals(fieldName, StringComparison.CurrentCultureIgnoreCase)).FirstOrDefault();
-        if (targetProperty.GetCustomAttribute<UserWritableFieldAttribute>() is null)
+        if (targetProperty?.GetCustomAttribute<UserWritableFieldAttribute>() is null)
             throw new UnauthorizedAccessException();
         var propType = Nullable.GetUnderlyingType(targetProperty.PropertyType) ?? targetProperty.PropertyType;
         var stringValue = newValue.ValueKind switch
@@ -85,7 +85,7 @@ public static class AutomapperExtensions
             _ => throw new InvalidOperationException("Unsupported JSON value type")
         };
 
-        targetProperty.SetValue(target, Convert.ChangeType(stringValue, propType));
+        targetProperty.SetValue(target, stringValue == null && propType != targetProperty.PropertyType ? null : Convert.ChangeType(stringValue, propType));
         return true;
     }
 }

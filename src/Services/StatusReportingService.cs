@@ -14,9 +14,12 @@ namespace Alessandria.Services
 {
     public class StatusReportingService : IHostedService, IDisposable
     {
+        private static readonly NLog.Logger _log = NLog.LogManager.GetCurrentClassLogger();
         private readonly Context _context;
         private readonly WebSocketHub _hub;
         private Timer _timer;
+        // Timer ticks and connection reports take turns over the counts and their caches.
+        private readonly Lock _lock = new();
         private readonly IMonitoringApi _jobsMonitoringApi = JobStorage.Current.GetMonitoringApi();
         private readonly StatusReport<long> _lastMessagesCount = new(5);
         private readonly StatusReport<long> _lastRunningJobsCount = new(5);
@@ -53,8 +56,10 @@ namespace Alessandria.Services
             {
                 return;
             }
-            Task[] tasks = [ReportMessagesCount(), ReportRunningJobsCount(), ReportRunningFilemanagerJobsCount()];
-            Task.WhenAll(tasks);
+            Task[] tasks;
+            using (_lock.EnterScope())
+                tasks = [ReportMessagesCount(), ReportRunningJobsCount(), ReportRunningFilemanagerJobsCount()];
+            Task.WhenAll(tasks).ContinueWith(t => _log.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
         private async Task ReportMessagesCount()
         {

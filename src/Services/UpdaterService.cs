@@ -101,9 +101,14 @@ internal class UpdaterService : SelfHostedUpdaterServiceBase
             // The restart must wait for sc to finish. Otherwise the service could restart on the
             // old binary path.
             await scProcess.WaitForExitAsync(cancellationToken);
+            if (scProcess.ExitCode != 0)
+            {
+                _log.Error($"Failed to reconfigure the service (sc.exe exited with code {scProcess.ExitCode}).");
+                return;
+            }
             _log.Info($@"Reconfigured service to use '{unzipPath}\server\alessandria.exe'.");
             _log.Info($@"Restarting.");
-            var restartProcess = Process.Start(new ProcessStartInfo
+            using var restartProcess = Process.Start(new ProcessStartInfo
             {
                 FileName = "powershell",
                 Arguments = $"/c Restart-Service AlessandriaX{Program.StartOptions.Variant}",

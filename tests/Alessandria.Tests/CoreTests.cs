@@ -2,8 +2,11 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Alessandria.Extensions;
 using Alessandria.Models.Context;
 using Alessandria.Models.Context.Monitoring;
+using Alessandria.Models.Context.Movies;
+using Alessandria.Models.Context.Notes;
 using Alessandria.Models.Context.Profiles;
 using Alessandria.Models.Context.System;
 using Alessandria.Services;
@@ -75,8 +78,10 @@ public class CoreTests(AppFactory app)
         var profile = await GetJson(client, $"/api/profiles/{id}");
         var device = profile.GetProperty("devices")[0];
         (await client.PutAsync($"/api/profiles/{id}/devices", Json($$"""{"id":"{{device.GetProperty("id").GetString()}}","name":"Kindle"}"""))).EnsureSuccessStatusCode();
+        (await client.PutAsync($"/api/profiles/{id}/devices/{device.GetProperty("id").GetString()}/favouriteMusicDestination/true", null)).EnsureSuccessStatusCode();
         profile = await GetJson(client, $"/api/profiles/{id}");
         Assert.Equal("Kindle", profile.GetProperty("devices")[0].GetProperty("name").GetString());
+        Assert.True(profile.GetProperty("devices")[0].GetProperty("favouriteMusicDestination").GetBoolean());
 
         foreach (var (list, path) in new[] { ("linkedIdentities", "linkedidentities"), ("apiKeys", "apikeys"), ("rsaKeys", "rsakeys"), ("devices", "devices") })
         {
@@ -211,7 +216,8 @@ public class CoreTests(AppFactory app)
     [Fact]
     public async Task Hangfire_dashboard_and_recurring_jobs()
     {
-        var client = app.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("/hangfire")).StatusCode);
+        var client = await app.SignedInClient();
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/hangfire")).StatusCode);
 
         using var connection = JobStorage.Current.GetConnection();
@@ -222,8 +228,29 @@ public class CoreTests(AppFactory app)
         }
 
         var backups = Directory.GetFiles(Context.IndexesBackupDirectoryPath).Length;
-        app.Services.GetRequiredService<IRecurringJobManager>().Trigger("Backup");
+        (await client.PostAsync("/hangfire/recurring/trigger", new FormUrlEncodedContent(new Dictionary<string, string> { ["jobs[]"] = "Backup" }))).EnsureSuccessStatusCode();
         await Until(() => Directory.GetFiles(Context.IndexesBackupDirectoryPath, "*.tar.gz").Length > backups);
+    }
+
+    [Fact]
+    public void Index_lists_persist_while_they_change_and_nullable_fields_take_null()
+    {
+        var list = new ContextList<Note>();
+        list.AddRange(Enumerable.Range(0, 20000).Select(i => new Note { Id = $"{i}" }));
+        var path = Path.Combine(DataPath, "Race.json");
+        var removing = Task.Run(() => { while (list.Count > 1) list.RemoveAt(0); });
+        SpinWait.SpinUntil(() => list.Count < 20000);
+        while (!removing.IsCompleted)
+        {
+            // Whenever it is written, the list holds every record from its first one to the last.
+            list.PersisitIfDifferent(path);
+            var ids = JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateArray().Select(o => int.Parse(o.GetProperty("Id").GetString()!)).ToList();
+            Assert.Equal(20000 - ids[0], ids.Count);
+        }
+
+        var movie = new Movie { Year = 2001 };
+        movie.UpdatePropertyValue("Year", JsonDocument.Parse("null").RootElement);
+        Assert.Null(movie.Year);
     }
 
     [Fact]

@@ -272,7 +272,10 @@ public class JobsTests(AppFactory app)
     {
         var client = await app.SignedInClient();
         var movie = new Movie { FullPath = Write(Path.Combine(LibraryPath("Movies"), "JobsStream", "Stream.mp4"), "movie"), RelativePath = "JobsStream/Stream.mp4" };
-        Context.Movies.Add(movie);
+        var accented = new Movie { FullPath = Write(Path.Combine(LibraryPath("Movies"), "JobsStream", "Città \"1\".mp3"), "movie") };
+        Context.Movies.AddRange([movie, accented]);
+        var proposal = new ProposedDownload { Title = "Proxied" };
+        Context.ProposedDownloads.Add(proposal);
         using var remote = Listen(out var remoteUrl, o => { o.Response.ContentType = "image/png"; return "image"; });
         try
         {
@@ -293,8 +296,11 @@ public class JobsTests(AppFactory app)
             (await client.PostAsync("/api/profiles/current/apikeys", Json("""{"key":"jobs/stream+key"}"""))).EnsureSuccessStatusCode();
             Assert.Equal("movie", await anonymous.GetStringAsync($"/api/streams/{apiKey}/Movie/{movie.Id}/Content?raw=true"));
             Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"/api/streams/nokey/Movie/{movie.Id}/Content?raw=true")).StatusCode);
+            Assert.Equal("Città \"1\".mp3", (await anonymous.GetAsync($"/api/streams/{apiKey}/Movie/{accented.Id}/Content")).Content.Headers.ContentDisposition!.FileNameStar);
 
-            var encodedRemoteUrl = $"{remoteUrl}cover.png".Base64Encode();
+            proposal.ImageLink = $"{remoteUrl}cover.png";
+            var encodedRemoteUrl = proposal.EncodedImageLink;
+            Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync($"/api/streams/{apiKey}/proxy/{$"{remoteUrl}other.png".Base64Encode()}")).StatusCode);
             var proxied = await anonymous.GetAsync($"/api/streams/{apiKey}/proxy/{encodedRemoteUrl}");
             Assert.Equal("image/png", proxied.Content.Headers.ContentType!.MediaType);
             Assert.Equal("image", await proxied.Content.ReadAsStringAsync());
@@ -304,6 +310,8 @@ public class JobsTests(AppFactory app)
         {
             DeleteFolders("JobsStream");
             Context.Movies.Remove(movie);
+            Context.Movies.Remove(accented);
+            Context.ProposedDownloads.Remove(proposal);
         }
     }
 

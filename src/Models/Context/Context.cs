@@ -31,10 +31,10 @@ namespace Alessandria.Models.Context
         private readonly NLog.Logger _log = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Serializes Load against the persist loop, so files are never read and written at the
-        /// same time.
+        /// Serializes Load and Backup against the persist loop, so files are never read and written
+        /// at the same time.
         /// </summary>
-        private readonly Lock _lock = new ();
+        private static readonly Lock _lock = new ();
 
         public ContextList<Alessandria.Models.Context.Profiles.Profile> Profiles { get; set; } = new();
         public ContextList<Alessandria.Models.Context.Comics.Series> Series { get; set; } = new();
@@ -124,7 +124,7 @@ namespace Alessandria.Models.Context
                             if (contextList != null)
                             {
                                 // A failure on one list is logged and the remaining lists are
-                                // still written.
+                                // still written; the next pass tries again.
                                 try
                                 {
                                     string path = Path.Combine(IndexesDirectoryPath, $"{contextListProperty.Name}.json");
@@ -133,6 +133,7 @@ namespace Alessandria.Models.Context
                                 catch (Exception ex)
                                 {
                                     _log.Error(ex);
+                                    _persistRequested = true;
                                 }
                             }
                         }
@@ -152,6 +153,7 @@ namespace Alessandria.Models.Context
             // The timestamp has second resolution, so two backups within the same second target
             // the same file name.
             string outPath = Path.Combine(IndexesBackupDirectoryPath, $"backup_{DateTime.UtcNow:yyyyMMddHHmmss}.tar.gz");
+            using (_lock.EnterScope())
             using (var fs = File.OpenWrite(outPath))
             {
                 using (var writer = WriterFactory.OpenWriter(fs, ArchiveType.Tar, new WriterOptions(CompressionType.GZip)))
@@ -234,6 +236,12 @@ namespace Alessandria.Models.Context
 
     public abstract class ContextList
     {
+        /// <summary>
+        /// One lock for every list, nested ones included, so that no list changes while the persist
+        /// thread serializes.
+        /// </summary>
+        protected static readonly Lock _lock = new();
+
         public abstract void Load(string path);
 
         public abstract void PersisitIfDifferent(string path);

@@ -45,7 +45,8 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
             item.Id = Nanoid.Generate();
 
         item.Parent = Parent;
-        _list.Add(item);
+        using (_lock.EnterScope())
+            _list.Add(item);
     }
 
     public virtual void AddRange(IEnumerable<T> items)
@@ -74,7 +75,8 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
         if(index != -1)
         {
             item.Parent = Parent;
-            _list[index] = item;
+            using (_lock.EnterScope())
+                _list[index] = item;
         }
     }
 
@@ -91,7 +93,8 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
     {
         var index = _list.FindIndex(o => o.Id == item?.Id);
         if(index != -1)
-            _list.RemoveAt(index);
+            using (_lock.EnterScope())
+                _list.RemoveAt(index);
     }
 
     public int IndexOf(T item)
@@ -101,18 +104,21 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
 
     public virtual void Insert(int index, T item)
     {
-        _list.Insert(index, item);
+        using (_lock.EnterScope())
+            _list.Insert(index, item);
     }
 
     public void RemoveAt(int index)
     {
         var item = _list[index];
-        _list.RemoveAt(index);
+        using (_lock.EnterScope())
+            _list.RemoveAt(index);
     }
 
     public void Clear()
     {
-        _list.Clear();
+        using (_lock.EnterScope())
+            _list.Clear();
     }
 
     /// <summary>
@@ -173,7 +179,9 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
             ? StringHelper.Hash(File.ReadAllText(path))
             : null;
 
-        var output = JsonSerializer.Serialize(_list, _serializerOptions);
+        string output;
+        using (_lock.EnterScope())
+            output = JsonSerializer.Serialize(_list, _serializerOptions);
         var outputHash = StringHelper.Hash(output);
 
         if(currentHash != outputHash)
