@@ -195,6 +195,8 @@ public class AvTests(AppFactory app)
         var folder = Path.Combine(Movies, "Big.Buck.Test");
         Video(Path.Combine(folder, "Big.Buck.Test.mkv"));
         File.WriteAllText(Path.Combine(folder, "Big.Buck.Test.srt"), Srt);
+        Directory.CreateDirectory(Path.Combine(folder, "Extras"));
+        File.WriteAllText(Path.Combine(folder, "Extras", "notes.txt"), "kept");
         Directory.CreateDirectory(BlackHolePath("Movies"));
         File.Copy(Path.Combine(folder, "Big.Buck.Test.mkv"), Path.Combine(BlackHolePath("Movies"), "Dropped.Film.mkv"));
         var requests = new List<string>();
@@ -205,9 +207,9 @@ public class AvTests(AppFactory app)
         {
             lock (requests) requests.Add(url);
             Thread.Sleep(200);
-            if (url.StartsWith("/3/search/movie")) return url.Contains("query=Big%20Buck%20Test") ? """{"page":1,"results":[{"id":10378,"title":"Big Buck Bunny","release_date":"2008-05-30"}],"total_results":1}""" : """{"page":1,"results":[],"total_results":0}""";
+            if (url.StartsWith("/3/search/movie")) return url.Contains("query=Big%20Buck%20Test") ? """{"page":1,"results":[{"id":10378,"title":"Big Buck Bunny Jr.","release_date":"2008-05-30"}],"total_results":1}""" : """{"page":1,"results":[],"total_results":0}""";
             return url.StartsWith("/3/movie/10378?") ? """
-                {"id":10378,"title":"Big Buck Bunny","original_title":"Big Buck Bunny","tagline":"Not a bunny","overview":"A giant rabbit.","release_date":"2008-05-30",
+                {"id":10378,"title":"Big Buck Bunny Jr.","original_title":"Big Buck Bunny","tagline":"Not a bunny","overview":"A giant rabbit.","release_date":"2008-05-30",
                  "poster_path":null,"backdrop_path":null,"genres":[{"id":16,"name":"Animation"}],
                  "credits":{"cast":[],"crew":[{"job":"Director","name":"Sacha Goedegebure"},{"job":"Writer","name":"Ton Roosendaal"}]},"images":{"backdrops":[],"posters":[]}}
                 """ : null;
@@ -215,14 +217,15 @@ public class AvTests(AppFactory app)
 
         Assert.Contains(requests, o => o.StartsWith("/3/search/movie?api_key=test-key&query=Big%20Buck%20Test&language=it"));
         Assert.Contains("/3/movie/10378?api_key=test-key&language=it&append_to_response=credits%2Cimages", requests);
-        var moved = Path.Combine(Movies, "Big Buck Bunny (2008)");
+        var moved = Path.Combine(Movies, "Big Buck Bunny Jr. (2008)");
         Assert.False(Directory.Exists(folder));
-        Assert.Equal(["Big Buck Bunny (2008).01.srt", "Big Buck Bunny (2008).mkv", "Big Buck Bunny (2008).nfo", "alessandria.id"], Directory.GetFiles(moved).Select(Path.GetFileName).Order(StringComparer.Ordinal));
-        var nfo = File.ReadAllText(Path.Combine(moved, "Big Buck Bunny (2008).nfo"));
+        Assert.Equal(["Big Buck Bunny Jr. (2008).01.srt", "Big Buck Bunny Jr. (2008).mkv", "Big Buck Bunny Jr. (2008).nfo", "alessandria.id"], Directory.GetFiles(moved).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(moved, "Extras", "notes.txt")));
+        var nfo = File.ReadAllText(Path.Combine(moved, "Big Buck Bunny Jr. (2008).nfo"));
         Assert.Contains("<director>Sacha Goedegebure</director>", nfo);
         Assert.Contains("<year>2008</year>", nfo);
 
-        var movie = await Get(client, $"/api/movielibrary/contentitems/{MovieId("Big Buck Bunny (2008).mkv")}");
+        var movie = await Get(client, $"/api/movielibrary/contentitems/{MovieId("Big Buck Bunny Jr. (2008).mkv")}");
         Assert.Equal(10378, movie.GetProperty("tmdbId").GetInt32());
         Assert.Equal("Animation", movie.GetProperty("genres").GetString());
         Assert.Equal("h264", movie.GetProperty("streamDescriptor").GetProperty("videoCodec").GetString());
@@ -271,6 +274,12 @@ public class AvTests(AppFactory app)
         Assert.Contains("Alpha Film", Titles(await Get(client, "/api/movielibrary/contentitems?videoResolution=SD&pageSize=100")));
         Assert.Empty(Titles(await Get(client, "/api/movielibrary/contentitems?videoResolution=FHD")));
         Assert.Equal(["Beta Film"], Titles(await Get(client, "/api/movielibrary/contentitems?filterText=beta")));
+        Assert.Equal(Context.Movies.Select(o => o.Title).OrderDescending(), Titles(await Get(client, "/api/movielibrary/contentitems?sortBy=Title DESC&pageSize=100")));
+        Assert.Equal(Context.Movies.Count, Titles(await Get(client, $"/api/movielibrary/contentitems?basePath={Movies}&pageSize=100")).Length);
+        var beta = $"/api/movielibrary/contentitems/{MovieId("Beta_Film.mp4")}/properties/title";
+        (await client.PutAsync(beta, Json("null"))).EnsureSuccessStatusCode();
+        Assert.Equal(["Alpha Film"], Titles(await Get(client, "/api/movielibrary/contentitems?filterText=al")));
+        (await client.PutAsync(beta, Json("\"Beta Film\""))).EnsureSuccessStatusCode();
         var page = await Get(client, "/api/movielibrary/contentitems?pageSize=1&pageNumber=1");
         Assert.Equal(Context.Movies.Count, page.GetProperty("count").GetInt32());
         Assert.Equal(Context.Movies.OrderBy(o => o.Title).ElementAt(1).Title, Titles(page).Single());
@@ -333,6 +342,7 @@ public class AvTests(AppFactory app)
             Assert.False(Directory.Exists(Path.Combine(Movies, "Gamma.Film")));
             Assert.Equal(Path.Combine(other, "Gamma.Film", "Gamma.Film.mkv"), Context.Movies.FindById(id)!.FullPath);
 
+            Directory.Delete(Path.Combine(DataPath, "Cache", "MovieLibrary", id), true);
             (await client.DeleteAsync($"/api/movielibrary/contentitems/{id}")).EnsureSuccessStatusCode();
             Assert.False(Directory.Exists(Path.Combine(other, "Gamma.Film")));
             Assert.Null(Context.Movies.FindById(id));
@@ -352,6 +362,7 @@ public class AvTests(AppFactory app)
         var found = (await Get(client, "/api/showlibrary/search?query=open")).EnumerateArray().Single();
         Assert.Equal(("Opening (Second Show)", EpisodeId("S01E01.mp4")), (found.GetProperty("title").GetString(), found.GetProperty("value").GetString()));
         Assert.Equal(["The First Show"], Titles(await Get(client, "/api/showlibrary/containeritems?filterText=first")));
+        Assert.Equal(Context.Shows.Count, Titles(await Get(client, $"/api/showlibrary/containeritems?basePath={Shows}")).Length);
         Assert.Equal(1, Titles(await Get(client, "/api/showlibrary/containeritems?pageSize=1")).Length);
 
         var scanned = Context.Shows.ToDictionary(o => o, o => o.LastMetadataScan);

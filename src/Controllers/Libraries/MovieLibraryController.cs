@@ -145,7 +145,7 @@ namespace Alessandria.Controllers.Libraries
             if (!string.IsNullOrEmpty(parameters.SortBy))
             {
                 sortBy = parameters.SortBy.Split(' ')[0];
-                sortDesc = parameters.SortBy.Split(' ')[1] == "DESC";
+                sortDesc = parameters.SortBy.Split(' ').ElementAtOrDefault(1) == "DESC";
             }
 
             var filterViews = new List<string>();
@@ -172,13 +172,13 @@ namespace Alessandria.Controllers.Libraries
                 }
                 else
                 {
-                    list = list.Where(o => o.Title.StartsWith(parameters.FilterText, StringComparison.CurrentCultureIgnoreCase));
+                    list = list.Where(o => !string.IsNullOrEmpty(o.Title) && o.Title.StartsWith(parameters.FilterText, StringComparison.CurrentCultureIgnoreCase));
                 }
             }
 
             response.Count = list.Count();
 
-            response.CurrentPage = list.OrderBy(o => o.Title).Skip(parameters.PageNumber * parameters.PageSize).Take(parameters.PageSize)
+            response.CurrentPage = (string.IsNullOrEmpty(sortBy) ? list.OrderBy(o => o.Title) : sortDesc ? list.OrderByDescending(sortBy.Pascalize()) : list.OrderBy(sortBy.Pascalize())).Skip(parameters.PageNumber * parameters.PageSize).Take(parameters.PageSize)
                 .ToList()
                 .Select(o => o.ForProfile(_profileService.CurrentProfile));
 
@@ -207,7 +207,10 @@ namespace Alessandria.Controllers.Libraries
             {
                 var cacheFolder = Path.Combine(_movieLibrary.CacheRootFolderPath, contentItem.Id.ToString());
                 Directory.Delete(contentItem.FolderPath, true);
-                Directory.Delete(cacheFolder, true);
+                if (FileHelpers.DirectoryExists(cacheFolder, true))
+                {
+                    Directory.Delete(cacheFolder, true);
+                }
 
                 _context.Movies.Remove(contentItem);
                 _log.Info($"Deleted {contentItem.Title}");

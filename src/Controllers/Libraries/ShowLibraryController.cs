@@ -199,10 +199,10 @@ namespace Alessandria.Controllers.Libraries
             bool sortDescending = false;
             if (!string.IsNullOrEmpty(parameters.SortBy))
             {
-                // SortBy is expected as "field DIRECTION". A value with no space makes index 1
-                // throw, and any direction other than exactly "DESC" counts as ascending.
+                // SortBy is expected as "field DIRECTION". A value with no direction, or any
+                // direction other than exactly "DESC", counts as ascending.
                 sortField = parameters.SortBy.Split(' ')[0];
-                sortDescending = parameters.SortBy.Split(' ')[1] == "DESC";
+                sortDescending = parameters.SortBy.Split(' ').ElementAtOrDefault(1) == "DESC";
             }
 
 
@@ -270,11 +270,11 @@ namespace Alessandria.Controllers.Libraries
                     // Search text longer than 2 characters matches anywhere in the title or
                     // description. Shorter text only matches as a title prefix, which keeps one-
                     // and two-letter searches cheap.
-                    items = items.Where(o => o.Title.Contains(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase) || (!string.IsNullOrEmpty(o.Description) && o.Description.Contains(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase)));
+                    items = items.Where(o => (!string.IsNullOrEmpty(o.Title) && o.Title.Contains(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase)) || (!string.IsNullOrEmpty(o.Description) && o.Description.Contains(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase)));
                 }
                 else
                 {
-                    items = items.Where(o => o.Title.StartsWith(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase));
+                    items = items.Where(o => !string.IsNullOrEmpty(o.Title) && o.Title.StartsWith(parameters.FilterText, System.StringComparison.CurrentCultureIgnoreCase));
                 }
 
             }
@@ -455,7 +455,7 @@ namespace Alessandria.Controllers.Libraries
             if (!string.IsNullOrEmpty(parameters.SortBy))
             {
                 sortField = parameters.SortBy.Split(' ')[0];
-                sortDescending = parameters.SortBy.Split(' ')[1] == "DESC";
+                sortDescending = parameters.SortBy.Split(' ').ElementAtOrDefault(1) == "DESC";
             }
 
 
@@ -518,8 +518,8 @@ namespace Alessandria.Controllers.Libraries
         [Route("contentitems/{contentItemId}")]
         public Episode ContentItemDetails(string contentItemId)
         {
-            // An unknown id makes FirstOrDefault return null, which then reaches ForProfile.
-            return _context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId).ForProfile(_profileService.CurrentProfile);
+            // An unknown id answers 404.
+            return (_context.Shows.SelectMany(o => o.ContentItems).FirstOrDefault(o => o.Id == contentItemId) ?? throw new Cloud.Dralenex.Shared.Web.Exceptions.HttpException(System.Net.HttpStatusCode.NotFound, "Episode not found")).ForProfile(_profileService.CurrentProfile);
         }
 
 

@@ -348,12 +348,12 @@ public class MovieLibrary : BaseLibrary<Movie>
         File.Move(Path.Combine(movie.FolderPath, "alessandria.id"), Path.Combine(newFolderPath, "alessandria.id"));
 
         //Move the main file, the nfo and known media
-        File.Move(movie.FullPath, Path.Combine(newFolderPath, Path.ChangeExtension(newFileNameBase, Path.GetExtension(movie.FullPath))));
+        File.Move(movie.FullPath, Path.Combine(newFolderPath, newFileNameBase + Path.GetExtension(movie.FullPath)));
         // The "?? string.Empty" guard lets a missing name combine to the folder path itself, which
         // File.Exists reports as false, so the move is skipped.
         if (File.Exists(Path.Combine(movie.FolderPath, movie.NFOFileName ?? string.Empty)))
         {
-            File.Move(Path.Combine(movie.FolderPath, movie.NFOFileName), Path.Combine(newFolderPath, Path.ChangeExtension(newFileNameBase, ".nfo")));
+            File.Move(Path.Combine(movie.FolderPath, movie.NFOFileName), Path.Combine(newFolderPath, newFileNameBase + ".nfo"));
         }
         if (File.Exists(Path.Combine(movie.FolderPath, movie.BannerFileName ?? string.Empty)))
         {
@@ -379,11 +379,14 @@ public class MovieLibrary : BaseLibrary<Movie>
         // prefix-incremented, so numbering never starts at 00.
         Directory.GetFiles(movie.FolderPath, "*.srt").ToList().ForEach(o => File.Move(o, Path.Combine(newFolderPath, newFileNameBase + "." + (++subIndex).ToString("00") + ".srt")));
 
+        //Move the other files and folders as they are
+        Directory.GetFileSystemEntries(movie.FolderPath).ToList().ForEach(o => Directory.Move(o, Path.Combine(newFolderPath, Path.GetFileName(o))));
+
         //Delete old folder
         Directory.Delete(movie.FolderPath, true);
 
         //Update metadata
-        movie.FullPath = Directory.GetFiles(newFolderPath, "*.*", SearchOption.AllDirectories).Where(a => BaseLibrary.IsVideo(a)).FirstOrDefault();
+        movie.FullPath = Path.Combine(newFolderPath, newFileNameBase + Path.GetExtension(movie.FullPath));
         movie.RelativePath = GenerateRelativePath(movie.FullPath);
         // These rescans run after FullPath changes, so FolderPath now points at the new folder and
         // the stored names match the renamed files.
@@ -450,7 +453,7 @@ public class MovieLibrary : BaseLibrary<Movie>
             }
 
             using Stream contentStream = await wc.GetStreamAsync(new Uri("http://image.tmdb.org/t/p/original" + tmdbResult.PosterPath));
-            using FileStream outStream = new(Path.Combine(_configurationService.Configuration.Paths.CacheFolderPath, movie.PreviewImageRelativePath), FileMode.OpenOrCreate);
+            using FileStream outStream = new(Path.Combine(_configurationService.Configuration.Paths.CacheFolderPath, movie.PreviewImageRelativePath), FileMode.Create);
             await contentStream.CopyToAsync(outStream);
         }
 
@@ -470,7 +473,7 @@ public class MovieLibrary : BaseLibrary<Movie>
             }
 
             using Stream contentStream = await wc.GetStreamAsync(new Uri("http://image.tmdb.org/t/p/original" + tmdbResult.BackdropPath));
-            using FileStream outStream = File.OpenWrite(Path.Combine(movie.FolderPath, movie.BackdropFileName));
+            using FileStream outStream = File.Create(Path.Combine(movie.FolderPath, movie.BackdropFileName));
             await contentStream.CopyToAsync(outStream);
         }
 
@@ -538,13 +541,16 @@ public class MovieLibrary : BaseLibrary<Movie>
     {
         Movie movie = _context.Movies.FindById(id);
         // Conversion runs only when the stream cannot be streamed. The output is the same path
-        // with an .mp4 extension next to the source.
+        // with an .mp4 extension next to the source, or with ".converted.mp4" when the source is
+        // an .mp4 already.
         if (!movie.StreamDescriptor.CanStream)
         {
+            string outputPath = Path.ChangeExtension(movie.FullPath, "mp4");
+            if (outputPath.Equals(movie.FullPath, StringComparison.OrdinalIgnoreCase)) outputPath = Path.ChangeExtension(movie.FullPath, "converted.mp4");
             ExternalProgramsHelper externalProgramsHelper = new()
             {
                 ProgramName = "ffmpeg.exe",
-                Arguments = $" -i \"{movie.FullPath}\" -f mp4 -acodec aac -vcodec h264_qsv -movflags frag_keyframe+empty_moov \"{Path.ChangeExtension(movie.FullPath, "mp4")}\" ",
+                Arguments = $" -i \"{movie.FullPath}\" -f mp4 -acodec aac -vcodec h264_qsv -movflags frag_keyframe+empty_moov \"{outputPath}\" ",
                 EnableStdInWrite = false
             };
             externalProgramsHelper.Execute();

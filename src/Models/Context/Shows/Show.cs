@@ -58,7 +58,7 @@ namespace Alessandria.Models.Context.Shows
             this.CopyPropertiesTo(ret);
             ret.Progress = ProfileRelations.Where(o => o.ProfileId == profile.Id).Select(o => o.Progress).FirstOrDefault();
             // Episodes are rebuilt for the profile and attached to the copy as their parent.
-            ret.ContentItems = new(this, this.ContentItems.Select(o => o.ForProfile(profile)));
+            ret.ContentItems = new(ret, this.ContentItems.Select(o => o.ForProfile(profile)));
             ret.PreviewImageUrl = StreamsController.GetPreviewImageUrl(profile.IdentifiedBy, BaseTypes.Show, ret.Id);
             // Keeps only targets that are ids of this profile's own devices.
             ret.ToDevices = ToDevices.Intersect(profile.Devices.Select(o => o.Id)).ToList();
