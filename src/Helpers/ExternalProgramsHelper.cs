@@ -152,6 +152,7 @@ namespace Alessandria.Helpers
             {
                 ProcessExited?.Invoke(sender, e);
             };
+            _process.EnableRaisingEvents = true;
 
             // With stdin redirected the caller still has to feed input, so blocking is turned off,
             // and WaitForExit stays false for later calls.
@@ -179,8 +180,9 @@ namespace Alessandria.Helpers
                 if (_process.HasExited == false)
                 {
                     _process.Kill();
-                    _process.Close();
                 }
+                _process.Close();
+                _process = null;
             }
             catch (Exception ex)
             {
@@ -224,7 +226,9 @@ namespace Alessandria.Helpers
                 }
                 catch (Exception ex)
                 {
+                    // The output can no longer be copied, so the program is stopped as well.
                     _log.Error(ex);
+                    Stop();
                 }
             }
         }

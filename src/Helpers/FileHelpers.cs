@@ -97,7 +97,7 @@ namespace Alessandria.Helpers
         internal static bool DriveExists(string fullPath) => Directory.Exists(Path.GetPathRoot(fullPath));
 
         /// <summary>
-        /// Picks the largest unit the value strictly exceeds. Example: 1536 gives "1.5 KB", 0 gives
+        /// Picks the largest unit the value reaches. Example: 1536 gives "1.5 KB", 0 gives
         /// "0 B", null gives "NA".
         /// </summary>
         internal static string FormatBytes(long? bytes)
@@ -108,7 +108,7 @@ namespace Alessandria.Helpers
             long mod = (long)Math.Pow(1024, Suffix.Length - 1);
             for (var i = 0; i < Suffix.Length; i++)
             {
-                if (bytes > mod) return string.Format("{0:##.#} {1}", decimal.Divide((decimal)bytes.Value, (decimal)mod), Suffix[i]);
+                if (bytes >= mod) return string.Format("{0:##.#} {1}", decimal.Divide((decimal)bytes.Value, (decimal)mod), Suffix[i]);
                 mod = mod / 1024;
             }
             return "0 B";

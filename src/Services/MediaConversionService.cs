@@ -200,10 +200,10 @@ public class MediaConversionService
                 outputStream.Flush();             
             }
 
-            // The length is read before Stop, so it counts only output produced up to that point.
-            streamDescriptor.ConvertedForStreamingFileSize = eprogHelper.StdOutLength;
-
             eprogHelper.Stop(1000);
+
+            // The length is read after Stop, so it counts the output up to the encoder's end.
+            streamDescriptor.ConvertedForStreamingFileSize = eprogHelper.StdOutLength;
 
             _log.Info($"Done encoding {fileName}");
         }

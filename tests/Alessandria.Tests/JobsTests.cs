@@ -152,7 +152,14 @@ public class JobsTests(AppFactory app)
         var movie = Ffmpeg(Path.Combine(LibraryPath("Movies"), "JobsMaintain", "Jobs.Maintain.mkv"), Video);
         var show = Path.Combine(LibraryPath("Shows"), "JobsMaintain");
         Ffmpeg(Path.Combine(show, "Season 01", "JobsMaintain.S01E01.mkv"), Video);
-        Ffmpeg(Path.Combine(LibraryPath("Music"), "JobsMaintain", "Album", "01.flac"), Audio);
+        var flac = Ffmpeg(Path.Combine(LibraryPath("Music"), "JobsMaintain", "Album", "01.flac"), Audio);
+        // The full analysis measures the whole encoded output, as an encoder writing to a pipe gives it.
+        var audio = app.Services.GetRequiredService<ConfigurationService>().Configuration.AudioStreaming;
+        var analysisMode = audio.StreamAnalysisMode;
+        audio.StreamAnalysisMode = "full";
+        using var mp3 = Process.Start(new ProcessStartInfo("ffmpeg", $"-nostdin -loglevel error -f flac -i \"{flac}\" -f mp3 -vn -acodec libmp3lame -ab 192k -") { RedirectStandardOutput = true })!;
+        var encoded = new MemoryStream();
+        await mp3.StandardOutput.BaseStream.CopyToAsync(encoded);
         try
         {
             Assert.Equal("Succeeded", await Run("MaintainAll"));
@@ -161,10 +168,11 @@ public class JobsTests(AppFactory app)
                 && Context.Series.ToList().Any(o => o.FullPath == series && o.ContentItems.Count == 1)
                 && Context.Movies.ToList().Any(o => o.FullPath == movie)
                 && Context.Shows.ToList().Any(o => o.FullPath == show && o.ContentItems.Count == 1));
-            Assert.Contains(Context.Tracks.ToList(), o => o.RelativePath == "JobsMaintain/Album/01.flac");
+            Assert.Equal(encoded.Length, Context.Tracks.ToList().Single(o => o.RelativePath == "JobsMaintain/Album/01.flac").StreamDescriptor.ConvertedForStreamingFileSize);
         }
         finally
         {
+            audio.StreamAnalysisMode = analysisMode;
             DeleteFolders("JobsMaintain");
             Context.Books.Remove(Context.Books.FirstOrDefault(o => o.FullPath == book));
             Context.Series.Remove(Context.Series.FirstOrDefault(o => o.FullPath == series));
