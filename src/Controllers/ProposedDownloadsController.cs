@@ -1,4 +1,5 @@
 using System.Net;
+using Alessandria.Extensions;
 using Alessandria.Helpers;
 using Alessandria.Models;
 using Alessandria.Models.Context;
@@ -36,7 +37,8 @@ public class ProposedDownloadsController(ProfileService profileService, Configur
             elements = elements.Where(o => o.Id == parameters.Id);
 
         bag.Count = elements.Count();
-        bag.CurrentPage = elements.OrderBy(o => o.Title).Skip(parameters.PageNumber * parameters.PageSize).Take(parameters.PageSize).Select(o => o.ForProfile(_profileService.CurrentProfile));
+        var sorted = string.IsNullOrEmpty(sortByFieldName) ? elements.OrderBy(o => o.Title) : descending ? elements.OrderByDescending(sortByFieldName) : elements.OrderBy(sortByFieldName);
+        bag.CurrentPage = sorted.Skip(parameters.PageNumber * parameters.PageSize).Take(parameters.PageSize).Select(o => o.ForProfile(_profileService.CurrentProfile));
             
         return bag;
     }

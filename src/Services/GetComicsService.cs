@@ -129,9 +129,9 @@ public class GetComicsService
                 _cache.AddRange(result);
             }
 
-            // Paging follows the Link header until there is no next link; GetValues throws if the
-            // response has no Link header at all.
-            var links = LinkHeader.LinksFromHeader(response.Headers.GetValues("Link"));
+            // Paging follows the Link header until there is no next link; a response with no Link
+            // header, as a single page has, ends it too.
+            var links = LinkHeader.LinksFromHeader(response.Headers.TryGetValues("Link", out var linkValues) ? linkValues : []);
             nextLink = links.NextLink;
             hadMore = !string.IsNullOrEmpty(nextLink);
         }
@@ -175,7 +175,7 @@ public class GetComicsService
                 ProviderId = o.id.ToString(),
                 UniqueId = StringHelper.Base64Encode(o.link),
                 DetailsLink = o.link,
-                ImageLink = o._embedded?.featuredmedia.Where(f => f.media_type == "image").
+                ImageLink = o._embedded?.featuredmedia?.Where(f => f.media_type == "image").
                     Select(f => f.source_url).FirstOrDefault(),
                 Abstract = HttpUtility.HtmlDecode(o.excerpt.rendered),
                 Title = HttpUtility.HtmlDecode(o.title.rendered),
@@ -234,7 +234,7 @@ public class GetComicsService
                     // Only https hrefs are probed; any other href yields null and is filtered out.
                     if (linkHrefUri.Scheme == "https")
                     {
-                        HttpResponseMessage directLinkResponseMessage = httpClientForLinks.GetAsync(linkHrefUri, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
+                        using HttpResponseMessage directLinkResponseMessage = httpClientForLinks.GetAsync(linkHrefUri, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
                         switch (directLinkResponseMessage.StatusCode)
                         {
                             case HttpStatusCode.Moved:
@@ -248,7 +248,7 @@ public class GetComicsService
                         }
                     }
                 }
-                catch (TaskCanceledException ex)
+                catch (Exception ex)
                 {
                     _log.Error(ex);
                 }

@@ -255,8 +255,17 @@ public class ComicsTests(AppFactory app)
         Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/monitor/true", null)));
 
         // ComicVine refuses: the ids are kept; the series counts as scraped only when its issues are too.
-        using var comicVine = new LocalSite(_ => (502, "", []));
-        await Ok(client.PutAsync(url + "/comicvineid/4050", null));
+        // The call goes through the proxy of a CRLF proxy list, with the password as listed.
+        var authorized = false;
+        using var comicVine = new LocalSite(request => (authorized |= request.Split('\n').Contains("Proxy-Authorization: Basic dXNlcjpwYXNz")) ? (502, "", []) : (407, "Proxy-Authenticate: Basic\r\n", []));
+        var webShare = app.Services.GetRequiredService<ConfigurationService>().Configuration.Integrations.WebShare;
+        using (new LocalSite(_ => (200, "", Encoding.ASCII.GetBytes($"{comicVine.Url[7..]}:user:pass\r\n"))))
+        {
+            webShare.ProxyListUrl = "http://proxies.invalid/";
+            await Ok(client.PutAsync(url + "/comicvineid/4050", null));
+            webShare.ProxyListUrl = string.Empty;
+        }
+        Assert.True(authorized);
         Assert.False((await GetJson(client, url)).GetProperty("scraped").GetBoolean());
         foreach (var issue in issues)
         {
@@ -266,6 +275,16 @@ public class ComicsTests(AppFactory app)
         Assert.Equal((4050, true), (details.GetProperty("comicVineId").GetInt32(), details.GetProperty("scraped").GetBoolean()));
         await Ok(client.GetAsync(url + "/forcemetadatainspection"));
         Assert.Equal(HttpStatusCode.NotFound, await Status(client.PutAsync("/api/comiclibrary/containeritems/none/comicvineid/1", null)));
+    }
+
+    [Fact]
+    public async Task Series_whose_first_file_has_no_pages_is_still_inspected()
+    {
+        var folder = Path.Combine(Library, "Blank Start");
+        Cbz(Path.Combine(folder, "Blank Start #0.cbz"), 0);
+        Cbz(Path.Combine(folder, "Blank Start #1.cbz"), 2);
+        await Maintain(folder);
+        await Until(() => IssueAt(Path.Combine(folder, "Blank Start #1.cbz")).Length == 2 && SeriesAt(folder).LastMetadataScan != null);
     }
 
     [Fact]
@@ -323,6 +342,8 @@ public class ComicsTests(AppFactory app)
             Assert.Equal(series.Id, SeriesAt(moved).Id);
             Assert.Equal("Fables #2.cbz", SeriesAt(moved).ContentItems.Single().FileName);
 
+            // A series whose cache folder is already gone is removed all the same.
+            Directory.Delete(Path.Combine(DataPath, "Cache", "ComicLibrary", series.Id), true);
             await Ok(client.DeleteAsync($"/api/comiclibrary/containeritems/{series.Id}"));
             Assert.False(Directory.Exists(moved));
             Assert.False(Directory.Exists(Path.Combine(DataPath, "Cache", "ComicLibrary", series.Id)));
@@ -448,7 +469,7 @@ public class ComicsTests(AppFactory app)
     }
 
     /// <summary>
-    /// An HTTP server on 127.0.0.1 answering each request line. While it lives it is the default
+    /// An HTTP server on 127.0.0.1 answering each request (its line, then its headers after "\n"). While it lives it is the default
     /// proxy, so it stands for the comics site and refuses the HTTPS hosts (ComicVine, mirrors).
     /// </summary>
     private sealed class LocalSite : IDisposable
@@ -475,7 +496,7 @@ public class ComicsTests(AppFactory app)
                             var stream = client.GetStream();
                             var reader = new StreamReader(stream, Encoding.ASCII);
                             var request = await reader.ReadLineAsync() ?? string.Empty;
-                            while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                            for (string line; !string.IsNullOrEmpty(line = await reader.ReadLineAsync()); request += "\n" + line) { }
                             var (status, headers, body) = answer(request);
                             await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status} Answer\r\nContent-Length: {body.Length}\r\nConnection: close\r\n{headers}\r\n"));
                             await stream.WriteAsync(body);
@@ -512,11 +533,12 @@ public class ComicsTests(AppFactory app)
         using var site = new LocalSite(request => request switch
         {
             _ when request.StartsWith("CONNECT") => (502, "", []),
-            _ when request.Contains("/wp-json/wp/v2/posts") && request.Contains("page=2") => (200, "Link: <http://getcomics.org/wp-json/wp/v2/posts?page=1>; rel=\"prev\"\r\n",
-                Encoding.UTF8.GetBytes($"[{Post(3, "Watchmen #3 (1986)")}]")),
+            // The last page carries no Link header; one post has no featured media.
+            _ when request.Contains("/wp-json/wp/v2/posts") && request.Contains("page=2") => (200, "", Encoding.UTF8.GetBytes($"[{Post(3, "Watchmen #3 (1986)")}]")),
             _ when request.Contains("/wp-json/wp/v2/posts") => (200, "Link: <http://getcomics.org/wp-json/wp/v2/posts?page=2>; rel=\"next\"\r\n",
-                Encoding.UTF8.GetBytes($"[{Post(1, "Watchmen #1 (1986)")},{Post(2, "Watchmen Vol. 2 #4 (2024)")}]")),
-            _ when request.Contains("/post-") => (200, "", Encoding.UTF8.GetBytes("""<div class="aio-button-center"><a href="http://mirror.invalid/2.cbz">Other</a></div>""")),
+                Encoding.UTF8.GetBytes($"[{Post(1, "Watchmen #1 (1986)")},{Post(2, "Watchmen Vol. 2 #4 (2024)").Replace("wp:featuredmedia", "wp:term")}]")),
+            // Buttons with an empty href and with a host that cannot be reached are skipped.
+            _ when request.Contains("/post-") => (200, "", Encoding.UTF8.GetBytes("""<div class="aio-button-center"><a href="http://mirror.invalid/2.cbz">Other</a><a href="">None</a><a href="https://mirror.invalid/3.cbz">Down</a></div>""")),
             _ when request.Contains("/files/") => (200, "", File.ReadAllBytes(archive)),
             _ => (404, "", []),
         });

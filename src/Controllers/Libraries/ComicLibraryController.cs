@@ -278,7 +278,8 @@ namespace Alessandria.Controllers.Libraries
                 var cacheFolder = Path.Combine(_comicLibrary.CacheRootFolderPath, series.Id.ToString());
 
                 Directory.Delete(series.FullPath, true);
-                Directory.Delete(cacheFolder, true);
+                if (Directory.Exists(cacheFolder))
+                    Directory.Delete(cacheFolder, true);
 
                 _context.Series.Remove(series);
                 _context.Save();
@@ -388,7 +389,7 @@ namespace Alessandria.Controllers.Libraries
         public void ContainerItemRenameFolder(string containerItemId)
         {
             var series = _context.Series.FindById(containerItemId) ?? throw new HttpException(System.Net.HttpStatusCode.NotFound, "Series not found");
-            var destinationPath = series.FullPath.Replace(series.FolderName, series.ProposedFolderName);
+            var destinationPath = Path.Combine(Path.GetDirectoryName(series.FullPath), series.ProposedFolderName ?? string.Empty);
             if (Directory.Exists(destinationPath))
             {
                 throw new HttpException(System.Net.HttpStatusCode.Conflict, "Destination folder already exists.");
@@ -490,10 +491,10 @@ namespace Alessandria.Controllers.Libraries
             if (FileHelpers.FileExists(selectedIssue.FullPath, true))
             {
                 System.IO.File.Delete(selectedIssue.FullPath);
-                selectedSeries.ContentItems.Remove(selectedIssue);
-                _context.Save();
-                _log.Info("Deleted contentItemId " + contentItemId);
             }
+            selectedSeries.ContentItems.Remove(selectedIssue);
+            _context.Save();
+            _log.Info("Deleted contentItemId " + contentItemId);
         }
 
         [HttpPut("contentitems/{contentItemId}/completed/{completed}")]

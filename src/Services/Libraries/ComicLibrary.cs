@@ -32,6 +32,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
 
     // Cache folder
     private readonly string _issuesCachePath = Path.Combine(configurationService.Configuration.Paths.CacheFolderPath, "Volatile", "ServeIssuePageImage");
+    private readonly Lock _issuesCacheLock = new();
 
     // Parse regexes
     private static readonly List<Regex> _folderNameParseRegexs = [
@@ -360,17 +361,19 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
                         if (firsIssuePage is null)
                         {
                             _log.Error($"'{firstIssuePath}' non contiene immagini.");
-                            return;
+                            File.Delete(issuePreviewImagePath);
                         }
+                        else
+                        {
+                            // Extract first issue page
+                            firsIssuePage.WriteToFile(issuePreviewImagePath);
 
-                        // Extract first issue page
-                        firsIssuePage.WriteToFile(issuePreviewImagePath);
+                            // Shrink it down and save to series cache folder
+                            ImageHelper.ResizeAndSaveAsJpg(issuePreviewImagePath, seriesPreviewImagepath);
 
-                        // Shrink it down and save to series cache folder
-                        ImageHelper.ResizeAndSaveAsJpg(issuePreviewImagePath, seriesPreviewImagepath);
-
-                        // Remove temp preview
-                        File.Delete(issuePreviewImagePath);
+                            // Remove temp preview
+                            File.Delete(issuePreviewImagePath);
+                        }
                     }
                 }
 
@@ -658,6 +661,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
                                 if (firsIssuePage is null)
                                 {
                                     _log.Error($"'{issue.FullPath}' non contiene immagini.");
+                                    File.Delete(tempPath);
                                     continue;
                                 }
 
@@ -831,7 +835,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
             try
             {
                 _log.Info($"Working on '{downloadable.DirectDownloadUrl}'.");
-                var contentStream = await httpClient.GetStreamAsync(downloadable.DirectDownloadUrl);
+                using var contentStream = await httpClient.GetStreamAsync(downloadable.DirectDownloadUrl);
 
                 var fileName = Helpers.StringHelper.FileNameSafe(Uri.UnescapeDataString(Path.GetFileName(downloadable.DirectDownloadUrl)!));
                 var filePath = Path.Combine(_configurationService.Configuration.Paths.ComicLibraryBlackHoleFolderPath, fileName);
@@ -904,6 +908,8 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
         var cacheFolderPath = Path.Combine(_issuesCachePath, issue.Id.ToString());
         var requestedImagePath = Path.Combine(cacheFolderPath, $"{pageNumber - 1}") + (thumbnail ? "_thumbnail" : String.Empty);
 
+        // One request at a time checks and creates the folder, so only one extraction starts.
+        lock (_issuesCacheLock)
         if (!Directory.Exists(cacheFolderPath))
         {
             // Create directory. Do not use Helpers.FileHelpers.DirectoryExists()

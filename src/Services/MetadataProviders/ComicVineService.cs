@@ -254,13 +254,13 @@ public class ComicVineService
             using var httpClient = new HttpClient();
             var content = await httpClient.GetStringAsync(_configurationService.Configuration.Integrations.WebShare.ProxyListUrl);
 
-            _proxies = new List<ProxyModel>();
-            // Lines are split on the host's newline. Each line must be ip:port:user:password, or
+            var proxies = new List<ProxyModel>();
+            // Lines are split on either line ending. Each line must be ip:port:user:password, or
             // indexing or int.Parse throws.
-            foreach (var item in content.Split(Environment.NewLine).Where(o => !string.IsNullOrEmpty(o)))
+            foreach (var item in content.Split(['\r', '\n']).Where(o => !string.IsNullOrEmpty(o)))
             {
                 var row = item.Split(':');
-                _proxies.Add(new ProxyModel
+                proxies.Add(new ProxyModel
                 {
                     Ip = row[0],
                     Port = int.Parse(row[1]),
@@ -268,6 +268,8 @@ public class ComicVineService
                     Password = row[3]
                 });
             }
+            // Filled first and then swapped in whole, so a concurrent call never sees a partial list.
+            _proxies = proxies;
         }
 
         // Random pick. An empty list returns null, which means a direct connection.
