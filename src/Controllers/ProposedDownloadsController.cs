@@ -5,6 +5,7 @@ using Alessandria.Models;
 using Alessandria.Models.Context;
 using Alessandria.Models.Context.Monitoring;
 using Cloud.Dralenex.Shared.Web.Exceptions;
+using Humanizer;
 using Microsoft.AspNetCore.Mvc;
 using Alessandria.Services;
 
@@ -37,7 +38,7 @@ public class ProposedDownloadsController(ProfileService profileService, Configur
             elements = elements.Where(o => o.Id == parameters.Id);
 
         bag.Count = elements.Count();
-        var sorted = string.IsNullOrEmpty(sortByFieldName) ? elements.OrderBy(o => o.Title) : descending ? elements.OrderByDescending(sortByFieldName) : elements.OrderBy(sortByFieldName);
+        var sorted = string.IsNullOrEmpty(sortByFieldName) ? elements.OrderBy(o => o.Title) : descending ? elements.OrderByDescending(sortByFieldName.Pascalize()) : elements.OrderBy(sortByFieldName.Pascalize());
         bag.CurrentPage = sorted.Skip(parameters.PageNumber * parameters.PageSize).Take(parameters.PageSize).Select(o => o.ForProfile(_profileService.CurrentProfile));
             
         return bag;
