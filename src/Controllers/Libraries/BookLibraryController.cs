@@ -27,7 +27,7 @@ namespace Alessandria.Controllers.Libraries
     [ApiController, Route("api/booklibrary")]
 	public class BookLibraryController : BaseController, ILibraryControllerWithoutContainers<Book>
     {
-        private OpenLibraryService nb;
+        private OpenLibraryService _openLibraryService;
         private readonly BookLibrary _bookLibrary;
 
         private const string _indexableNodesXpath =
@@ -42,7 +42,7 @@ namespace Alessandria.Controllers.Libraries
             OpenLibraryService openLibraryService,
             BookLibrary bookLibrary) : base(profileService, configurationService, context)
         {
-            nb = openLibraryService;
+            _openLibraryService = openLibraryService;
             _bookLibrary = bookLibrary;
         }
 
@@ -538,7 +538,7 @@ namespace Alessandria.Controllers.Libraries
         {
             var book = _context.Books.FindById(contentItemId);
             book.OpenLibraryId = openLibraryId;
-            await nb.GetData(book);
+            await _openLibraryService.GetData(book);
             // The values found are written into the file first, or the inspection below would read
             // the old ones back over them.
             _bookLibrary.UpdateOpf(book);
