@@ -25,9 +25,9 @@ public class IsbnService
 {
     IConfiguration _appConfiguration;
 
-    public IsbnService(IConfiguration _configuration)
+    public IsbnService(IConfiguration configuration)
     {
-        _appConfiguration = _configuration;
+        _appConfiguration = configuration;
     }
 
     /// <summary>
