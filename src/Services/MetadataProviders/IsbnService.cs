@@ -94,9 +94,9 @@ public class IsbnService
             // PrimaryAuthorName is null.
             book.Authors = authorsString.Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
             book.PrimaryAuthorName = book.Authors.FirstOrDefault();
-            var pagesString = bookInfo.FirstOrDefault(o => o.FirstChild.InnerText.Equals("Published:", StringComparison.InvariantCultureIgnoreCase))?.ChildNodes[1]?.InnerText.Trim() ?? string.Empty;
+            var publishedString = bookInfo.FirstOrDefault(o => o.FirstChild.InnerText.Equals("Published:", StringComparison.InvariantCultureIgnoreCase))?.ChildNodes[1]?.InnerText.Trim() ?? string.Empty;
             // Year is set only when the Published value is a bare integer.
-            if (int.TryParse(pagesString, out var year))
+            if (int.TryParse(publishedString, out var year))
             {
                 book.Year = year;
             }
