@@ -21,8 +21,7 @@ namespace Alessandria.Helpers.EpubSharp
             }
             if (!File.Exists(filePath))
             {
-                string message = $"Specified epub file not found.";
-                throw new FileNotFoundException(message, filePath);
+                throw new FileNotFoundException("Specified epub file not found.", filePath);
             }
             // The archive gets the file stream with leaveOpen false, so disposing the archive also
             // closes the file.
