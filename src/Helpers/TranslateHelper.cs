@@ -26,8 +26,8 @@ namespace Alessandria.Helpers
             {
                 using (var s = File.OpenRead(fullPath))
                 {
-                    var jsonSignJson = JsonNode.Parse(s, documentOptions: new JsonDocumentOptions { AllowTrailingCommas = true });
-                    _languageFiles.Add(Path.GetFileNameWithoutExtension(fullPath).ToLower(), jsonSignJson);
+                    var languageJson = JsonNode.Parse(s, documentOptions: new JsonDocumentOptions { AllowTrailingCommas = true });
+                    _languageFiles.Add(Path.GetFileNameWithoutExtension(fullPath).ToLower(), languageJson);
                 }
             }
         }
