@@ -195,8 +195,8 @@ namespace Alessandria.Controllers
             if (!System.IO.File.Exists(filePath))
                 return Results.NotFound();
 
-            var extension = Path.GetFileName(filePath);
-            return Results.File(filePath, FileHelpers.GetContentTypeOrDefault(extension, "application/octet-stream"), extension, enableRangeProcessing: true);
+            var fileName = Path.GetFileName(filePath);
+            return Results.File(filePath, FileHelpers.GetContentTypeOrDefault(fileName, "application/octet-stream"), fileName, enableRangeProcessing: true);
         }
 
         private IResult StreamableContent(ContentItemStreamable item, bool raw)
