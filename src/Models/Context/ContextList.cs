@@ -156,9 +156,9 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
     public ContextList(BaseModel parent, IEnumerable<T> from)
     {
         Parent = parent;
-        foreach (T genre in from)
+        foreach (T item in from)
         {
-            Add(genre);
+            Add(item);
         }
     }
 
