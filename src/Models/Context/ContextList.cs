@@ -141,7 +141,7 @@ public class ContextList<T> : ContextList, IList<T> where T : BaseModel
 
     public IEnumerator<T> GetEnumerator()
     {
-        return (IEnumerator<T>)_list.GetEnumerator();
+        return _list.GetEnumerator();
     }
 
     global::System.Collections.IEnumerator global::System.Collections.IEnumerable.GetEnumerator()
