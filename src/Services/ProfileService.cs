@@ -34,10 +34,8 @@ namespace Alessandria.Services
         {
             get
             {
-                string sessionKey = null;
-                string apiKey = null;
-                sessionKey = _httpContextAccessor.HttpContext.GetSessionKey();
-                apiKey = _httpContextAccessor.HttpContext.GetApiKey();
+                string sessionKey = _httpContextAccessor.HttpContext.GetSessionKey();
+                string apiKey = _httpContextAccessor.HttpContext.GetApiKey();
                 if (string.IsNullOrEmpty(apiKey) && string.IsNullOrEmpty(sessionKey))
                 {
                     return null;
