@@ -79,10 +79,10 @@ namespace Alessandria.Services
             try
             {
                 var expiredThreshold = DateTimeOffset.Now.AddDays(-2);
-                var messages = _context.Messages.Where(o => o.State == MessageStates.Dismissed || (o.Creation < expiredThreshold)).Select(o => o.Id).ToList();
-                foreach (var message in messages)
+                var messageIds = _context.Messages.Where(o => o.State == MessageStates.Dismissed || (o.Creation < expiredThreshold)).Select(o => o.Id).ToList();
+                foreach (var messageId in messageIds)
                 {
-                    _context.Messages.RemoveById(message);
+                    _context.Messages.RemoveById(messageId);
                 }
                 _context.Save();
             }
