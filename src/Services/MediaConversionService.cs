@@ -14,7 +14,7 @@ public class MediaConversionService
 {
     private static readonly Logger _log = LogManager.GetCurrentClassLogger();
     private readonly ConfigurationService _configurationService;
-    private const string _vudioConvertArgumentsTemplate = @" -stdin -y -loglevel info -f {0} -i ""-"" -f mp3 -vn -acodec libmp3lame -ab 192k ""-""";
+    private const string _audioConvertArgumentsTemplate = @" -stdin -y -loglevel info -f {0} -i ""-"" -f mp3 -vn -acodec libmp3lame -ab 192k ""-""";
     private const string _videoConvertArgumentsTemplate = @" -stdin -y -loglevel info -init_hw_device qsv:hw -f {0} -i ""-"" -f mp4 -acodec {1} -vcodec {2} -movflags frag_keyframe+empty_moov -metadata comment=""frag_keyframe+empty_moov"" ""-""";
 
     public MediaConversionService(ConfigurationService configurationService)
@@ -160,7 +160,7 @@ public class MediaConversionService
         switch (streamDescriptor.ContainerType)
         {
             case ContainerTypes.Audio:
-                arguments = string.Format(_vudioConvertArgumentsTemplate,
+                arguments = string.Format(_audioConvertArgumentsTemplate,
                                             streamDescriptor.Container);
                 break;
 
