@@ -721,15 +721,15 @@ namespace Alessandria.Services.Libraries {
         /// found, and FolderExists relies on that.
         /// </summary>
         protected string LocateFolderPath(string folderName) {
-            string _articlesFolderPath = string.Empty;
+            string folderPath = string.Empty;
             foreach (var libraryFolderPath in LibraryFolderPaths) {
                 if (FileHelpers.DirectoryExists(Path.Combine(libraryFolderPath, folderName))) {
-                    _articlesFolderPath = new DirectoryInfo(Path.Combine(libraryFolderPath, folderName)).FullName;
+                    folderPath = new DirectoryInfo(Path.Combine(libraryFolderPath, folderName)).FullName;
                     break;
                 }
             }
 
-            return _articlesFolderPath;
+            return folderPath;
         }
 
         protected bool FileExists(string relativeFileName) {
@@ -740,15 +740,15 @@ namespace Alessandria.Services.Libraries {
         /// The first library folder that holds the file wins, and an empty string means not found.
         /// </summary>
         protected string LocateFilePath(string relativeFileName) {
-            string _filestFilePath = string.Empty;
+            string filePath = string.Empty;
             foreach (var libraryFolderPath in LibraryFolderPaths) {
                 if (FileHelpers.FileExists(Path.Combine(libraryFolderPath, relativeFileName))) {
-                    _filestFilePath = Path.Combine(libraryFolderPath, relativeFileName);
+                    filePath = Path.Combine(libraryFolderPath, relativeFileName);
                     break;
                 }
             }
 
-            return _filestFilePath;
+            return filePath;
         }
 
         /// <summary>
