@@ -653,7 +653,7 @@ namespace Alessandria.Services.Libraries {
             string currentIdValue = File.ReadAllText(alessandriaKeyFilePath);
 
             if (!string.IsNullOrEmpty(id) && id != currentIdValue) {
-                File.WriteAllText(alessandriaKeyFilePath, Convert.ToString(id));
+                File.WriteAllText(alessandriaKeyFilePath, id);
 
                 return id;
             } else {
