@@ -686,9 +686,9 @@ namespace Alessandria.Services.Libraries {
         /// A match on either the extension or the container name is enough. An empty path is
         /// checked by container only.
         /// </summary>
-        public static bool IsVideo(string filePath = "", string Container = "") {
+        public static bool IsVideo(string filePath = "", string container = "") {
             return (!string.IsNullOrEmpty(filePath) && _videoExtensions.Contains(Path.GetExtension(filePath.FileNameSafe()).ToLower()))
-                || _videoContainers.Contains(Container);
+                || _videoContainers.Contains(container);
         }
 
         public static bool IsImage(string filePath) {
