@@ -75,7 +75,7 @@ namespace Alessandria.Models.Context.BaseItems
     [PersistIgnore]
     public string OriginalFileSizeFormatted
     {
-      get => FileHelpers.FormatBytes(new long?(this.OriginalFileSize));
+      get => FileHelpers.FormatBytes(this.OriginalFileSize);
     }
     public long ConvertedForStreamingFileSize { get; set; }
     public int BitRate { get; set; }
@@ -83,7 +83,7 @@ namespace Alessandria.Models.Context.BaseItems
     public string BitRateFormatted
     {
       // BitRate goes through the byte formatter with "/s" added.
-      get => FileHelpers.FormatBytes(new long?(this.BitRate)) + "/s";
+      get => FileHelpers.FormatBytes(this.BitRate) + "/s";
     }
     public bool IsFragmented { get; set; }
 
