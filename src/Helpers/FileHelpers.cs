@@ -108,7 +108,7 @@ namespace Alessandria.Helpers
             long mod = (long)Math.Pow(1024, Suffix.Length - 1);
             for (var i = 0; i < Suffix.Length; i++)
             {
-                if (bytes >= mod) return string.Format("{0:##.#} {1}", decimal.Divide((decimal)bytes.Value, (decimal)mod), Suffix[i]);
+                if (bytes >= mod) return string.Format("{0:##.#} {1}", decimal.Divide(bytes.Value, mod), Suffix[i]);
                 mod = mod / 1024;
             }
             return "0 B";

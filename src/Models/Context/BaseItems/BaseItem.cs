@@ -80,7 +80,7 @@ namespace Alessandria.Models.Context.BaseItems
     {
       // Zero length yields 0 rather than dividing by zero; a length of 200 with progress 50 gives
       // 0.25, a fraction rather than a percent.
-      get => Length != 0 ? (double)Progress / (double)Length : 0;
+      get => Length != 0 ? (double)Progress / Length : 0;
     }
   }
 }
