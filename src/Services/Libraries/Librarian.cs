@@ -131,14 +131,14 @@ namespace Alessandria.Services.Libraries
 			_log.Info(_separator);
 		}
 
-		public bool InALibraryPath(params string[] pathsToCkeck)
+		public bool InALibraryPath(params string[] pathsToCheck)
 		{
 			// Starts as true, so every path must lie under some library root. An empty argument
 			// list returns true, and the loop stops at the first path outside all roots.
 			bool any = true;
 			List<string> libraryPaths = _configurationService.Configuration.Paths.AllLibraryPaths;
 
-			foreach (string pathToCheck in pathsToCkeck)
+			foreach (string pathToCheck in pathsToCheck)
 			{
 				// This is a plain case-insensitive prefix test, so a root written without a
 				// trailing separator also matches sibling folders that share its prefix.
@@ -157,13 +157,13 @@ namespace Alessandria.Services.Libraries
 			return libraryPaths.FirstOrDefault(o => path.StartsWith(o, StringComparison.InvariantCultureIgnoreCase)) ?? string.Empty;
 		}
 
-		public bool InAManagedPath(params string[] pathsToCkeck)
+		public bool InAManagedPath(params string[] pathsToCheck)
 		{
 			// Same rule as InALibraryPath, checked against the managed roots.
 			bool any = true;
 			List<string> managedPaths = _configurationService.Configuration.Paths.AllManagedPaths;
 
-			foreach (string pathToCheck in pathsToCkeck)
+			foreach (string pathToCheck in pathsToCheck)
 			{
 				any &= managedPaths.Any(o => pathToCheck.StartsWith(o, StringComparison.InvariantCultureIgnoreCase));
 				if (!any) { break; }
