@@ -178,8 +178,6 @@ public class MediaConversionService
 
         _log.Info($"{fileName} will be encoded with the following parameters: {arguments}");
 
-        buffer = new byte[bufferSize];
-
         ExternalProgramsHelper eprogHelper = new()
         {
             ProgramName = @"ffmpeg.exe",
