@@ -169,10 +169,10 @@ namespace Alessandria.Services.Libraries
             {
                 try
                 {
-                    var taa = DateTimeOffset.Now;
+                    var inspectStart = DateTimeOffset.Now;
                     _log.Info($"Inspecting {theShowId}");
                     await Inspect(theShowId, forceMetadataInspection, forceContentInspection);
-                    _log.Info($"Done inspecting; took {DateTimeOffset.Now.Subtract(taa).TotalMilliseconds:###,###,##0} ms");
+                    _log.Info($"Done inspecting; took {DateTimeOffset.Now.Subtract(inspectStart).TotalMilliseconds:###,###,##0} ms");
                 }
                 catch (Exception caught)
                 {
