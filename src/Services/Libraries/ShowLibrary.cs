@@ -431,7 +431,7 @@ namespace Alessandria.Services.Libraries
 
                                 try
                                 {
-                                    theEpisode.Plot = Convert.ToString(xd.SelectSingleNode("/root/episodedetails/plot")!.InnerText);
+                                    theEpisode.Plot = xd.SelectSingleNode("/root/episodedetails/plot")!.InnerText;
                                 }
                                 catch (Exception caught)
                                 {
