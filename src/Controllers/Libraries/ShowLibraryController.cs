@@ -50,7 +50,7 @@ namespace Alessandria.Controllers.Libraries
             {
                 // This is a fraction between 0 and 1, not a percentage. For example, 40 episodes
                 // with 10 remaining gives (40 - 10) / 40 = 0.75.
-                result.ProgressPercent = ((double)result.ContentItemsCount - (double)result.RemainingContentItemsCount) / (double)result.ContentItemsCount;
+                result.ProgressPercent = ((double)result.ContentItemsCount - result.RemainingContentItemsCount) / result.ContentItemsCount;
             }
             // This is left as a deferred query with no ToList, so it is evaluated only when the
             // result is enumerated. Recent() materializes the same query before projecting.
