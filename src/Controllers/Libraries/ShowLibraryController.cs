@@ -171,7 +171,7 @@ namespace Alessandria.Controllers.Libraries
         {
             // Inspect runs as a Hangfire background job, so the request returns as soon as the job
             // is enqueued, not when the inspection finishes.
-            var job = BackgroundJob.Enqueue(() => _showLibrary.Inspect(true, false));
+            BackgroundJob.Enqueue(() => _showLibrary.Inspect(true, false));
         }
 
 
