@@ -321,7 +321,7 @@ public class MovieLibrary : BaseLibrary<Movie>
 
         // The base name is built from the title and year and then made safe for the file system,
         // for example "Alien (1979)".
-        string newFileNameBase = new string($"{movie.Title} ({movie.Year})").FileNameSafe();
+        string newFileNameBase = $"{movie.Title} ({movie.Year})".FileNameSafe();
         // The parent folder is rebuilt by dropping the last path segment, so the new folder is a
         // sibling of the old one. Example: "D:\Films\old name" with title "Alien" and year 1979
         // becomes "D:\Films\Alien (1979)".
