@@ -41,8 +41,7 @@ public class GeniusLyricsService
             // return null, which avoids picking the wrong track.
             if (searchResults.Count == 1)
             {
-                var song = await geniusClient.GetSongById((ulong)searchResults[0].Id);
-                return song;
+                return await geniusClient.GetSongById((ulong)searchResults[0].Id);
             }
         }
         return default;
@@ -52,8 +51,7 @@ public class GeniusLyricsService
     {
         if (!string.IsNullOrEmpty(title) && !string.IsNullOrEmpty(artist) && TryCreateClient(out var geniusClient))
         {
-            var searchResults = await geniusClient!.SearchSong(title, artist, true);
-            return searchResults;
+            return await geniusClient!.SearchSong(title, artist, true);
         }
         // A missing title or artist, or a missing token, gives an empty list rather than null.
         return new();
@@ -63,8 +61,7 @@ public class GeniusLyricsService
     {
         if (TryCreateClient(out var geniusClient))
         {
-            var song = await _geniusClient!.GetSongById((ulong)id);
-            return song;
+            return await _geniusClient!.GetSongById((ulong)id);
         }
         return default;
     }
