@@ -594,15 +594,15 @@ namespace Alessandria.Controllers.Libraries
             var currentSeries = _context.Series.FindById(contentItem.Parent.Id);
             switch (contentItem.ReorgMode)
             {
-                case "CREATENEWSERIES":
+                case IssueReorgModes.CreateNewSeries:
                     await CreateNewContainer(currentSeries, contentItem);
                     break;
 
-                case "MOVETOEXISTINGSERIES":
+                case IssueReorgModes.MoveToExistingSeries:
                     await MoveContentItemToExistingContainerItem(currentSeries, contentItem);
                     break;
 
-                case "RENAME":
+                case IssueReorgModes.Rename:
                     await RenameContentItemFile(currentSeries, contentItem);
                     break;
             }
