@@ -974,7 +974,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
             paths = [Path.Combine(_issuesCachePath, issueId)];
 
         foreach (var di in paths.Where(o => Directory.Exists(o)).Select(o => new DirectoryInfo(o)))
-            if ((DateTimeOffset)di.CreationTime < olderThan)
+            if (di.CreationTime < olderThan)
                 di.Delete(true);
     }
 }

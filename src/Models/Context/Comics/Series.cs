@@ -68,7 +68,7 @@ public class Series : ContainerItem, IContainerItemOfT<Issue>
         {
             // Scraped once the series has a ComicVine id (null and 0 count as none) and every issue
             // is scraped.
-            return this.ComicVineId != null && this.ComicVineId != 0 && this.ContentItems.All(o => (o as Issue).Scraped);
+            return this.ComicVineId != null && this.ComicVineId != 0 && this.ContentItems.All(o => o.Scraped);
         }
     }
     public bool PotentiallyMisplaced { get; set; }
