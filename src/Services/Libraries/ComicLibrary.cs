@@ -630,7 +630,7 @@ public class ComicLibrary(ConfigurationService configurationService, Context con
                                     issue.ComicVineApiUrl = comicVineIssue.api_detail_url;
                                     issue.ComicVinePageUrl = comicVineIssue.site_detail_url;
 
-                                    var storeDate = default(DateTimeOffset);
+                                    DateTimeOffset storeDate;
                                     if (!String.IsNullOrEmpty(comicVineIssue.store_date))
                                     {
                                         storeDate = DateTimeOffset.Parse(comicVineIssue.store_date);
