@@ -37,8 +37,7 @@ internal static class LinqExtensions
     {
         var paramExpr = Expression.Parameter(objType);
         var propAccess = Expression.PropertyOrField(paramExpr, pi.Name);
-        var expr = Expression.Lambda(propAccess, paramExpr);
-        return expr;
+        return Expression.Lambda(propAccess, paramExpr);
     }
 
     internal static IEnumerable<T> OrderBy<T>(this IEnumerable<T> query, string name)

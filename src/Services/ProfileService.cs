@@ -86,8 +86,7 @@ namespace Alessandria.Services
             };
             var tokenStr = JsonSerializer.Serialize(token);
             var rsa = RSA.Create(rsaKey.Parameters);
-            var crypted = Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(tokenStr), RSAEncryptionPadding.OaepSHA1));
-            return crypted;
+            return Convert.ToBase64String(rsa.Encrypt(Encoding.UTF8.GetBytes(tokenStr), RSAEncryptionPadding.OaepSHA1));
         }
         public bool VerifyShareToken(string token, string itemId)
         {

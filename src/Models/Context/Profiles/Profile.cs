@@ -12,8 +12,6 @@ namespace Alessandria.Models.Context.Profiles
             PlayLists.Parent = this;
             LinkedIdentities.Parent = this;
             ApiKeys.Parent = this;
-            LinkedIdentities.Parent = this;
-            ApiKeys.Parent = this;
             Devices.Parent = this;
         }
 
